@@ -18,7 +18,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Path = System.IO.Path;
 
-namespace GGPokerOverlay;
 public sealed partial class OrbitaWindow : Window
 {
     private void BuildHistoryChart(List<HistoryTournament> rows, string currency)

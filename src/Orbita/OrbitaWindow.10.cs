@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

@@ -37,7 +37,6 @@ using CheckBox = System.Windows.Controls.CheckBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Binding = System.Windows.Data.Binding;
 
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

@@ -15,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Shapes;
 
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

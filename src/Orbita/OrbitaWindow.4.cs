@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

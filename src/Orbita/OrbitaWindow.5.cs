@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

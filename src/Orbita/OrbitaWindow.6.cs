@@ -11,7 +11,6 @@ using System.Net.Http.Json;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

@@ -17,7 +17,6 @@ using System.Windows.Interop;
 using System.Linq;
 using System.Text.Json;
 using System.Runtime.InteropServices;
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

@@ -10,7 +10,6 @@ using System.Text.Json;
 using Microsoft.Win32;
 using WinRect = System.Drawing.Rectangle;
 
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-namespace Orbita;
 
 /// <summary>Inicio funcional: todas las acciones usan los paneles existentes.</summary>
 public sealed partial class OrbitaWindow

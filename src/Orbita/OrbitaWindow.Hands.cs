@@ -11,7 +11,6 @@ using WBrush = System.Windows.Media.Brush;
 using WForms = System.Windows.Forms;
 using Drawing = System.Drawing;
 
-namespace Orbita;
 public sealed partial class OrbitaWindow : Window
 {
     internal void VerifyHandAnalysis(string zip)

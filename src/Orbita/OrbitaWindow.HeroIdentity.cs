@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
-namespace Orbita;
 public sealed partial class OrbitaWindow {
     private void ExportHandStatsImage() {
         try {

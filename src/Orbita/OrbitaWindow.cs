@@ -18,7 +18,6 @@ using OrbitaSchedule;
 using Forms = System.Windows.Forms;
 using Shapes = System.Windows.Shapes;
 using Image = System.Windows.Controls.Image;
-namespace Orbita;
 
 public sealed partial class OrbitaWindow : Window
 {

@@ -1,0 +1,1 @@
+public class BuildSmokeTests { [Fact] public void Builds() => Assert.True(true); }
