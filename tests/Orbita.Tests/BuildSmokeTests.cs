@@ -1,1 +1,0 @@
-public class BuildSmokeTests { [Fact] public void Builds() => Assert.True(true); }
