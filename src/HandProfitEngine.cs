@@ -29,7 +29,7 @@ public static class HandProfitEngine {
     hand.AdjustedBB = null;
     // All outputs are reset first, so a record computed before never keeps stale EV flags when
     // this run stops early.
-    hand.EVCandidate = hand.EVComputed = hand.EVSimulated = false;
+    hand.EVCandidate = hand.EVComputed = hand.EVSimulated = hand.AtShowdown = false;
     hand.EVErrorBB = 0;
     hand.ProfitNote = "";
     try {

@@ -179,7 +179,7 @@ public static class HandReplayVerification
                 "StopReplayBuffer" => Stop(),
                 "GetReplayBufferStatus" => new { outputActive = Active },
                 "StartReplayBuffer" => Start(),
-                "GetLastReplayBufferReplay" => new { replayPath = Saves > 0 && ++Polls > 2 && !Missing ? "C:\\Clips\\new.mkv" : "C:\\Clips\\old.mkv" },
+                "GetLastReplayBufferReplay" => new { savedReplayPath = Saves > 0 && ++Polls > 2 && !Missing ? "C:\\Clips\\new.mkv" : "C:\\Clips\\old.mkv" },
                 "SaveReplayBuffer" => FailSave ? throw new System.IO.IOException("disk full") : Save(),
                 _ => throw new System.Exception("Unsafe replay request " + type),
             };
