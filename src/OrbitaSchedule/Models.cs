@@ -38,7 +38,7 @@ public class Tournament
 }
 
 /// <summary>Posición en píxeles del OCR para separar nombre, hora y buy-in.</summary>
-public class ImportColumns
+public record ImportColumns
 {
     public double NameLeft { get; set; }
     public double NameRight { get; set; }

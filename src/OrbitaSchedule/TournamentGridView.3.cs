@@ -76,6 +76,44 @@ public partial class TournamentGridView : UserControl
         // The first preview is built only after every shared field has been assigned.
         importConfirm.Click+=(_,_)=>ConfirmImport();BuildPreview();return dialog;
     }
+    // Rebuilds the review rows from the text: the same editors as the grid, without row actions.
+    void BuildPreview()
+    {
+        importEditors=[];preview.Children.Clear();
+        foreach(var t in Store.Parse(input.Text))
+        {
+            var fields=CreateRowFields(t);importEditors.Add(fields);
+            var row=new StackPanel{Margin=new Thickness(0,0,0,12)};row.Children.Add(RowInputs(fields,false));
+            row.Children.Add(new TextBlock{Text=t.Currency+(t.Room.Length>0?" · "+t.Room:"")+(t.ImportWarning.Length>0?" · "+t.ImportWarning:""),FontSize=11,Foreground=B(t.ImportWarning.Length>0?"#E8BC6D":"#A99ABC"),Margin=new Thickness(0,4,0,0)});
+            preview.Children.Add(row);
+        }
+        count.Text=importEditors.Count==0?"No se reconocieron torneos. Corregí el texto o elegí las columnas.":$"{importEditors.Count} torneo(s) reconocidos. Revisá hora, nombre y buy-in antes de agregarlos.";
+    }
+    void ConfirmImport()
+    {
+        // Every row is read before any is added, so one bad row leaves the dialog open and the grid
+        // unchanged.
+        List<(Tournament item,string time,string name,decimal buyIn)> staged;
+        try{staged=importEditors.Select(ReadRow).ToList();}
+        catch(Exception ex){count.Text=ex.Message;return;}
+        foreach(var (t,time,name,buyIn) in staged)
+        {
+            // The rows join the current session; their warning only guided this review, and left in
+            // place it would blank the buy-in in the grid.
+            t.Time=time;t.Name=name;t.BuyIn=buyIn;t.SessionId=settings.CurrentSessionId;t.ImportWarning="";
+            settings.Tournaments.Add(t);
+        }
+        Save();RefreshGrid();feedback.Text=staged.Count+" torneo(s) agregados a la grilla.";
+        Window.GetWindow(importConfirm)?.Close();
+    }
+    // Reads the words again with the columns the player marks on the image.
+    void OpenImageParser(string imagePath,JsonElement words)
+    {
+        var mapping=ChooseImportColumns(imagePath);if(mapping==null)return;
+        string room=settings.ImportRoom=="Automático"?ScheduleImport.DetectRoom(words):settings.ImportRoom;
+        input.Text=ScheduleImport.WithRoomMetadata(ScheduleImport.ReadColumns(words,mapping,ReadImageWidth(imagePath))??"",room);
+        BuildPreview();
+    }
 
     void OpenStreamPreview()
     {
@@ -94,29 +132,31 @@ public partial class TournamentGridView : UserControl
         var copyPath=Btn("Copiar ruta para OBS",CopyStreamPath);DockPanel.SetDock(copyPath,Dock.Right);actions.Children.Add(copyPath);
         actions.Children.Add(new TextBlock{Text="VISTA PREVIA · SESIÓN ACTUAL",FontSize=12,Foreground=B("#BBA9CE"),VerticalAlignment=VerticalAlignment.Center});
         var cycleOptions=new WrapPanel{Margin=new Thickness(0,0,0,12)};DockPanel.SetDock(cycleOptions,Dock.Top);shell.Children.Add(cycleOptions);
-        alternate=new CheckBox{Content="Alternar resumen, grilla y mesa final",IsChecked=settings.OverlayAlternate,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,18,8)};cycleOptions.Children.Add(alternate);
+        // The window's state and handlers live in its own xl, so two previews never share a clock.
+        var x=new xl{fmh=this};
+        x.alternate=new CheckBox{Content="Alternar resumen, grilla y mesa final",IsChecked=settings.OverlayAlternate,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,18,8)};cycleOptions.Children.Add(x.alternate);
         cycleOptions.Children.Add(new TextBlock{Text="Resumen (s)",FontSize=12,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,8,8)});
-        summaryTime=new TextBox{Text=OverlayCycle.Seconds(settings.OverlaySummarySeconds).ToString(),Width=65,Margin=new Thickness(0,0,14,8)};cycleOptions.Children.Add(summaryTime);
+        x.summaryTime=new TextBox{Text=OverlayCycle.Seconds(settings.OverlaySummarySeconds).ToString(),Width=65,Margin=new Thickness(0,0,14,8)};cycleOptions.Children.Add(x.summaryTime);
         cycleOptions.Children.Add(new TextBlock{Text="Grilla (s)",FontSize=12,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,8,8)});
-        gridTime=new TextBox{Text=OverlayCycle.Seconds(settings.OverlayGridSeconds).ToString(),Width=65,Margin=new Thickness(0,0,12,8)};cycleOptions.Children.Add(gridTime);
-        notice=new TextBlock{FontSize=11,Foreground=B("#AF9AC5"),MaxWidth=220,TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center};cycleOptions.Children.Add(notice);
+        x.gridTime=new TextBox{Text=OverlayCycle.Seconds(settings.OverlayGridSeconds).ToString(),Width=65,Margin=new Thickness(0,0,12,8)};cycleOptions.Children.Add(x.gridTime);
+        x.notice=new TextBlock{FontSize=11,Foreground=B("#AF9AC5"),MaxWidth=220,TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center};cycleOptions.Children.Add(x.notice);
         // Phase, clock and cached keys are reset for each new window. oldPhase starts at -2, which
-        // is not a phase number passed to ForcePreviewPhase here.
-        clock=Stopwatch.StartNew();signature="";dataKey="";oldPhase=-2;forcedPhase=null;syncingOptions=false;
-        host=new StackPanel();scroll=new ScrollViewer{Content=host,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};shell.Children.Add(scroll);
+        // is never a phase number, so the first build always draws.
+        x.clock=Stopwatch.StartNew();x.signature="";x.dataKey="";x.oldPhase=-2;x.forcedPhase=null;x.syncingOptions=false;
+        x.host=new StackPanel();x.scroll=new ScrollViewer{Content=x.host,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};shell.Children.Add(x.scroll);
         // At 250 ms the preview is rebuilt four times a second, so a phase change appears within a
         // quarter second.
-        timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(250)};
-        alternate.Checked+=GridCycleOptionChanged;alternate.Unchecked+=GridCycleOptionChanged;
-        cycleOptions.Children.Add(Btn("Aplicar",ApplyPreviewCycleOptions));
-        cycleOptions.Children.Add(Btn("Editar mesa final",EditHandPreview));
-        cycleOptions.Children.Add(Btn("Ver mesa final",()=>ForcePreviewPhase(1)));
-        cycleOptions.Children.Add(Btn("Reanudar alternancia",()=>{forcedPhase=null;BuildPreview();}));
-        cycleOptions.Children.Add(Btn("Actualizar vista en OBS",BuildPreview));
+        x.timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(250)};
+        x.alternate.Checked+=x.fml;x.alternate.Unchecked+=x.fmm;
+        cycleOptions.Children.Add(Btn("Aplicar",x.fmk));
+        cycleOptions.Children.Add(Btn("Editar mesa final",x.fmn));
+        cycleOptions.Children.Add(Btn("Ver mesa final",x.fmo));
+        cycleOptions.Children.Add(Btn("Reanudar alternancia",x.fmp));
+        cycleOptions.Children.Add(Btn("Actualizar vista en OBS",x.fmq));
         // The timer is stopped on close. Otherwise it would keep rebuilding a window that is no
         // longer shown.
-        timer.Tick+=(_,_)=>BuildPreview();preview.Closed+=(_,_)=>timer.Stop();
-        BuildPreview();timer.Start();return preview;
+        x.timer.Tick+=x.fmr;preview.Closed+=x.fms;
+        x.fmj();x.timer.Start();return preview;
     }
     /// <summary>
     /// The culture is fixed to en-US, so 1234.5 always shows as "$1,234.50" whatever the system

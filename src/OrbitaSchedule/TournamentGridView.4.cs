@@ -344,7 +344,7 @@ namespace OrbitaSchedule
                 streamPreview = null;
             }
         }
-        private void SetAutomaticStart(bool enabled)
+        private void SetAutomaticTournamentStart(bool enabled)
         {
             // The flag is set before saving. If Save throws, it stays changed in memory, but the
             // timer is neither started nor stopped.

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -13,6 +14,20 @@ public partial class TournamentGridView : UserControl
 {
     private sealed partial class xl
     {
+        // State of one preview window, set by BuildStreamPreview.
+        public TournamentGridView fmh;
+        public CheckBox alternate;
+        public TextBox summaryTime, gridTime;
+        public TextBlock notice;
+        public Stopwatch clock;
+        public string signature, dataKey;
+        public int oldPhase;
+        public int? forcedPhase;
+        public bool syncingOptions;
+        public StackPanel host;
+        public ScrollViewer scroll;
+        public DispatcherTimer timer;
+
         public void fmj()
         {
             string item;

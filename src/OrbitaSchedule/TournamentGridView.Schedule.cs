@@ -2,8 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using OrbitaSchedule.Models;
-using OrbitaSchedule.Services;
+using System.IO;
 
 namespace OrbitaSchedule;
 
@@ -67,12 +66,7 @@ public partial class TournamentGridView
             Save(); RefreshGrid();
         }));
         actions.Children.Add(Btn("Vista para OBS", () => { SaveGrid(); OpenStreamPreview(); }));
-        actions.Children.Add(Btn("Copiar ruta OBS", () =>
-        {
-            SaveGrid();
-            System.Windows.Clipboard.SetText(Store.OverlayPath);
-            feedback.Text = "Ruta copiada. En OBS: Fuente Navegador → Archivo local. Tamaño sugerido: 1120 × 1250.";
-        }));
+        actions.Children.Add(Btn("Copiar ruta OBS", CopyStreamPath));
         body.Children.Add(Card("Importar y compartir", "Elegí la sala o dejá Automático antes de pegar la imagen. Revisá los campos marcados; cada torneo conserva su moneda y el resumen se expresa en USD.", actions));
         AddFinalTableTools();
         AddAutomaticStartOption();
@@ -106,6 +100,13 @@ public partial class TournamentGridView
 
         body.Children.Add(new TextBlock { Text =
             "▶ Jugar   ·   × Marcar afuera   ·   $ Cargar cobro y puesto   ·   ⧉ Duplicar   ·   Borrar\nLa fecha y las recompras se editan en Detalles. Para volver a pendiente, usá el estado del torneo.", TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = B("#9987AC"), Margin = new Thickness(0, 14, 0, 8) });
+    }
+
+    private void CopyStreamPath()
+    {
+        SaveGrid();
+        System.Windows.Clipboard.SetText(Store.OverlayPath);
+        feedback.Text = "Ruta copiada. En OBS: Fuente Navegador → Archivo local. Tamaño sugerido: 1120 × 1250.";
     }
 
     private void StartNewSession()
@@ -242,6 +243,8 @@ public partial class TournamentGridView
     /// </summary>
     private static string StatusText(Tournament t) => t.Status == "Cobré" ? (t.PrizeItm == false ? "BOUNTIES " : "COBRÉ ") + FxConversion.Native(t.Cash, t.Currency) + (t.Place > 0 ? $" · {t.Place}°" : "") : t.Status.ToUpperInvariant() + (t.Place > 0 && t.Status == "Afuera" ? $" · {t.Place}°" : "");
     private static string StatusColor(string status) => status switch { "Jugando" => "#1B644E", "Cobré" => "#725713", "Afuera" => "#66303F", _ => "#3D354B" };
+    // Same order as the count pills; an unknown status goes last.
+    private static int StatusOrder(string status) => status switch { "Jugando" => 0, "Por abrir" => 1, "Cobré" => 2, "Afuera" => 3, _ => 4 };
 
     private void RefreshScheduleCounts()
     {

@@ -28,6 +28,10 @@ public partial class TournamentGridView : UserControl
     private bool committingRows;
     private Button importConfirm;
     private List<RowFields> importEditors;
+    private TextBlock count;
+    private TextBox input;
+    private Expander advanced;
+    private StackPanel preview;
     private Window streamPreview;
 
     internal Settings settings;
@@ -35,8 +39,17 @@ public partial class TournamentGridView : UserControl
     private readonly string assetFolder;
     private readonly Func<string, Task> refreshObsOverlay;
     private bool busy;
-    private readonly StackPanel body;
-    private readonly TextBlock feedback;
+    private readonly StackPanel body = new() { Margin = new Thickness(24, 20, 24, 20) };
+    private readonly TextBlock feedback = new() { TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = B("#D9C8F2"), Margin = new Thickness(24, 8, 24, 12) };
+
+    // One editable row: the tournament and the three boxes that edit it.
+    private sealed class RowFields
+    {
+        public required Tournament Item { get; init; }
+        public required TextBox Time { get; init; }
+        public required TextBox Name { get; init; }
+        public required TextBox BuyIn { get; init; }
+    }
 
     // El inicio por horario usa la hora local de la PC; no mira fechas
     // anteriores ni otras sesiones.
@@ -333,4 +346,24 @@ public partial class TournamentGridView : UserControl
     }
 
     private void OpenFinalTable(string imported = null) => BuildFinalTableEditor(imported).ShowDialog();
+
+    private static IEnumerable<FrameworkElement> VisualTree(DependencyObject parent)
+    {
+        for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            if (child is FrameworkElement element) yield return element;
+            foreach (var descendant in VisualTree(child)) yield return descendant;
+        }
+    }
+
+    // The logical tree exists before layout, so the check can find controls the page has not drawn yet.
+    private static IEnumerable<DependencyObject> LogicalDescendants(DependencyObject parent)
+    {
+        foreach (var child in LogicalTreeHelper.GetChildren(parent).OfType<DependencyObject>())
+        {
+            yield return child;
+            foreach (var descendant in LogicalDescendants(child)) yield return descendant;
+        }
+    }
 }
