@@ -116,21 +116,23 @@ public sealed partial class OrbitaWindow : Window
             historyContent.Children.Add(Text(title.ToUpperInvariant(), 12, "#9E94B5", true));
             historyContent.Children.Add(cards = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) });
         }
+        // Each card goes into the group of the last Section.
+        void AddHistoryCard(string label, string value, string? note = null, string accent = "#AF8AFF") => AddCard(cards!, label, value, note, accent);
         Section("Resultados económicos");
-        AddHistoryCard("INVERSIÓN TOTAL", M(invested, currency), "Buy-ins y reentradas", "#AF8AFF");
-        AddHistoryCard("TOTAL COBRADO", M(returned, currency), "Cobros en efectivo", "#6ADCC2");
-        AddHistoryCard("BENEFICIO NETO", M(profit, currency), "Cobrado menos inversión", profit >= 0 ? "#6ADCC2" : "#F28B9E");
+        AddHistoryCard("INVERSIÓN TOTAL", Money(invested, currency), "Buy-ins y reentradas", "#AF8AFF");
+        AddHistoryCard("TOTAL COBRADO", Money(returned, currency), "Cobros en efectivo", "#6ADCC2");
+        AddHistoryCard("BENEFICIO NETO", Money(profit, currency), "Cobrado menos inversión", profit >= 0 ? "#6ADCC2" : "#F28B9E");
         // ROI is profit over investment. For example, 120 invested and 150 returned gives 25.0 %.
         // Zero investment, as with free entries, shows a dash.
         AddHistoryCard("ROI", invested <= 0 ? "—" : (profit / invested * 100).ToString("0.0") + " %", "Sobre la inversión", profit >= 0 ? "#6ADCC2" : "#F28B9E");
-        AddHistoryCard("RAKE TOTAL", M(items.Sum(t => t.Rake), currency), "Incluido en la inversión", "#AF8AFF");
-        AddHistoryCard("BUY-IN MEDIO · ABI", M(invested / entries, currency), "Por entrada, con rake", "#AF8AFF");
-        AddHistoryCard("NETO MEDIO / TORNEO", M(profit / count, currency), "Beneficio neto promedio", "#AF8AFF");
-        AddHistoryCard("TICKETS OBTENIDOS", M(items.Sum(t => t.Tickets), currency), "Valor nominal, separado del efectivo", "#E8C774");
+        AddHistoryCard("RAKE TOTAL", Money(items.Sum(t => t.Rake), currency), "Incluido en la inversión", "#AF8AFF");
+        AddHistoryCard("BUY-IN MEDIO · ABI", Money(invested / entries, currency), "Por entrada, con rake", "#AF8AFF");
+        AddHistoryCard("NETO MEDIO / TORNEO", Money(profit / count, currency), "Beneficio neto promedio", "#AF8AFF");
+        AddHistoryCard("TICKETS OBTENIDOS", Money(items.Sum(t => t.Tickets), currency), "Valor nominal, separado del efectivo", "#E8C774");
         Section("Volumen y rendimiento");
         AddHistoryCard("TORNEOS", count.ToString("N0"), null, "#AF8AFF");
         AddHistoryCard("ENTRADAS TOTALES", entries.ToString("N0"), items.Sum(t => t.Reentries) + " reentradas");
-        AddHistoryCard("INVERSIÓN MEDIA / TORNEO", M(invested / count, currency));
+        AddHistoryCard("INVERSIÓN MEDIA / TORNEO", Money(invested / count, currency));
         AddHistoryCard("DÍAS CON ACTIVIDAD", days.ToString());
         AddHistoryCard("TORNEOS / DÍA ACTIVO", ((decimal)count / days).ToString("0.00"));
         AddHistoryCard("PARTICIPANTES MEDIOS", items.Average(t => t.Players).ToString("N1"), "Field informado por la sala");
@@ -158,8 +160,8 @@ public sealed partial class OrbitaWindow : Window
             decimal net = group.Sum(t => t.Net);
             accumulated += net;
             daily.Children.Add(new TextBlock { Text = group.Key.ToString("dd/MM/yyyy") + "    " + group.Count() + " torneos · "
-                + group.Sum(t => t.Entries) + " entradas    Invertido " + M(group.Sum(t => t.Cost), currency)
-                + "    Cobrado " + M(group.Sum(t => t.Cash), currency) + "    Neto " + M(net, currency) + "    Acum. " + M(accumulated, currency),
+                + group.Sum(t => t.Entries) + " entradas    Invertido " + Money(group.Sum(t => t.Cost), currency)
+                + "    Cobrado " + Money(group.Sum(t => t.Cash), currency) + "    Neto " + Money(net, currency) + "    Acum. " + Money(accumulated, currency),
                 TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = B("#C5BDD4"), Margin = new Thickness(0,6,0,6) });
         }
         historyContent.Children.Add(new Expander { Header = "Detalle de días y ganancias", Content = daily, Margin = new Thickness(0,10,0,24) });

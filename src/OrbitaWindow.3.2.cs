@@ -104,10 +104,10 @@ public sealed partial class OrbitaWindow:Window{
   // proves the refresh is limited to the grid file.
   using(mock){obs=new ObsConnection(mock);obs.Connect(4455,"secret").GetAwaiter().GetResult();RefreshOriginalGridInObs(OrbitaSchedule.Store.OverlayPath).GetAwaiter().GetResult();Check(mock.BrowserRefreshes==1&&!mock.Requests.Contains("SetInputSettings")&&!mock.Requests.Contains("SetCurrentProgramScene"),"OBS refresh only targets original grid browser source and preserves table capture/scene");obs.Dispose();obs=null;}
   // Snapshots are taken at several widths, then the width is restored to 1500.
-  Atp("orbita-grid-tournaments");Width=1050;UpdateLayout();Atp("orbita-grid-compact");Width=1500;
+  CaptureWindow("orbita-grid-tournaments");Width=1050;UpdateLayout();CaptureWindow("orbita-grid-compact");Width=1500;
   HideTournamentGrid();ShowPage(false);Check(tournamentGridPanel.Visibility==Visibility.Collapsed&&session.Visibility==Visibility.Visible,"table navigation hides grid");
   ShowTournamentGrid();Check(tournamentGridPanel.Visibility==Visibility.Visible,"returning to grid restores view");
-  SetSidebarCompact(true);Atp("orbita-grid-sidebar-compact");SetSidebarCompact(false);
+  SetSidebarCompact(true);CaptureWindow("orbita-grid-sidebar-compact");SetSidebarCompact(false);
   tournamentGridView.CloseGrid();tray.Dispose();
  }
 }

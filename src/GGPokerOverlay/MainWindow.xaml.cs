@@ -156,6 +156,13 @@ public sealed partial class OrbitaWindow : Window
         historyContent.Children.Add(new Border { Child = panel, Background = B("#151A26"), BorderBrush = B("#393047"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(18), Padding = new Thickness(22), Margin = new Thickness(0, 0, 12, 8) });
     }
 
+    // Appends one line of the chart's hover box, each with its own size, colour and weight.
+    private static void AddLine(TextBlock target, string text, double size, string color, bool bold)
+    {
+        if (target.Inlines.Count > 0) target.Inlines.Add(new System.Windows.Documents.LineBreak());
+        target.Inlines.Add(new System.Windows.Documents.Run(text) { FontSize = size, Foreground = B(color), FontWeight = bold ? FontWeights.Bold : FontWeights.Normal });
+    }
+
     internal void VerifyTournamentHistory(string zip)
     {
         void Check(bool condition, string message) { if (!condition) throw new Exception(message); }

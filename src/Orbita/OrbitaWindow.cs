@@ -489,19 +489,20 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private DateTime feedbackUntil;
     private ToolbarOptions toolbarOptions=new();
     private readonly Dictionary<string,CheckBox> toolbarChecks=new();
-    private readonly Grid tournamentGridPanel;
+    private readonly Grid tournamentGridPanel=new(){Visibility=Visibility.Collapsed};
     private Button? tournamentGridNav;
     private TournamentGridView? tournamentGridView;
     private string tournamentAssets;
-    private readonly Grid historyPanel;
+    private readonly Grid historyPanel=new(){Visibility=Visibility.Collapsed};
     private Button? historyNav;
     private HistoryBook historyBook=new();
     private bool historyFailed,historyBusy,historySync;
-    private readonly ComboBox historyCurrency;
-    private readonly DatePicker historyFrom,historyTo;
-    private readonly StackPanel historyContent;
-    private readonly TextBlock historyMessage;
-    private readonly DataGrid historyTable;
+    private readonly ComboBox historyCurrency=new(){MinWidth=120};
+    private readonly DatePicker historyFrom=new(),historyTo=new();
+    private readonly StackPanel historyContent=new();
+    private readonly TextBlock historyMessage=new(){TextWrapping=TextWrapping.Wrap,Foreground=B("#C5BDD4"),Margin=new Thickness(0,10,0,14)};
+    // Columns are added by BuildTournamentHistory; the rows are read-only and one is picked to delete.
+    private readonly DataGrid historyTable=new(){AutoGenerateColumns=false,IsReadOnly=true,SelectionMode=DataGridSelectionMode.Single,HeadersVisibility=DataGridHeadersVisibility.Column,MaxHeight=560,Background=B("#151A26"),RowBackground=B("#181B29"),Foreground=B("#E1D9EE"),GridLinesVisibility=DataGridGridLinesVisibility.None};
     /// <summary>
     /// User-facing text describing how tournament summaries are totalled. Worked example: a buy-in
     /// of 10 with 2 re-entries gives an investment of 30 over 3 entries, so ABI is 10. If the
