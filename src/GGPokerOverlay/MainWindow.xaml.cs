@@ -234,8 +234,8 @@ public sealed partial class OrbitaWindow : Window
         Check(historyBook.Tournaments.Where(t => t.Speed == "Regular").All(t => t.Turbo == false), "Regular titles must not require confirmation");
         Check(historyBook.Tournaments.First().Day == "25/10/2026", "Argentine date format");
         Check(historyPanel.Visibility == Visibility.Visible && historyNav.Background != Brushes.Transparent, "Navigation selection");
-        // 239 is the dollar row count: the 241 stored tournaments less the one in yen and one
-        // other not shown in the dollar table.
+        // 239 is the dollar row count: the 240 stored tournaments less the one in yen (Import
+        // leaves the book as it is, so the conflict and second ZIPs added nothing).
         Check(historyTable.Items.Count == 239, "Dollar table rows");
         SetSidebarCompact(true); SetSidebarCompact(false);
         ShowStreamMoments(); Check(historyPanel.Visibility == Visibility.Collapsed, "Panel navigation overlap");
