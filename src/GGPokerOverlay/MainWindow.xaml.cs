@@ -156,6 +156,13 @@ public sealed partial class OrbitaWindow : Window
         historyContent.Children.Add(new Border { Child = panel, Background = B("#151A26"), BorderBrush = B("#393047"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(18), Padding = new Thickness(22), Margin = new Thickness(0, 0, 12, 8) });
     }
 
+    // Appends one line of the chart's hover box, each with its own size, colour and weight.
+    private static void AddLine(TextBlock target, string text, double size, string color, bool bold)
+    {
+        if (target.Inlines.Count > 0) target.Inlines.Add(new System.Windows.Documents.LineBreak());
+        target.Inlines.Add(new System.Windows.Documents.Run(text) { FontSize = size, Foreground = B(color), FontWeight = bold ? FontWeights.Bold : FontWeights.Normal });
+    }
+
     internal void VerifyTournamentHistory(string zip)
     {
         void Check(bool condition, string message) { if (!condition) throw new Exception(message); }
@@ -227,8 +234,8 @@ public sealed partial class OrbitaWindow : Window
         Check(historyBook.Tournaments.Where(t => t.Speed == "Regular").All(t => t.Turbo == false), "Regular titles must not require confirmation");
         Check(historyBook.Tournaments.First().Day == "25/10/2026", "Argentine date format");
         Check(historyPanel.Visibility == Visibility.Visible && historyNav.Background != Brushes.Transparent, "Navigation selection");
-        // 239 is the dollar row count: the 241 stored tournaments less the one in yen and one
-        // other not shown in the dollar table.
+        // 239 is the dollar row count: the 240 stored tournaments less the one in yen (Import
+        // leaves the book as it is, so the conflict and second ZIPs added nothing).
         Check(historyTable.Items.Count == 239, "Dollar table rows");
         SetSidebarCompact(true); SetSidebarCompact(false);
         ShowStreamMoments(); Check(historyPanel.Visibility == Visibility.Collapsed, "Panel navigation overlap");
