@@ -294,7 +294,7 @@ public static class StudyDeletion
                 }
                 // A file is kept while any unselected capture still points at it, so no surviving
                 // record loses its media.
-                if (records.Any(x => !selected.Contains(x.Id) && string.Equals(Path.GetFullPath(x.File), file, StringComparison.OrdinalIgnoreCase)))
+                if (records.Any(x => !selected.Contains(x.Id) && x.File.Length > 0 && string.Equals(Path.GetFullPath(x.File), file, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new IOException("Otra captura sin seleccionar usa el mismo archivo. Seleccioná ambas para borrarlo.");
                 }
@@ -350,6 +350,24 @@ public sealed class ToolbarOptions
     public string[] Buttons { get; set; } = ["capture", "live", "mosaic", "place"];
     public bool SamePosition { get; set; } = true;
     public Dictionary<string, ToolbarPosition> Positions { get; set; } = new();
+    /// <summary>
+    /// A missing or unreadable file gives the default bar; keys no longer offered are dropped so
+    /// the bar builds only known buttons.
+    /// </summary>
+    public static ToolbarOptions Load(string path)
+    {
+        try
+        {
+            var options = File.Exists(path) ? JsonSerializer.Deserialize<ToolbarOptions>(File.ReadAllText(path)) ?? new() : new();
+            options.Buttons = Actions.Where(options.Buttons.Contains).ToArray();
+            options.Positions ??= new();
+            return options;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentNullException)
+        {
+            return new();
+        }
+    }
     public void Save(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
