@@ -129,6 +129,7 @@ internal sealed class MosaicFixture
             id = x.Id,
             sceneItemId = x.Id,
             sourceId = x.Source,
+            name = Inputs[x.Source].Name,
             sourceName = Inputs[x.Source].Name,
             resourceId = x.Resource,
             transform = x.Transform,
@@ -233,16 +234,16 @@ internal sealed class MosaicFixture
                 Input input = Inputs[node.Source];
                 // The fixed crop values and the reported size come back no matter what transform
                 // was set last.
-                return J(new { sceneItemTransform = new { boundsType = "OBS_BOUNDS_NONE", width = ReportWidth(input), height = ReportHeight(input), sourceWidth = ReportWidth(input), sourceHeight = ReportHeight(input), scaleX = 1, scaleY = 1, cropLeft = 100, cropTop = 80, cropRight = 5 } });
+                return J(new { sceneItemTransform = new { boundsType = "OBS_BOUNDS_NONE", positionX = 100, positionY = 80, width = ReportWidth(input), height = ReportHeight(input), sourceWidth = ReportWidth(input), sourceHeight = ReportHeight(input), scaleX = 1, scaleY = 1, cropLeft = 100, cropTop = 80, cropRight = 5 } });
             }))(),
             "SetSceneItemTransform" => ((Func<object>)(() => { var n = Nodes.Single(x => x.Number == int.Parse(S(o, "sceneItemId"))); n.Transform = o.GetProperty("sceneItemTransform").Clone(); Mutations.Add("transform:" + Inputs[n.Source].Name); return J(new { }); }))(),
             "CreateScene" => ((Func<object>)(() => { NewScene(S(o, "sceneName")); return J(new { }); }))(),
-            "CreateInput" => J(new { sceneItemId = AddInput(SceneId(S(o, "sceneName")), S(o, "inputName"), S(o, "inputKind"), o.GetProperty("inputSettings"), o.GetProperty("sceneItemEnabled").GetBoolean()).Id }),
+            "CreateInput" => J(new { sceneItemId = AddInput(SceneId(S(o, "sceneName")), S(o, "inputName"), S(o, "inputKind"), o.GetProperty("inputSettings"), o.GetProperty("sceneItemEnabled").GetBoolean()).Number }),
             "GetCurrentProgramScene" => J(new { currentProgramSceneName = Scenes[Current] }),
             "SetCurrentProgramScene" => ((Func<object>)(() => { Current = SceneId(S(o, "sceneName")); Mutations.Add("switch:" + Scenes[Current]); return J(new { }); }))(),
             "GetInputPropertiesListPropertyItems" => J(new
             {
-                propertyValue = Inputs.Values.Where(x => x.Kind == "window_capture").Select(x => x.Window).Distinct()
+                propertyItems = Inputs.Values.Where(x => x.Kind == "window_capture").Select(x => x.Window).Distinct()
                     .Select(x => new { itemValue = x, itemEnabled = true })
             }),
             "SetSceneItemIndex" => ((Func<object>)(() => { Move(Nodes.Single(n => n.Number == int.Parse(S(o, "sceneItemId"))), o.GetProperty("sceneItemIndex").GetInt32()); return J(new { }); }))(),
@@ -263,13 +264,13 @@ internal sealed class MosaicFixture
         if (resource == "SourcesService" && method == "getSources") return Inputs.Values.Select(Source).ToArray();
         if (resource == "ScenesService" && method == "getModel") return new { scenes = Scenes.Keys.ToDictionary(x => x, Scene) };
         if (resource == "ScenesService" && method == "activeScene") return Scene(Current);
-        if (resource == "VideoSettingsService" && method == "getModel") return new { outputResolution = new { baseWidth = Width, baseHeight = Height } };
+        if (resource == "VideoSettingsService" && method == "getModel") return new { baseWidth = Width, baseHeight = Height };
         if (resource == "TransitionsService" && method == "getModel") return new { studioMode = Studio };
         if (resource == "ScenesService" && method == "createScene")
         {
             // A newly built scene must not go live as it is created; activation belongs to a
             // separate makeSceneActive call.
-            if (args[1].GetProperty("makeActive").GetBoolean())
+            if (args[1].TryGetProperty("makeActive", out var makeActive) && makeActive.GetBoolean())
                 throw new Exception("Mosaic creation must not activate scene");
             NewScene(args[0].GetString()!);
             // Only correct while Scenes keeps insertion order and NewScene adds at the end, which
@@ -328,11 +329,9 @@ internal sealed class MosaicFixture
                 new
                 {
                     name = "window",
-                    value = new
-                    {
-                        options = Inputs.Values.Where(x => x.Kind == "window_capture").Select(x => x.Window).Distinct()
-                            .Select(x => new { name = x, value = x, selected = false })
-                    }
+                    value = x.Window,
+                    options = Inputs.Values.Where(x => x.Kind == "window_capture").Select(x => x.Window).Distinct()
+                        .Select(x => new { description = x, value = x })
                 }
             };
             if (method == "updateSettings") { Update(x, args[0]); return null; }

@@ -160,13 +160,14 @@ public static class ObsExactRouting
 
     /// <summary>
     /// Verify checks that priority 1 and method 2 reach the source settings unchanged. overlay =
-    /// true merges these keys into the existing settings instead of replacing them all.
+    /// true merges these keys into the existing settings instead of replacing them all. client_area
+    /// false captures the whole window with its title, as on Streamlabs.
     /// </summary>
     public static Task<JsonElement> Assign(ObsConnection obs, string source, string identity) =>
         obs.Request("SetInputSettings", new
         {
             inputName = source,
-            inputSettings = new { window = identity, priority = 1, method = 2, cursor = false },
+            inputSettings = new { window = identity, priority = 1, method = 2, cursor = false, client_area = false },
             overlay = true
         });
 
@@ -362,7 +363,7 @@ public static class ObsCredentialVault
         // Nothing is stored when the user opts out or the password is empty, so turning
         // remembering off erases the saved secret.
         var protectedPassword=remember&&password.Length>0?Encrypt(password):"";
-        var stored=new ObsOptions{Port=options.Port,Source=options.Source,KeepSize=options.KeepSize,RememberPassword=remember,ProtectedPassword=protectedPassword};
+        var stored=new ObsOptions{Port=options.Port,Source=options.Source,KeepSize=options.KeepSize,RememberPassword=remember,ProtectedPassword=protectedPassword,StreamlabsModernCapture=options.StreamlabsModernCapture};
         var temporary=path+".tmp";
         File.WriteAllText(temporary,JsonSerializer.Serialize(stored));File.Move(temporary,path,true);
         options.RememberPassword=remember;options.ProtectedPassword=protectedPassword;

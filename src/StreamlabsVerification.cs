@@ -44,13 +44,13 @@ internal sealed class StreamlabsMockSocket:WebSocket
  /// </summary>
  void Reply(object value)=>Raw(framed?"a"+JsonSerializer.Serialize(new[]{JsonSerializer.Serialize(value)+"\n"}):JsonSerializer.Serialize(value)+"\n");
  /// <summary>
- /// The recommended frame size follows the bound window (1000x700 for the first, 1600x1200
+ /// The source size follows the bound window (1000x700 for the first, 1600x1200
  /// otherwise), which is what drives the fixed-area scale checks.
  /// </summary>
- object Source(string id,string name,string type)=>new{id,uuid=id,name,type,address="Source"+JsonSerializer.Serialize(new[]{id}),recommendedFrameWidth=Window==Windows[0]?1000:1600,recommendedFrameHeight=Window==Windows[0]?700:1200};
+ object Source(string id,string name,string type)=>new{id,sourceId=id,name,type,resourceId="Source"+JsonSerializer.Serialize(new[]{id}),width=Window==Windows[0]?1000:1600,height=Window==Windows[0]?700:1200};
  object Transform()=>new{position=new{x=120,y=80},scale=new{x=ScaleX,y=ScaleY},crop=new{top=0,right=0,bottom=0,left=0},rotation=0};
- object Item()=>new{id="item",sceneItemId="item",name="table",sourceName="Mesa",address="SceneItem[\"scene\",\"item\",\"table\"]",transform=Transform(),visible=!Hidden,locked=true};
- object Scene()=>new{id="scene",name="Principal",address="Scene[\"scene\"]",nodes=new[]{Item()}};
+ object Item()=>new{id="item",sceneItemId="item",sourceId="table",name="Mesa",resourceId="SceneItem[\"scene\",\"item\",\"table\"]",transform=Transform(),visible=!Hidden,locked=true};
+ object Scene()=>new{id="scene",name="Principal",resourceId="Scene[\"scene\"]",nodes=new[]{Item()}};
  public override Task SendAsync(ArraySegment<byte>bytes,WebSocketMessageType kind,bool end,CancellationToken cancellation)
  {
   // Parsing first rejects any payload that is not valid JSON before the envelope shape is checked.
@@ -79,7 +79,7 @@ internal sealed class StreamlabsMockSocket:WebSocket
   else if(resource=="Source[\"table\"]"&&method=="getSettings"){result=new{window=Window,priority=1,method=CaptureMethod,cursor=true};promise=true;}
   else if(resource=="Source[\"grid\"]"&&method=="getSettings")result=new{reload=true,url="fixture-grid.html"};
   else if(resource=="Source[\"table\"]"&&method=="getModel")result=Source("table","Mesa","window_capture");
-  else if(resource=="Source[\"table\"]"&&method=="getPropertiesFormData")result=new[]{new{name="window",value=Window,values=(Ambiguous?new[]{Windows[0],Windows[0],Windows[1]}:Windows).Select(x=>new{label=x,value=x,selected=false})}};
+  else if(resource=="Source[\"table\"]"&&method=="getPropertiesFormData")result=new[]{new{name="window",value=Window,options=(Ambiguous?new[]{Windows[0],Windows[0],Windows[1]}:Windows).Select(x=>new{description=x,value=x})}};
   else if(resource=="Source[\"table\"]"&&method=="updateSettings"){var set=args[0];if(set.GetProperty("priority").GetInt32()!=1||(set.GetProperty("method").GetInt32()!=2&&set.GetProperty("method").GetInt32()!=1)||!set.GetProperty("cursor").GetBoolean())throw new Exception("Exact window matching required");if(!IgnoreWindowUpdate)Window=set.GetProperty("window").GetString();if(!IgnoreMethodUpdate)CaptureMethod=set.GetProperty("method").GetInt32();Updates++;}
   else if(resource=="Source[\"grid\"]"&&method=="refresh")Refreshes++;
   else throw new Exception("Unexpected fixture call "+resource+"."+method);
@@ -124,10 +124,10 @@ internal static class StreamlabsVerification
   // scale untouched and raising an area warning.
   foreach(bool duplicates in new[]{false,true})
   {
-   using var partial=new StreamlabsMockSocket{MissingArea=!duplicates,DuplicateArea=duplicates};using var connection=new StreamlabsConnection(new StreamlabsRpc(partial));
-   connection.Connect(59650,"fixture-token").GetAwaiter().GetResult();ObsFixedArea.Apply(connection,"Mesa",null).GetAwaiter().GetResult();
-   ObsExactRouting.Assign(connection,"Mesa",partial.Windows[1]).GetAwaiter().GetResult();
-   ok(partial.Window==partial.Windows[1]&&connection.AreaWarning.Length>0&&partial.ScaleX==.5&&!partial.Calls.Any(c=>c.EndsWith("setTransform")),"missing/duplicate direct scene item does not block window assignment or alter geometry");
+   using var partial=new StreamlabsMockSocket{MissingArea=!duplicates,DuplicateArea=duplicates};using var partialConnection=new StreamlabsConnection(new StreamlabsRpc(partial));
+   partialConnection.Connect(59650,"fixture-token").GetAwaiter().GetResult();ObsFixedArea.Apply(partialConnection,"Mesa",null).GetAwaiter().GetResult();
+   ObsExactRouting.Assign(partialConnection,"Mesa",partial.Windows[1]).GetAwaiter().GetResult();
+   ok(partial.Window==partial.Windows[1]&&partialConnection.AreaWarning.Length>0&&partial.ScaleX==.5&&!partial.Calls.Any(c=>c.EndsWith("setTransform")),"missing/duplicate direct scene item does not block window assignment or alter geometry");
   }
   {
    // A 1 ms retry delay keeps the bounded retry loop fast; two busy replies followed by success

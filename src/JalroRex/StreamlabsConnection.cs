@@ -207,7 +207,7 @@ public sealed class StreamlabsConnection : ObsConnection
                             var disabled = option.TryGetProperty("disabled", out var isDisabled) && isDisabled.ValueKind == JsonValueKind.True;
                             // Options that are disabled or have an empty value are kept but marked
                             // not enabled.
-                            found.Add(new { value = value.GetString(), description = Str(option, "description"), enabled = !disabled && value.GetString()!.Length > 0 });
+                            found.Add(new { itemName = Str(option, "description"), itemValue = value.GetString(), itemEnabled = !disabled && value.GetString()!.Length > 0 });
                         }
                     }
                 }
@@ -215,7 +215,8 @@ public sealed class StreamlabsConnection : ObsConnection
             }
         }
         Find(properties);
-        return Json(new { properties = found });
+        // The shape of OBS's GetInputPropertiesListPropertyItems, which every reader expects.
+        return Json(new { propertyItems = found });
     }
     public override async Task<JsonElement> Request(string type, object? data = null)
     {
@@ -225,9 +226,9 @@ public sealed class StreamlabsConnection : ObsConnection
         {
             case "GetStreamStatus":
                 var stream = StreamMomentRules.FromStreamlabs(await rpc.Call("StreamingService", "getModel"), DateTimeOffset.UtcNow);
-                // The stream is always reported as active and not reconnecting. Only the timecode
+                // The stream is always reported as active and not reconnecting. Only the duration
                 // comes from the streaming model.
-                return Json(new { outputActive = true, outputReconnecting = false, outputTimecode = stream.Milliseconds });
+                return Json(new { outputActive = true, outputReconnecting = false, outputDuration = stream.Milliseconds });
             case "GetInputList":
                 var filter = Str(d, "inputKind");
                 return Json(new { inputs = (await Sources()).Where(x => filter.Length == 0 || Str(x, "type") == filter).Select(x => new { inputName = Str(x, "name"), inputKind = Str(x, "type") }) });

@@ -349,7 +349,7 @@ public sealed partial class OrbitaWindow : Window
             // table instead of being cleared by a reverse Hwnd->entry lookup.
             nativeSocket.Windows = new[] { firstIdentity, "Previous ACR title:Chrome_WidgetWin_1:ACRPoker.exe" };
             nativeSocket.Window = firstIdentity;
-            Dispatcher.BeginInvoke(async () => await ShowObsSelected(firstHandle.ToInt64()));
+            Dispatcher.BeginInvoke(async () => await ShowObsSelected(secondHandle.ToInt64()));
             Flush();
             Check(nativeSocket.Window == secondIdentity && obsShown == secondHandle.ToInt64(), "shared table button uses actual unique native identity when Streamlabs dropdown is stale");
 

@@ -85,4 +85,18 @@ public class StreamingTests
         File.WriteAllBytes(Path.Combine(folder, "nota.txt"), [1]);
         await Assert.ThrowsAsync<IOException>(() => VideoLibrary.Import(folder, Path.Combine(folder, "nota.txt")));
     }
+
+    [Fact]
+    public void MosaicSettingsReadOlderCamelCaseFiles()
+    {
+        var folder = Folder();
+        var old = Path.Combine(folder, "old.json");
+        var current = Path.Combine(folder, "current.json");
+        var token = Guid.NewGuid().ToString("N");
+        File.WriteAllText(old, "{\"profiles\":[{\"token\":\"" + token + "\",\"count\":4,\"gap\":8,\"prepared\":true}]}");
+        File.WriteAllText(current, "{\"layoutVersion\":2,\"profiles\":[{\"token\":\"" + token + "\",\"count\":4,\"gap\":8,\"prepared\":true}]}");
+        var migrated = Orbita.Services.MosaicRules.Load(old).Profiles.Single();
+        Assert.True(migrated.Token == token && migrated.Gap == 0 && !migrated.Prepared);
+        Assert.Equal(8, Orbita.Services.MosaicRules.Load(current).Profiles.Single().Gap);
+    }
 }

@@ -145,7 +145,8 @@ public static class MosaicRules
     public static StreamMosaicSettings Load(string path)
     {
         if (!File.Exists(path)) return new();
-        var s = JsonSerializer.Deserialize<StreamMosaicSettings>(File.ReadAllText(path))
+        // Older files were written in camelCase, so names are matched without case.
+        var s = JsonSerializer.Deserialize<StreamMosaicSettings>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             ?? throw new IOException("Configuración vacía.");
         // Only one profile per count is allowed. The focus layout accepts any count from 2 to 6,
         // and the grid only 2, 4 or 6.
@@ -156,7 +157,8 @@ public static class MosaicRules
         using var doc = JsonDocument.Parse(File.ReadAllText(path));
         // Files without LayoutVersion or below 2 have their gap, scene and prepared or showing
         // state reset, and are marked as version 2.
-        if (!doc.RootElement.TryGetProperty("LayoutVersion", out var version) || version.GetInt32() < 2)
+        var version = doc.RootElement.EnumerateObject().FirstOrDefault(x => string.Equals(x.Name, "LayoutVersion", StringComparison.OrdinalIgnoreCase)).Value;
+        if (version.ValueKind != JsonValueKind.Number || version.GetInt32() < 2)
         {
             foreach (var p in s.Profiles)
             {
