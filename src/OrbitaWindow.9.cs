@@ -153,27 +153,58 @@ public sealed partial class OrbitaWindow : Window
     async void ConnectObs()
     {
         if (obsBusy) return;
+        // A typed port from 1 to 65535 replaces the stored one, as when the provider changes.
+        if (int.TryParse(obsPort.Text, out int typedPort) && typedPort is >= 1 and <= 65535) obsOptions.Port = typedPort;
         SaveObsCredentials();
         SetBroadcastBusy(true);
         SetBroadcastStatus("Conectando con " + BroadcastName + "…", "Esperando respuesta. Si no aparece, verificá el puerto y la credencial.", "#DDBB69");
         try
         {
-            // A throwaway connection with a 3000 ms timeout only tests reachability and
-            // credentials off the UI thread. The real connection is opened afterwards.
-            await Task.Run(() => { using var probe = new ObsConnection(obsOptions.Host, obsOptions.Port, obsOptions.Password, 3000); });
-            Connect();
+            obsTimer.Stop(); obs?.Dispose(); obs = null;
+            ObsConnection connection = IsStreamlabs ? new StreamlabsConnection { UseModernCapture = obsOptions.StreamlabsModernCapture } : new ObsConnection();
+            try { await connection.Connect(obsOptions.Port, obsPassword.Password); }
+            catch { connection.Dispose(); throw; }
+            obs = connection;
+            // While a broadcaster is connected the main window stays out of its captures;
+            // DisconnectObs makes it capturable again.
+            if (hwnd != IntPtr.Zero) SetWindowDisplayAffinity(hwnd, 0x11);
+            broadcastSourcesPending = true;
+            await LoadBroadcastSources();
+            // A busy Streamlabs keeps the connection with the listing pending; the poll retries it.
+            if (obs?.Connected == true) obsTimer.Start();
+        }
+        catch (Exception ex) { ObsFailure(ex); }
+        finally { SetBroadcastBusy(false); }
+    }
+    /// <summary>
+    /// Fills the source box with the program's window captures and keeps the chosen one. A busy
+    /// Streamlabs leaves the listing pending, so the next poll asks again on the same connection.
+    /// Errors are reported here because some callers do not wait for this task.
+    /// </summary>
+    internal async Task LoadBroadcastSources()
+    {
+        if (obs?.Connected != true) return;
+        try
+        {
+            var inputs = await obs.Request("GetInputList", new { inputKind = "window_capture" });
+            var names = inputs.GetProperty("inputs").EnumerateArray().Select(x => x.GetProperty("inputName").GetString() ?? "").ToArray();
+            obsSync = true;
+            try
+            {
+                obsSource.Items.Clear();
+                foreach (var name in names) obsSource.Items.Add(name);
+                // A saved source that is gone is not read by the polls; the user picks another.
+                if (!names.Contains(obsOptions.Source)) obsOptions.Source = "";
+                obsSource.SelectedItem = obsOptions.Source.Length > 0 ? obsOptions.Source : null;
+            }
+            finally { obsSync = false; }
+            broadcastSourcesPending = false;
+            // Streamlabs shows the overlays only once the capture method is confirmed.
+            try { await ConfigureStreamlabsCapture(); }
+            catch (IOException exception) when (exception is not StreamlabsBusyException) { HideUnsafeStreamlabsOverlays(); CaptureFeedback(exception.Message); }
             await RefreshObsSelection();
         }
-        catch (Exception ex)
-        {
-            ObsFailure(ex);
-            // After a failure, a second probe checks whether the server demanded a password. If it
-            // did, any stored password is forgotten. Errors from the probe itself are ignored so
-            // the original failure message stays.
-            try { var probe = await Task.Run(() => ObsAuthenticationFailure.Probe(obsOptions.Host, obsOptions.Port, ex)); if (probe.Required) { ObsCredentialVault.ForgetRequiredPassword(obsOptions, ObsOptionsPath); obsPassword.Password=""; obsRemember.IsChecked=false; SetBroadcastStatus("Contraseña requerida por "+BroadcastName, "Ingresá la contraseña configurada en "+BroadcastName+" y volvé a conectar.", "#EF5B8A"); CaptureFeedback(BroadcastName+": "+ObsAuthenticationFailure.Message(true, provider: BroadcastName));} }
-            catch {}
-        }
-        finally { SetBroadcastBusy(false); }
+        catch (Exception error) { BroadcastReadFailure(error); }
     }
     void DisconnectObs()
     {

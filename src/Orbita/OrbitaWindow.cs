@@ -203,7 +203,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private readonly PasswordBox obsPassword;
     private readonly ComboBox obsSource;
     private readonly TextBlock obsStatus;
-    private readonly System.Windows.Threading.DispatcherTimer obsTimer;
+    private readonly System.Windows.Threading.DispatcherTimer obsTimer = new() { Interval = TimeSpan.FromSeconds(2) };
     private bool obsBusy,obsSync;
     private long obsShown,obsAssigned;
     private uint obsAssignedPid;
