@@ -114,11 +114,15 @@ public sealed class StreamlabsRpc : IDisposable
         while (true)
         {
             var message = await Next(token);
-            if (message.TryGetProperty("rpcEvent", out var rpcEvent))
+            // Promise events come as rpcEvent {resourceName, isError} from the self-checks' mock,
+            // and as a result {_type:"EVENT", emitter:"PROMISE", resourceId, isRejected} with a null
+            // id in Streamlabs's API documents.
+            var (name, rpcEvent) = message.TryGetProperty("rpcEvent", out var mocked) ? (Text(mocked, "resourceName"), mocked)
+                : message.TryGetProperty("result", out var documented) && documented.ValueKind == JsonValueKind.Object && Text(documented, "_type") == "EVENT" && Text(documented, "emitter") == "PROMISE" ? (Text(documented, "resourceId"), documented) : ("", default);
+            if (name.Length > 0)
             {
-                var name = Text(rpcEvent, "resourceName");
                 if (name == promise) return Settle(rpcEvent);
-                promises[name] = rpcEvent;
+                promises[name] = rpcEvent.Clone();
                 continue;
             }
             if (!message.TryGetProperty("id", out var replyId)) continue;
@@ -131,9 +135,9 @@ public sealed class StreamlabsRpc : IDisposable
             }
             if (!ours) continue;
             var result = message.TryGetProperty("result", out var value) ? value.Clone() : JsonSerializer.SerializeToElement<object?>(null);
-            if (result.ValueKind == JsonValueKind.Object && Text(result, "type") == "SUBSCRIPTION" && Text(result, "resourceId") == "PROMISE")
+            if (result.ValueKind == JsonValueKind.Object && (Text(result, "type") == "SUBSCRIPTION" && Text(result, "resourceId") == "PROMISE" || Text(result, "_type") == "SUBSCRIPTION" && Text(result, "emitter") == "PROMISE"))
             {
-                promise = Text(result, "resourceName");
+                promise = Text(result, Text(result, "_type") == "SUBSCRIPTION" ? "resourceId" : "resourceName");
                 if (promises.Remove(promise, out var early)) return Settle(early);
                 continue;
             }
@@ -146,7 +150,7 @@ public sealed class StreamlabsRpc : IDisposable
     private static JsonElement Settle(JsonElement rpcEvent)
     {
         var data = rpcEvent.TryGetProperty("data", out var value) ? value.Clone() : JsonSerializer.SerializeToElement<object?>(null);
-        if (rpcEvent.TryGetProperty("isError", out var failed) && failed.ValueKind == JsonValueKind.True)
+        if ((rpcEvent.TryGetProperty("isError", out var failed) || rpcEvent.TryGetProperty("isRejected", out failed)) && failed.ValueKind == JsonValueKind.True)
             throw new IOException("Streamlabs no completó la operación: " + (data.ValueKind == JsonValueKind.Object ? Text(data, "message") : data.ToString()));
         return data;
     }
