@@ -88,7 +88,7 @@ public sealed partial class OrbitaWindow : Window {
         pendingSubprofileSave = true; activateSavedProfile = false;
         SavePrefs(); pendingProfileSave = Guid.NewGuid().ToString("N"); pendingProfileName = activeProfile;
         // Clearing subKey forces UpdateSubprofileControls to rebuild the list and cards.
-        Send("saveProfile", new { name = activeProfile, save = pendingProfileSave }); subKey = ""; UpdateSubprofileControls();
+        Send("saveProfile", new { name = activeProfile, id = pendingProfileSave }); subKey = ""; UpdateSubprofileControls();
     }
     private void SaveVolumeProfile() {
         if (!CanDeleteProfile()) return;

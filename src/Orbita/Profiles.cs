@@ -59,6 +59,7 @@ public sealed class Table
     public bool ManualClassification { get; set; }
     public bool Pinned { get; set; }
     public bool Featured { get; set; }
+    public uint ProcessId { get; set; }
 }
 
 public sealed class MonitorInfo

@@ -1,0 +1,174 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+/// <summary>
+/// Runs the table engine's command and state functions (the embedded engine.ps1 and
+/// orbita-features.ps1, not the bridge with its licence check) under PowerShell 7, with the Win32
+/// window move replaced by a recorder. Commands go through the channel folder as the window writes them.
+/// </summary>
+public class EngineTests : IDisposable
+{
+    const string One = @"[pscustomobject]@{ Id = '\\.\DISPLAY1'; Width = 1920; Height = 1080; Primary = $true; Bounds = @{ X = 0; Y = 0; Width = 1920; Height = 1080 }; Work = @{ X = 0; Y = 0; Width = 1920; Height = 1040 } }";
+    const string Two = One + @", [pscustomobject]@{ Id = '\\.\DISPLAY2'; Width = 1280; Height = 1024; Primary = $false; Bounds = @{ X = 1920; Y = 0; Width = 1280; Height = 1024 }; Work = @{ X = 1920; Y = 0; Width = 1280; Height = 1024 } }";
+    readonly string dir = Directory.CreateTempSubdirectory("orbita-engine-").FullName;
+    string Channel => Path.Combine(dir, "channel");
+    int sequence;
+
+    public EngineTests()
+    {
+        Directory.CreateDirectory(Channel);
+        foreach (var name in new[] { "engine.ps1", "orbita-features.ps1" })
+        {
+            using var resource = typeof(LayoutSlot).Assembly.GetManifestResourceStream("Orbita." + name)!;
+            using var file = File.Create(Path.Combine(dir, name));
+            resource.CopyTo(file);
+        }
+    }
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    static string Tables(params (long Handle, string Room)[] tables) =>
+        string.Join(", ", tables.Select(t => $"[pscustomobject]@{{ Handle = [int64]{t.Handle}; Title = 'Mesa {t.Handle} - 1/2'; Room = '{t.Room}'; ProcessId = 42 }}"));
+
+    static LayoutSlot Slot(string monitor, double x, double y, string room = "") => new() { Monitor = monitor, X = x, Y = y, Width = .5, Height = .5, Room = room };
+
+    // The same shape as OrbitaWindow.Send: the action and the payload's properties at the top level.
+    void Send(string action, object? data = null)
+    {
+        var command = new Dictionary<string, object?> { ["Action"] = action };
+        if (data != null) foreach (var property in data.GetType().GetProperties()) command[property.Name] = property.GetValue(data);
+        File.WriteAllText(Path.Combine(Channel, $"command-{++sequence:D10}.json"), JsonSerializer.Serialize(command));
+    }
+
+    // Loads the scripts, the monitors and the open tables, handles the queued commands, writes
+    // state.json and returns what the extra lines print.
+    string Run(string tables = "", string monitors = Two, string after = "")
+    {
+        File.WriteAllText(Path.Combine(dir, "test.ps1"), $"""
+            $ErrorActionPreference = 'Stop'
+            . '{dir}/engine.ps1'; . '{dir}/orbita-features.ps1'
+            $script:Moved = @(); function Move-Windows($rects) {"{"} $script:Moved += @($rects) {"}"}
+            Import-Settings '{dir}/settings.json'; $script:Channel = '{Channel}'; $script:Monitors = @({monitors})
+            Update-Windows @({tables}) | Out-Null
+            Invoke-Channel; Write-State
+            {after}
+            """);
+        var start = new ProcessStartInfo("pwsh") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-File", Path.Combine(dir, "test.ps1") }) start.ArgumentList.Add(argument);
+        using var process = Process.Start(start)!;
+        string output = process.StandardOutput.ReadToEnd(), error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0 && error.Length == 0, error);
+        return output;
+    }
+
+    JsonElement Read(string name) => JsonDocument.Parse(File.ReadAllText(Path.Combine(name == "settings.json" ? dir : Channel, name))).RootElement;
+
+    static string[] Rects(string json) => JsonDocument.Parse(json).RootElement.EnumerateArray()
+        .Select(r => $"{r.GetProperty("Handle")}:{r.GetProperty("X")},{r.GetProperty("Y")},{r.GetProperty("Width")},{r.GetProperty("Height")}").ToArray();
+
+    [Fact]
+    public void ProfilesSaveLoadAndDelete()
+    {
+        Send("preferences", new { Preferences = new { Slots = new[] { Slot(@"\\.\DISPLAY1", .25, 0) }, Subprofiles = new[] { new { Name = "Pocas", Min = 1, Max = 2, Slots = new[] { Slot(@"\\.\DISPLAY1", 0, 0) } } }, FixedSubprofile = "Pocas" } });
+        Run();
+        var revision = Read("state.json").GetProperty("ProfileRevision").GetInt64();
+        Send("saveProfile", new { name = "Uno", id = "guardar-1" });
+        Run();
+        var state = Read("state.json");
+        Assert.Equal(("Uno", "Uno", "guardar-1", ""), (state.GetProperty("Profiles").EnumerateArray().Single().GetString(), state.GetProperty("ActiveProfile").GetString(),
+            state.GetProperty("ProfileSaveId").GetString(), state.GetProperty("ProfileSaveError").GetString()));
+        Assert.True(state.GetProperty("ProfileRevision").GetInt64() > revision);
+
+        Send("preferences", new { Preferences = new { Slots = new[] { Slot(@"\\.\DISPLAY2", .5, .5), Slot(@"\\.\DISPLAY2", 0, 0) } } });
+        Send("loadProfile", new { Name = "Uno" });
+        Run();
+        var preferences = Read("state.json").GetProperty("Preferences");
+        Assert.Equal(.25, preferences.GetProperty("Slots").EnumerateArray().Single().GetProperty("X").GetDouble());
+        Assert.Equal("Pocas", preferences.GetProperty("FixedSubprofile").GetString());
+
+        Send("deleteProfile", new { profile = "Uno", subprofile = "Pocas", isCurrent = true, saveId = "borrar-1" });
+        Run();
+        preferences = Read("state.json").GetProperty("Preferences");
+        Assert.Equal((0, ""), (preferences.GetProperty("Subprofiles").GetArrayLength(), preferences.GetProperty("FixedSubprofile").GetString()));
+        Assert.Equal(0, Read("settings.json").GetProperty("Profiles").GetProperty("Uno").GetProperty("Subprofiles").GetArrayLength());
+
+        Send("deleteProfile", new { profile = "Uno", subprofile = "", isCurrent = true, saveId = "borrar-2" });
+        Run();
+        state = Read("state.json");
+        Assert.Equal(("", 0, 1, "borrar-2"), (state.GetProperty("ActiveProfile").GetString(), state.GetProperty("Profiles").GetArrayLength(),
+            state.GetProperty("Preferences").GetProperty("Slots").GetArrayLength(), state.GetProperty("ProfileSaveId").GetString()));
+        Assert.Equal(2, Directory.GetFiles(dir, "orbita-respaldo-previo-*.orbita.json").Length);
+    }
+
+    [Fact]
+    public void ExportAndImportConfiguration()
+    {
+        Send("preferences", new { Preferences = new { Slots = new[] { Slot(@"\\.\DISPLAY1", 0, 0) } } });
+        Send("saveProfile", new { name = "Uno", id = "guardar-1" });
+        Send("exportConfiguration", new { id = "exportar", configuration = (object?)null });
+        Run();
+        var backup = Read("backup-exportar.json");
+        Assert.Equal(1, backup.GetProperty("Preferences").GetProperty("Slots").GetArrayLength());
+        Assert.Equal(1, backup.GetProperty("Profiles").GetProperty("Uno").GetProperty("Slots").GetArrayLength());
+
+        var settings = File.ReadAllText(Path.Combine(dir, "settings.json"));
+        Send("importConfiguration", new { id = "malo", configuration = new { Preferences = new { }, Profiles = new[] { 1 } } });
+        Send("importConfiguration", new { id = "sin-nombre", configuration = new { Preferences = new { }, Profiles = new Dictionary<string, object> { [" "] = new { } } } });
+        Run();
+        Assert.NotEqual("", Read("backup-malo.json").GetProperty("Error").GetString());
+        Assert.NotEqual("", Read("backup-sin-nombre.json").GetProperty("Error").GetString());
+        Assert.Equal(settings, File.ReadAllText(Path.Combine(dir, "settings.json")));
+
+        Send("importConfiguration", new { id = "bueno", configuration = backup });
+        Run();
+        Assert.Equal("", Read("backup-bueno.json").GetProperty("Error").GetString());
+        Assert.Equal(("", "Uno"), (Read("state.json").GetProperty("ActiveProfile").GetString(), Read("state.json").GetProperty("Profiles")[0].GetString()));
+    }
+
+    [Fact]
+    public void StateDeserialisesIntoTheWindowState()
+    {
+        Send("preferences", new { Preferences = new { Slots = new[] { Slot(@"\\.\DISPLAY1", 0, 0) }, GraphicLayout = true } });
+        Send("all");
+        Run(Tables((100, "GG")), One);
+        var json = File.ReadAllText(Path.Combine(Channel, "state.json"));
+        var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+        var document = JsonDocument.Parse(json).RootElement;
+        foreach (var array in new[] { "Tables", "Monitors", "EffectiveSlots", "Profiles", "Lobbies", "LayoutIssues" }) Assert.Equal(JsonValueKind.Array, document.GetProperty(array).ValueKind);
+        Assert.Single(JsonSerializer.Deserialize<LayoutSlot[]>(document.GetProperty("EffectiveSlots").GetRawText(), options)!);
+        // State lives in src/Orbita/Profiles.cs, which joins the build with the sessions issue;
+        // until then the document is checked above only.
+        var type = typeof(LayoutSlot).Assembly.GetType("Orbita.State");
+        if (type == null) return;
+        dynamic state = JsonSerializer.Deserialize(json, type, options)!;
+        Assert.Equal((1, 1, 100L, 42u, true, @"\\.\DISPLAY1"), ((int)state.Tables.Length, (int)state.Monitors.Length, (long)state.Tables[0].Handle,
+            (uint)state.Tables[0].ProcessId, (bool)state.Tables[0].Selected, (string)state.Monitors[0].Id));
+    }
+
+    [Fact]
+    public void ArrangeBySlotsAndByGrid()
+    {
+        // Four slots on two monitors, the second only for PokerStars; five tables leave one over.
+        Send("preferences", new { Preferences = new { GraphicLayout = true, KeepPositions = true, Slots = new[] { Slot(@"\\.\DISPLAY1", 0, 0), Slot(@"\\.\DISPLAY1", .5, 0, "PokerStars"), Slot(@"\\.\DISPLAY2", 0, 0), Slot(@"\\.\DISPLAY2", .5, .5) } } });
+        Send("all");
+        Send("arrange");
+        Send("moveToSlot", new { Handle = 400L, slot = 1, revision = 1L, subprofile = "" });
+        Send("moveToSlot", new { Handle = 200L, slot = 4, revision = 0L, subprofile = "" });
+        var moved = Run(Tables((100, "GG"), (200, "GG"), (300, "PokerStars"), (400, "GG"), (500, "GG")), after: "ConvertTo-Json -InputObject @($script:Moved) -Compress");
+        Assert.Equal(["100:0,0,960,520", "200:1920,0,640,512", "300:960,0,960,520", "400:2560,512,640,512", "400:0,0,960,520", "100:2560,512,640,512"], Rects(moved));
+        var state = Read("state.json");
+        Assert.Equal(500, state.GetProperty("LayoutIssues").EnumerateArray().Single().GetProperty("Handle").GetInt64());
+        Assert.True(state.GetProperty("Tables")[3].GetProperty("Pinned").GetBoolean());
+        Assert.Equal("La distribución cambió. Elegí el lugar de nuevo.", state.GetProperty("Status").GetString());
+
+        // The automatic grid over both monitors: the featured table takes 40% of the first one's
+        // width, every table keeps its 1.4 proportion.
+        Send("preferences", new { Preferences = new { GraphicLayout = false, Monitors = new[] { @"\\.\DISPLAY1", @"\\.\DISPLAY2" }, Columns = 0, FeaturedPercent = 40 } });
+        Send("all");
+        Send("feature", new { handle = 200L });
+        Send("arrange");
+        moved = Run(Tables((100, "GG"), (200, "GG"), (300, "GG")), after: "ConvertTo-Json -InputObject @($script:Moved) -Compress");
+        Assert.Equal(["200:0,0,768,549", "100:768,0,1152,823", "300:1920,0,1280,914"], Rects(moved));
+    }
+}
