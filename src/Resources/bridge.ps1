@@ -4,7 +4,7 @@
 # window is gone or sends exit.
 param([string]$channel, [string]$settings, [string]$licensePath, [int]$ownerPid)
 $ErrorActionPreference = 'Stop'
-$here = Split-Path -Parent $MyInvocation.MyCommand.Path
+$here = $PSScriptRoot
 
 # The local trial is handed over as its state file (LicenseGate.ActivePath = OrbitaTrial.PathName),
 # which holds DPAPI-protected "machine|start|end" in the file and in the registry, not a signed
@@ -27,7 +27,7 @@ function Test-Trial($machine, [ref]$reason) {
 }
 
 try {
-    Add-Type -Path (Join-Path $here 'LicenseCommon.cs'), (Join-Path $here 'LicensePublicKey.cs')
+    Add-Type -Path (Join-Path $here 'LicenseCommon.cs'), (Join-Path $here 'LicensePublicKey.cs') -ReferencedAssemblies System.Core, System.Numerics
     $machine = [OrbitaLicensing]::MachineCode(); $licence = $null; $reason = ''
     if ((Split-Path -Leaf $licensePath) -eq 'trial.dat') { $valid = Test-Trial $machine ([ref]$reason) }
     else { $valid = [OrbitaLicensing]::VerifyFile($licensePath, $machine, [ref]$licence, [ref]$reason) }
@@ -45,18 +45,21 @@ try {
     [WindowEvents]::Start(); [ClickGuard]::Start()
     $arranged = ''; $nextScan = [DateTime]::MinValue
     while (-not $script:Exit -and (Get-Process -Id $ownerPid -ErrorAction SilentlyContinue)) {
-        Invoke-Channel
-        if ([WindowEvents]::TakeChanged() -or $script:Rescan -or [DateTime]::UtcNow -ge $nextScan) {
-            $script:Rescan = $false; $nextScan = [DateTime]::UtcNow.AddSeconds(2)
-            $script:Monitors = @(Get-Monitors)
-            Update-Windows @(Get-RoomWindows) | Out-Null
-            Restore-LockedSizes
-        }
-        [ClickGuard]::Enabled = [bool]$script:Settings.Preferences.ClickProtection
-        # Automatic mode arranges again whenever the set of tables to arrange changed.
-        $current = ($script:Tables | Where-Object { $_.Selected -and -not $_.Pinned } | ForEach-Object { $_.Handle }) -join '|'
-        if ($current -ne $arranged) { $arranged = $current; if ($current -and $script:Settings.Preferences.Automatic) { Invoke-Arrange } }
-        Write-State
+        # A passing fault (a locked file, a window closing mid-move) is reported and the loop goes on.
+        try {
+            Invoke-Channel
+            if ([WindowEvents]::TakeChanged() -or $script:Rescan -or [DateTime]::UtcNow -ge $nextScan) {
+                $script:Rescan = $false; $nextScan = [DateTime]::UtcNow.AddSeconds(2)
+                $script:Monitors = @(Get-Monitors)
+                Update-Windows @(Get-RoomWindows) | Out-Null
+                Restore-LockedSizes
+            }
+            [ClickGuard]::Enabled = [bool]$script:Settings.Preferences.ClickProtection
+            # Automatic mode arranges again whenever the set of tables to arrange changed.
+            $current = ($script:Tables | Where-Object { $_.Selected -and -not $_.Pinned } | ForEach-Object { $_.Handle }) -join '|'
+            if ($current -ne $arranged) { $arranged = $current; if ($current -and $script:Settings.Preferences.Automatic) { Invoke-Arrange } }
+            Write-State
+        } catch { $script:Status = 'Error del motor de mesas: ' + $_.Exception.Message }
         Start-Sleep -Milliseconds 250
     }
 } catch {

@@ -161,7 +161,7 @@ function Invoke-TableCommand($c) {
         'pin' { if ($t) { $t.Pinned = [bool]$c.pinned } }
         'feature' { if ($t) { $t.Featured = -not $t.Featured } }
         'restoreTableSize' { if ($t -and $script:Placed.ContainsKey($t.Handle)) { Move-Windows @($script:Placed[$t.Handle]) | Out-Null } }
-        'resetWindowRole' { $script:Manual.Remove([int64]$c.handle); if ($t) { $t.ManualClassification = $false } }
+        'resetWindowRole' { $script:Manual.Remove([int64]$c.handle); $script:Rescan = $true; if ($t) { $t.ManualClassification = $false } }
     }
 }
 
@@ -181,8 +181,9 @@ function Get-RoomWindows {
         if (-not $title) { continue }
         if (-not $names.ContainsKey($id)) { $names[$id] = (Get-Process -Id $id -ErrorAction SilentlyContinue).ProcessName }
         $room = Get-Room $names[$id]
-        if (-not $room) { continue }
         $r = [OrbitaNative]::Visible($h)
+        # Small helper windows (tooltips, notifications) are left out, as in MesaNative.List.
+        if (-not $room -or $r[2] - $r[0] -lt 200 -or $r[3] - $r[1] -lt 120) { continue }
         if ($r[3] -gt $r[1]) { $script:Ratio[[int64]$h] = ($r[2] - $r[0]) / ($r[3] - $r[1]) }
         [pscustomobject]@{ Handle = [int64]$h; Title = $title; Room = $room; ProcessId = $id }
     }
