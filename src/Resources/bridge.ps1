@@ -1,4 +1,4 @@
-# Table engine entry, started by the window: powershell.exe -STA -File bridge.ps1 -channel <folder>
+﻿# Table engine entry, started by the window: powershell.exe -STA -File bridge.ps1 -channel <folder>
 # -settings <root>\orbita-settings.json -licensePath <file> -ownerPid <pid>. It re-checks the
 # licence, then handles the window's commands, rescans the windows and writes state.json until the
 # window is gone or sends exit.

@@ -1,6 +1,7 @@
-# Table engine: finds the poker windows, classifies them and places them on the monitors.
+﻿# Table engine: finds the poker windows, classifies them and places them on the monitors.
 # Windows PowerShell 5.1. The Win32 calls sit in the functions marked "Win32", so the rest also
-# loads under PowerShell 7 on Linux for the tests.
+# loads under PowerShell 7 on Linux for the tests. The three scripts are saved as UTF-8 with a BOM,
+# which Windows PowerShell needs to read their Spanish text correctly.
 
 $script:Tables = @(); $script:Lobbies = @(); $script:Monitors = @(); $script:Issues = @()
 $script:Manual = @{}; $script:SlotOf = @{}; $script:Ratio = @{}; $script:Placed = @{}
@@ -252,6 +253,7 @@ public static class OrbitaNative {
     }
 }
 '@
-    # Per-monitor DPI awareness, so the coordinates are real pixels on every monitor.
-    [OrbitaNative]::SetProcessDpiAwarenessContext([IntPtr](-4)) | Out-Null
+    # Per-monitor DPI awareness, so the coordinates are real pixels on every monitor (Windows 10
+    # 1703 and later; older systems keep their scaled coordinates).
+    try { [OrbitaNative]::SetProcessDpiAwarenessContext([IntPtr](-4)) | Out-Null } catch { }
 }

@@ -1,4 +1,4 @@
-# Table engine: settings, profiles and subprofiles, lobbies, configuration backups and the
+﻿# Table engine: settings, profiles and subprofiles, lobbies, configuration backups and the
 # command channel (command-NNNNNNNNNN.json in, state.json and backup-<id>.json out).
 
 # The layout fields that a profile keeps and loadProfile copies back into the preferences.
