@@ -15,7 +15,7 @@ function Test-Trial($machine, [ref]$reason) {
     foreach ($saved in @([IO.File]::ReadAllText($licensePath), (Get-ItemProperty 'HKCU:\Software\Orbita\Trial' -ErrorAction SilentlyContinue).State)) {
         if (-not $saved) { continue }
         $parts = [Text.Encoding]::UTF8.GetString([Security.Cryptography.ProtectedData]::Unprotect([Convert]::FromBase64String($saved), $null, 'CurrentUser')).Split('|')
-        if ($parts.Count -ne 3 -or $parts[0] -ne $machine) { return $false }
+        if ($parts.Count -ne 3 -or $parts[0] -ne $machine -or [int64]$parts[1] -le 0 -or [int64]$parts[2] -lt [int64]$parts[1]) { return $false }
         if ($start -eq 0 -or [int64]$parts[1] -lt $start) { $start = [int64]$parts[1] }
         $end = [math]::Max($end, [int64]$parts[2])
     }

@@ -168,7 +168,10 @@ public class EngineTests : IDisposable
         Send("all");
         Send("feature", new { handle = 200L });
         Send("arrange");
+        Send("undo");
         moved = Run(Tables((100, "GG"), (200, "GG"), (300, "GG")), after: "ConvertTo-Json -InputObject @($script:Moved) -Compress");
         Assert.Equal(["200:0,0,768,549", "100:768,0,1152,823", "300:1920,0,1280,914"], Rects(moved));
+        // Undo also pauses automatic arranging ("Deshacer y pausar automático").
+        Assert.False(Read("settings.json").GetProperty("Preferences").GetProperty("Automatic").GetBoolean());
     }
 }
