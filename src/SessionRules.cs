@@ -45,6 +45,23 @@ public static class SessionRules
     }
 }
 
+public static class BalanceRules
+{
+    public static bool Amount(string text, out decimal value)
+    {
+        text = text.Trim();
+        // Same form as an expense amount, but a balance of zero is valid.
+        if (!Regex.IsMatch(text, @"^\d{1,9}(?:[.,]\d{1,2})?$")) { value = 0; return false; }
+        return decimal.TryParse(text.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value);
+    }
+
+    /// <summary>
+    /// Two decimals in the interface culture followed by the currency code, with a minus sign for
+    /// losses: -10 USDT gives "-10,00 USDT" in Spanish.
+    /// </summary>
+    public static string Money(decimal value, string currency) => value.ToString("N2", OrbitaLanguage.Culture) + " " + currency;
+}
+
 public sealed class SessionUsageSegment
 {
     public double StartSeconds { get; set; }

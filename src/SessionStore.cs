@@ -32,3 +32,38 @@ public sealed class PlaySession
     public List<SessionTournament> Tournaments { get; set; } = [];
     public List<SessionExpense> Expenses { get; set; } = [];
 }
+
+public sealed class SessionTournament
+{
+    /// <summary>
+    /// Room and id joined as "room:id", so the same number in two rooms stays two tournaments.
+    /// </summary>
+    public string Key { get; set; } = "";
+    public string Room { get; set; } = "";
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+}
+
+public sealed class SessionExpense
+{
+    public decimal Amount { get; set; }
+    public string Currency { get; set; } = "";
+    /// <summary>
+    /// The expense type, then " · " and the user's note when one was typed.
+    /// </summary>
+    public string Description { get; set; } = "";
+}
+
+public sealed class RoomBalance
+{
+    public string Room { get; set; } = "";
+    public string Currency { get; set; } = "";
+    public decimal Initial { get; set; }
+    /// <summary>
+    /// Null while the final balance is still pending.
+    /// </summary>
+    public decimal? Final { get; set; }
+    // Derived from the two balances, so it is not written to the session file.
+    [System.Text.Json.Serialization.JsonIgnore]
+    public decimal? Change => Final - Initial;
+}

@@ -15,7 +15,7 @@ using System.Windows.Media.Imaging;
 
 public static class SessionUsageRules
 {
-    public static void Record(PlaySession session, double start, double duration, int tables, DateTimeOffset wallStart, bool newPeriod)
+    public static void Record(PlaySession session, double start, double duration, int tables, DateTimeOffset wallStart, bool newPeriod = false)
     {
         // Zero, negative, NaN and infinite durations are dropped so they never reach the totals or
         // the averages.
@@ -52,7 +52,7 @@ public static class SessionStoryRules
         // one before it.
         return session.Usage.Where(s => double.IsFinite(s.StartSeconds) && double.IsFinite(s.DurationSeconds) && s.StartSeconds >= 0 && s.DurationSeconds > 0 && s.Tables >= 0).OrderBy(s => s.StartSeconds).ToArray();
     }
-    public static (string Currency, decimal Delta)[] Totals(PlaySession session)
+    public static (string Currency, decimal Amount)[] Totals(PlaySession session)
     {
         // Balances with no final value are left out. Deltas are summed per currency, so several
         // rooms using the same currency collapse into one total.
@@ -111,7 +111,7 @@ public static class SessionStory
             DrawPanel(72, 425, 936, 220, draw);
             WriteText(balances.Any(b => !b.Final.HasValue) ? "RESULTADO REGISTRADO" : "RESULTADO FINAL", 102, 455, 20, "#BAA4D7", true, 880, draw);
             if (totals.Length == 0) WriteText("Pendiente", 102, 510, 58, "#D8C5FF", true, 880, draw);
-            else for (int i = 0; i < Math.Min(4, totals.Length); i++) { double x = 102 + i % 2 * 455, y = totals.Length <= 2 ? 516 : 502 + i / 2 * 59; WriteFitted((totals[i].Delta > 0 ? "+" : "") + BalanceRules.Money(totals[i].Delta, totals[i].Currency), x, y, totals.Length == 1 ? 68 : totals.Length == 2 ? 45 : 35, totals[i].Delta >= 0 ? "#65DECD" : "#F0788D", totals.Length == 1 ? 876 : 422, draw); }
+            else for (int i = 0; i < Math.Min(4, totals.Length); i++) { double x = 102 + i % 2 * 455, y = totals.Length <= 2 ? 516 : 502 + i / 2 * 59; WriteFitted((totals[i].Amount > 0 ? "+" : "") + BalanceRules.Money(totals[i].Amount, totals[i].Currency), x, y, totals.Length == 1 ? 68 : totals.Length == 2 ? 45 : 35, totals[i].Amount >= 0 ? "#65DECD" : "#F0788D", totals.Length == 1 ? 876 : 422, draw); }
             var usage = SessionStoryRules.Usage(session);
             var duration = usage.Sum(s => s.DurationSeconds);
             // The peak is the larger of the stored peak and the highest count in the filtered

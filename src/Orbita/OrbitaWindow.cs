@@ -46,8 +46,8 @@ public sealed partial class OrbitaWindow : Window
     private readonly CoinCaptureTitles coinCaptureTitles=new(()=>AppDir);
     private bool backupBusy;
     private readonly Dictionary<int,TextBox> shortcutInputs=new();
-    private Dictionary<int,ShortcutBinding> registeredShortcuts=Shortcuts.Defaults();
-    private Dictionary<int,ShortcutBinding> draftShortcuts=Shortcuts.Defaults();
+    private Dictionary<int,ShortcutBinding> registeredShortcuts=ShortcutRules.Defaults();
+    private Dictionary<int,ShortcutBinding> draftShortcuts=ShortcutRules.Defaults();
     private string shortcutSignature="";
     private bool capturingShortcut;
     private readonly TextBlock arrangeShortcutLabel,profilesShortcutLabel,dashboardShortcutLabel;

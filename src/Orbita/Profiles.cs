@@ -50,6 +50,18 @@ public sealed class Preferences
     public bool ClickProtection { get; set; } = true;
 }
 
+/// <summary>
+/// Live table thumbnails on the tables page, kept in orbita-performance.json.
+/// </summary>
+public sealed class PerformanceOptions
+{
+    public bool LivePreviews { get; set; } = true;
+    /// <summary>
+    /// Stops the thumbnails while Órbita is not the active window.
+    /// </summary>
+    public bool PauseInBackground { get; set; } = true;
+}
+
 public sealed class Table
 {
     public long Handle { get; set; }
