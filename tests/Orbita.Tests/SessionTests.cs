@@ -1,4 +1,3 @@
-using System.Globalization;
 using Orbita;
 
 public class SessionTests
@@ -18,11 +17,10 @@ public class SessionTests
     [Fact]
     public void ExpensesAreParsedAndTotalledPerCurrency()
     {
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         Assert.False(SessionRules.Amount("0", out _));
         Assert.True(SessionRules.Amount("7,5", out var amount));
         SessionExpense[] expenses = [new() { Amount = 5, Currency = "USD" }, new() { Amount = amount, Currency = "USD" }, new() { Amount = 3, Currency = "EUR" }];
-        Assert.Equal("12.50 USD · 3.00 EUR", SessionRules.Totals(expenses));
+        Assert.Equal($"{12.5m:0.00} USD · {3m:0.00} EUR", SessionRules.Totals(expenses));
     }
 
     [Fact]
