@@ -66,13 +66,13 @@ public sealed class SoundLibrary
 
     string BookPath => Path.Combine(folder, "biblioteca.json");
 
-    static IEnumerable<(string Id, SoundClip Clip)> Seeds() => SeedNames.Select((name, i) =>
+    static IEnumerable<SoundClip> Seeds() => SeedNames.Select((name, i) =>
     {
         int number = i < 34 ? i + 1 : i + 2;
         // Every bundled clip gets its own shortcut: Ctrl + Alt + Shift with A-Z, 0-9 and F1-F12,
         // then Ctrl + Alt with F1-F9. None of them is a table-action default or the stop-all key.
         uint key = i < 26 ? 0x41 + (uint)i : i < 36 ? 0x30 + (uint)(i - 26) : 0x70 + (uint)((i - 36) % 12);
-        return ($"seed-{number:00}", new SoundClip { Id = $"seed-{number:00}", Name = name, File = Path.Combine("audio", $"{number:00}.mp3"), Shortcut = new() { Modifiers = i < 48 ? 7u : 3u, Key = key } });
+        return new SoundClip { Id = $"seed-{number:00}", Name = name, File = Path.Combine("audio", $"{number:00}.mp3"), Shortcut = new() { Modifiers = i < 48 ? 7u : 3u, Key = key } };
     });
 
     /// <summary>
@@ -81,13 +81,13 @@ public sealed class SoundLibrary
     /// </summary>
     public SoundBook Load()
     {
-        var book = System.IO.File.Exists(BookPath) ? JsonSerializer.Deserialize<SoundBook>(System.IO.File.ReadAllText(BookPath)) ?? throw new IOException("La biblioteca de sonidos está vacía.") : new SoundBook { Version = 3 };
+        var book = File.Exists(BookPath) ? JsonSerializer.Deserialize<SoundBook>(File.ReadAllText(BookPath)) ?? throw new IOException("La biblioteca de sonidos está vacía.") : new SoundBook { Version = 3 };
         // Version 1 shipped the first 23 clips and did not record which ones were offered.
         var seen = book.Version >= 2 ? book.SeenSeeds : Seeds().Take(23).Select(s => s.Id).ToList();
         book.Clips.RemoveAll(c => c.Id == RetiredSeed);
-        foreach (var (id, clip) in Seeds())
+        foreach (var clip in Seeds())
         {
-            if (seen.Contains(id) || book.Clips.Any(c => c.Id == id)) continue;
+            if (seen.Contains(clip.Id) || book.Clips.Any(c => c.Id == clip.Id)) continue;
             // A combination the user already gave to another clip stays theirs; the new clip
             // starts without a shortcut.
             if (book.Clips.Any(c => c.Shortcut.Key == clip.Shortcut.Key && c.Shortcut.Modifiers == clip.Shortcut.Modifiers)) clip.Shortcut = new() { Key = 0 };
@@ -95,14 +95,14 @@ public sealed class SoundLibrary
         }
         book.SeenSeeds = seen.Union(Seeds().Select(s => s.Id)).ToList();
         book.Version = 3;
-        foreach (var (id, clip) in Seeds())
+        foreach (var clip in Seeds())
         {
             string path = AudioPath(clip.File);
-            if (!book.Clips.Any(c => c.File == clip.File) || System.IO.File.Exists(path)) continue;
+            if (!book.Clips.Any(c => c.File == clip.File) || File.Exists(path)) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             using var source = typeof(SoundLibrary).Assembly.GetManifestResourceStream("Orbita.Sounds." + Path.GetFileName(clip.File)) ?? throw new IOException("Falta el audio incluido " + clip.Name + ".");
-            using (var target = System.IO.File.Create(path + ".tmp")) source.CopyTo(target);
-            System.IO.File.Move(path + ".tmp", path, true);
+            using (var target = File.Create(path + ".tmp")) source.CopyTo(target);
+            File.Move(path + ".tmp", path, true);
         }
         return book;
     }
@@ -111,8 +111,8 @@ public sealed class SoundLibrary
     {
         Directory.CreateDirectory(folder);
         // Written to a temporary file first, so a failed write leaves the previous library.
-        System.IO.File.WriteAllText(BookPath + ".tmp", JsonSerializer.Serialize(book, new JsonSerializerOptions { WriteIndented = true }));
-        System.IO.File.Move(BookPath + ".tmp", BookPath, true);
+        File.WriteAllText(BookPath + ".tmp", JsonSerializer.Serialize(book, new JsonSerializerOptions { WriteIndented = true }));
+        File.Move(BookPath + ".tmp", BookPath, true);
     }
 
     /// <summary>
@@ -133,14 +133,14 @@ public sealed class SoundLibrary
     public (string RelativePath, string Hash) CopyAudio(string source)
     {
         string hash;
-        using (var stream = System.IO.File.OpenRead(source)) hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+        using (var stream = File.OpenRead(source)) hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
         string relative = Path.Combine("audio", hash + Path.GetExtension(source).ToLowerInvariant());
         string target = AudioPath(relative);
-        if (!System.IO.File.Exists(target))
+        if (!File.Exists(target))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            System.IO.File.Copy(source, target + ".tmp", true);
-            System.IO.File.Move(target + ".tmp", target, true);
+            File.Copy(source, target + ".tmp", true);
+            File.Move(target + ".tmp", target, true);
         }
         return (relative, hash);
     }

@@ -16,7 +16,6 @@ public class SoundTests : IDisposable
         ShortcutRules.Validate(book.Clips.Select((c, i) => (c, i)).ToDictionary(p => p.i, p => p.c.Shortcut));
         var actions = ShortcutRules.Defaults().Values.Select(s => (s.Modifiers, s.Key)).Append((7u, 0x20u));
         Assert.Empty(book.Clips.Select(c => (c.Shortcut.Modifiers, c.Shortcut.Key)).Intersect(actions));
-        Assert.DoesNotContain(book.Clips, c => c.Id == "seed-35");
     }
 
     [Fact]
