@@ -137,13 +137,9 @@ public class EngineTests : IDisposable
         var document = JsonDocument.Parse(json).RootElement;
         foreach (var array in new[] { "Tables", "Monitors", "EffectiveSlots", "Profiles", "Lobbies", "LayoutIssues" }) Assert.Equal(JsonValueKind.Array, document.GetProperty(array).ValueKind);
         Assert.Single(JsonSerializer.Deserialize<LayoutSlot[]>(document.GetProperty("EffectiveSlots").GetRawText(), options)!);
-        // State lives in src/Orbita/Profiles.cs, which joins the build with the sessions issue;
-        // until then the document is checked above only.
-        var type = typeof(LayoutSlot).Assembly.GetType("Orbita.State");
-        if (type == null) return;
-        dynamic state = JsonSerializer.Deserialize(json, type, options)!;
-        Assert.Equal((1, 1, 100L, 42u, true, @"\\.\DISPLAY1"), ((int)state.Tables.Length, (int)state.Monitors.Length, (long)state.Tables[0].Handle,
-            (uint)state.Tables[0].ProcessId, (bool)state.Tables[0].Selected, (string)state.Monitors[0].Id));
+        var state = JsonSerializer.Deserialize<Orbita.State>(json, options)!;
+        Assert.Equal((1, 1, 100L, 42u, true, @"\\.\DISPLAY1"), (state.Tables.Length, state.Monitors.Length, state.Tables[0].Handle,
+            state.Tables[0].ProcessId, state.Tables[0].Selected, state.Monitors[0].Id));
     }
 
     [Fact]
