@@ -20,8 +20,6 @@ using System.Windows.Shapes;
 
 public sealed partial class OrbitaWindow : Window
 {
-    private readonly string[] args;
-    private static readonly CultureInfo HandCulture = CultureInfo.GetCultureInfo("es-CL");
     private FrameworkElement BuildHandProfitChart(List<HandAnalysisRecord> input)
     {
         // Ties on the start time are broken by Id with ordinal comparison, so equal timestamps

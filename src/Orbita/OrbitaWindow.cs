@@ -545,6 +545,9 @@ Gráfico: eje horizontal = fechas calendario; eje vertical = beneficio neto acum
     [DllImport("user32.dll",EntryPoint="GetWindowLongPtrW")] private static extern nint GetWindowLongPtr(nint h,int index);
     [DllImport("user32.dll",EntryPoint="MonitorFromWindow")] private static extern nint ChromeMonitor(nint h,uint flags);
     [DllImport("user32.dll",EntryPoint="GetMonitorInfoW",CharSet=CharSet.Unicode)] private static extern bool ChromeMonitorInfoRead(nint monitor,ref ChromeMonitorInfo info);
+    // MONITORINFO and MINMAXINFO as user32 lays them out; SetChromeMaxBounds writes their fields.
+    [StructLayout(LayoutKind.Sequential)] private struct ChromeMonitorInfo { public int Size; public MesaNative.RECT Monitor, Work; public uint Flags; }
+    [StructLayout(LayoutKind.Sequential)] private struct ChromeMinMaxInfo { public SharkPoint Reserved, MaximumSize, MaximumPosition, MinimumTrack, MaximumTrack; }
     /// <summary>
     /// The string is marshalled as a UTF-16 pointer that is valid only for the duration of the
     /// call. The timeout is in milliseconds, and a zero return means failure or timeout.
@@ -588,6 +591,7 @@ Gráfico: eje horizontal = fechas calendario; eje vertical = beneficio neto acum
     /// The point is passed by value, so its struct layout must match the native POINT.
     /// </summary>
     [DllImport("user32.dll")] private static extern nint WindowFromPoint(SharkPoint point);
+    [StructLayout(LayoutKind.Sequential)] private struct SharkPoint { public int X, Y; }
     [DllImport("user32.dll")] private static extern nint GetAncestor(nint window,uint flags);
     /// <summary>
     /// Windows may refuse to change the foreground window under its focus-stealing rules. The
