@@ -152,16 +152,16 @@ public sealed partial class OrbitaWindow : Window
     /// <summary>
     /// Reuses the button hand text and only swaps names. Seat 1 becomes D, and Hero moves to seat
     /// 3, the big-blind seat. The replacement order matters, because "Seat 1: Hero (1000" must be
-    /// renamed before seat 3 becomes Hero. The search strings must match HandAsButton's text
+    /// renamed before seat 3 becomes Hero. The search strings must match Hand's text
     /// exactly, or the swap silently does nothing.
     /// </summary>
-    internal static string HandAsBigBlind(string pre,string post="")=>HandAsButton(pre,post).Replace("Seat 1: Hero (1000","Seat 1: D (1000").Replace("Seat 3: B (1000","Seat 3: Hero (1000").Replace("B: posts big blind","Hero: posts big blind");
+    internal static string BigBlindHand(string pre,string post="")=>Hand(pre,post).Replace("Seat 1: Hero (1000","Seat 1: D (1000").Replace("Seat 3: B (1000","Seat 3: Hero (1000").Replace("B: posts big blind","Hero: posts big blind");
     /// <summary>
     /// A fixed 4-max tournament hand at level 5/10 with 1000 chips per seat and Hero on the button
     /// holding As Ad. pre and post are inserted after the hole cards, each followed by a newline,
     /// and summary closes the text after "*** SUMMARY ***".
     /// </summary>
-    internal static string HandAsButton(string pre,string post="",string summary="")=>"Poker Hand #TEST: Tournament #1, Test Hold'em No Limit - Level1(5/10) - 2026/10/25 11:50:09\nTable '1' 4-max Seat #1 is the button\nSeat 1: Hero (1000 in chips)\nSeat 2: A (1000 in chips)\nSeat 3: B (1000 in chips)\nSeat 4: C (1000 in chips)\nA: posts small blind 5\nB: posts big blind 10\n*** HOLE CARDS ***\nDealt to Hero [As Ad]\n"+pre+"\n"+post+"\n*** SUMMARY ***\n"+summary;
+    internal static string Hand(string pre,string post="",string summary="")=>"Poker Hand #TEST: Tournament #1, Test Hold'em No Limit - Level1(5/10) - 2026/10/25 11:50:09\nTable '1' 4-max Seat #1 is the button\nSeat 1: Hero (1000 in chips)\nSeat 2: A (1000 in chips)\nSeat 3: B (1000 in chips)\nSeat 4: C (1000 in chips)\nA: posts small blind 5\nB: posts big blind 10\n*** HOLE CARDS ***\nDealt to Hero [As Ad]\n"+pre+"\n"+post+"\n*** SUMMARY ***\n"+summary;
     private void CaptureWindow(string name){UpdateLayout();var image=new System.Windows.Media.Imaging.RenderTargetBitmap((int)ActualWidth,(int)ActualHeight,96,96,PixelFormats.Pbgra32);image.Render(this);var encoder=new System.Windows.Media.Imaging.PngBitmapEncoder();encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(image));using var output=File.Create(Path.Combine(AppContext.BaseDirectory,name+".png"));encoder.Save(output);}
     /// <summary>
     /// The amount is formatted with the es-AR culture, so it has two decimals, "." for thousands

@@ -82,6 +82,8 @@ public sealed partial class OrbitaWindow : Window
         var commands=new WrapPanel();commands.Children.Add(Btn("Importar manos · TXT / ZIP",ImportHands,true));commands.Children.Add(Btn("Exportar imagen · Todas las stats",ExportHandStatsImage));commands.Children.Add(Btn("Definiciones y límites",delegate{MessageBox.Show(this,HandsCriteria,"Criterios de análisis",MessageBoxButton.OK,MessageBoxImage.Information);}));
         book.Children.Add(commands);book.Children.Add(handsMessage);
         var filters=new WrapPanel{};
+        // Each filter is a caption over its control, added to this page's own filter bar.
+        void HistoryContainer(string label,Control control){var field=new StackPanel{Margin=new Thickness(0,0,14,12)};field.Children.Add(Text(label,10,"#ADA7BF",true));field.Children.Add(control);filters.Children.Add(field);}
         StyleHistoryCalendar(handsFrom);StyleHistoryCalendar(handsTo);
         HistoryContainer("DESDE",handsFrom);HistoryContainer("HASTA",handsTo);HistoryContainer("SALA",handsRoom);HistoryContainer("POSICIÓN",handsPosition);HistoryContainer("STACK INICIAL",handsDepth);
         var filterApply=Btn("Aplicar filtros",RenderHands);filterApply.VerticalAlignment=VerticalAlignment.Bottom;filterApply.Margin=new Thickness(0,0,12,12);
@@ -133,7 +135,7 @@ public sealed partial class OrbitaWindow : Window
         // Only hands with an empty Exclusion are counted. Index 0 of each filter means "all".
         // Stack bands are (0,15], (15,30], (30,60] and above 60 BB, so a 15 BB hand falls in band
         // 1 and a 30.5 BB hand in band 3.
-        return handsBook.Hands.Where(h=>h.Exclusion.Length==0&&(handsRoom.SelectedIndex<=0||h.Room==(string)handsRoom.SelectedItem)&&(start==null||h.Started.Date>=start)&&(end==null||h.Started.Date<=end)&&(handsPosition.SelectedIndex<=0||h.Position==(string)handsPosition.SelectedItem)&&(handsDepth.SelectedIndex==0||(handsDepth.SelectedIndex==1&&h.StackBB<=15)||(handsDepth.SelectedIndex==2&&h.StackBB>15&&h.StackBB<=30)||(handsDepth.SelectedIndex==3&&h.StackBB>30&&h.StackBB<=60)||(handsDepth.SelectedIndex==4&&h.StackBB>60))).ToList();
+        return handsBook.Hands.Where(h=>h.Exclusion.Length==0&&(handsRoom.SelectedIndex<=0||h.Room==(string)handsRoom.SelectedItem)&&(start==null||h.Started.Date>=start)&&(end==null||h.Started.Date<=end)&&(handsPosition.SelectedIndex<=0||h.Position==(string)handsPosition.SelectedItem)&&(handsDepth.SelectedIndex<=0||(handsDepth.SelectedIndex==1&&h.StackBB<=15)||(handsDepth.SelectedIndex==2&&h.StackBB>15&&h.StackBB<=30)||(handsDepth.SelectedIndex==3&&h.StackBB>30&&h.StackBB<=60)||(handsDepth.SelectedIndex==4&&h.StackBB>60))).ToList();
     }
     /// <summary>
     /// Formatting is pinned to es-AR, so 1234 shows as "1.234" whatever the system culture.

@@ -93,6 +93,10 @@ public sealed partial class OrbitaWindow : Window
         int xTicks = Math.Min(5, count);
         for (int i = 0; i <= xTicks; i++) { int index = (int)Math.Round(count * i / (double)xTicks); double x = X(index); Line(x, 280, x, 285, "#697081", false); Caption(HandN(index), x - 13, 293, 11, "#A6A4B4"); }
         Caption("Manos · orden cronológico", 450, 328, 12, "#BDB5CC");
+        // The hover state is held by the chart's own HandChartHover, so ShowGraphHover handed out
+        // through Tag moves the guide of this chart and no other.
+        var chart = new HandChartHover { count = count, minimum = minimum, maximum = maximum, canvas = canvas, values = values, rows = rows };
+        Polyline[] lines; Line guide; Ellipse[] markers; TextBlock hoverTitle, hoverNote; TextBlock[] hoverValues; Border hover;
         lines = new Polyline[4]; 
         for (int v = 0; v < 4; v++)
         {
@@ -109,6 +113,11 @@ public sealed partial class OrbitaWindow : Window
         hoverNote = Text("EV sin ajuste en esta mano.", 11, "#B9AFCC", false); hoverNote.Visibility = Visibility.Collapsed; panel.Children.Add(hoverNote);
         hover = new Border { Child = panel, Width = 300, Padding = new Thickness(14), CornerRadius = new CornerRadius(10), Background = B("#282535"), BorderBrush = B("#8A729F"), BorderThickness = new Thickness(1), IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         Panel.SetZIndex(hover, 100); canvas.Children.Add(hover);
+        chart.lines = lines; chart.guide = guide; chart.markers = markers; chart.hoverTitle = hoverTitle; chart.hoverValues = hoverValues; chart.hoverNote = hoverNote; chart.hover = hover;
+        void HideGraphHover() => chart.HideHover();
+        void ShowGraphHover(int index) => chart.ShowHover(index);
+        // The guide snaps to the nearest hand's point rather than following the pointer's x.
+        void UpdateGraphHover(int nearest, double x) => ShowGraphHover(Math.Clamp(nearest, 0, count));
         canvas.MouseLeave += (_, _) => HideGraphHover();
         // && binds tighter than ||, so the 18-pixel distance test runs only when count > 0, while
         // leaving the 32..286 vertical band always hides the hover.

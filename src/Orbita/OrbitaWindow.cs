@@ -87,14 +87,15 @@ public sealed partial class OrbitaWindow : Window
     private int guideStep;
     private Expander? sharkAdvanced;
     private CheckBox? advancedChoice;
-    private readonly Grid handsPanel;
+    private readonly Grid handsPanel=new(){Visibility=Visibility.Collapsed};
     private Button? handsNav;
-    private HandAnalysisBook? handsBook;
+    private HandAnalysisBook handsBook=new();
     private bool handsFailed,handsBusy,handsSync;
-    private readonly DatePicker handsFrom,handsTo;
-    private readonly ComboBox handsRoom,handsPosition,handsDepth;
-    private readonly StackPanel handsContent;
-    private readonly TextBlock handsMessage;
+    private readonly DatePicker handsFrom=new(),handsTo=new();
+    // Plain strings, because HandSelection compares SelectedItem with the hand's room and position.
+    private readonly ComboBox handsRoom=new(){MinWidth=150,ItemsSource=new[]{"Todas las salas","GG","CoinPoker"},SelectedIndex=0},handsPosition=new(){MinWidth=110,ItemsSource=new[]{"Todas","EP","MP","HJ","CO","BTN","SB","BB"},SelectedIndex=0},handsDepth=new(){MinWidth=150,ItemsSource=new[]{"Todos los stacks","Hasta 15 BB","15 a 30 BB","30 a 60 BB","Más de 60 BB"},SelectedIndex=0};
+    private readonly StackPanel handsContent=new();
+    private readonly TextBlock handsMessage=new(){TextWrapping=TextWrapping.Wrap,Foreground=B("#C5BDD4"),Margin=new Thickness(0,10,0,14)};
     private List<HandAnalysisRecord> currentHands=new();
     /// <summary>
     /// User-facing text describing how the hand statistics are defined. Each rate is cases over
@@ -136,7 +137,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// <summary>
     /// MinValue means the first due-time check passes immediately.
     /// </summary>
-    private DateTime nextHeroRead=DateTime.MinValue;private TextBlock? heroFeedback;
+    private DateTime nextHeroRead=DateTime.MinValue;private TextBlock? heroFeedback=new();
     private readonly TextBlock profileSaveFeedback;
     private string? pendingProfileSave,pendingProfileName;
     private readonly Canvas layoutCanvas;
@@ -229,7 +230,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// included, so it must be tested with double.IsNaN and never with ==.
     /// </summary>
     private double potAnchorX=double.NaN,potAnchorY=double.NaN;
-    private TextBlock? potStatus;
+    private TextBlock? potStatus=new();
     private Button? subStartButton;
     private readonly TextBlock subIntroParent;
     private string? pendingProfileDelete,deletingProfile,deletingSubprofile;
@@ -306,7 +307,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// cannot be reset, so it serves a single close.
     /// </summary>
     private readonly CancellationTokenSource replayClosing=new();
-    private readonly TextBlock replayMessage;
+    private readonly TextBlock replayMessage=new(){TextWrapping=TextWrapping.Wrap,Foreground=B("#C5BDD4"),Margin=new Thickness(0,10,0,0)};
     private readonly ComboBox balanceSession,balanceRoom,balanceCurrency,chartRoom,chartCurrency,balanceChartMode;
     private readonly TextBox balanceInitial,balanceFinal;
     private readonly DatePicker balanceFrom,balanceTo;
@@ -362,7 +363,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// Each table handle maps to the overlay windows placed for it, with their offsets and a kind
     /// label.
     /// </summary>
-    private readonly Dictionary<long,List<(Window Window,double X,double Y,string Kind)>> sharkTables=new();
+    private readonly Dictionary<long,List<(Window window,double X,double Y,string Kind)>> sharkTables=new();
     private readonly Dictionary<long,DateTime> sharkReadTimes=new(),sharkNameTimes=new();
     private System.Windows.Threading.DispatcherTimer? sharkTimer;
     private bool sharkBusy,sharkEnabled,sharkTimerBound;
@@ -371,7 +372,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// MinValue means the first scheduled read is already due.
     /// </summary>
     private DateTime sharkNext=DateTime.MinValue;
-    private TextBlock? sharkStatus;
+    private TextBlock? sharkStatus=new(){TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,10,0,0)};
     private int sharkGeneration;
     private double sharkOpacity=1;
     private ColumnDefinition? sidebarColumn;
