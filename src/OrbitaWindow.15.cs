@@ -290,4 +290,115 @@ public sealed partial class OrbitaWindow : Window {
     }
     return true;
   }
+
+  /// <summary>
+  /// One tick of the timer shared by pot odds, hero detection and the SharkScope links. Pot odds
+  /// read the foreground table; hero checks and links read the visible PokerStars and CoinPoker
+  /// tables in turns. One OCR read runs at a time, and a read that ends after StopShark changed
+  /// the generation is dropped.
+  /// </summary>
+  async Task TickShark() {
+    SyncPotOdds(); PlaceSharkLinks();
+    if (sharkBusy) return;
+    var now = DateTime.UtcNow; var generation = sharkGeneration;
+    var tables = state.Tables.Where(t => HeroRoom(t.Room) && SharkVisible(t.Handle)).ToArray();
+    var foreground = potEnabled ? tables.FirstOrDefault(t => new IntPtr(t.Handle) == SharkForeground()) : null;
+    // A reading of the table that had focus before is stale as soon as another one comes to front.
+    if ((foreground?.Handle ?? 0) != potFocused) { potFocused = foreground?.Handle ?? 0; potUpdated = DateTime.MinValue; }
+    bool heroDue = heroDetectionActive && now >= nextHeroRead, linksDue = sharkEnabled && now >= sharkNext;
+    // The turn passes to the next visible table after the one read last; a table read less than
+    // three seconds ago waits. Background turns go before the pot reader when they are due.
+    var next = tables.SkipWhile(t => t.Handle != sharkHandle).Skip(1).Concat(tables).FirstOrDefault(t => now - sharkReadTimes.GetValueOrDefault(t.Handle, DateTime.MinValue) >= TimeSpan.FromSeconds(3));
+    var table = (heroDue || linksDue) && next != null ? next : foreground;
+    if (table == null) return;
+    sharkBusy = true; var image = "";
+    try {
+      // SharkVisible has checked that nothing covers the table, so the screen shows it as it is.
+      var rect = MesaNative.VisibleRect(new IntPtr(table.Handle)); int width = rect.Right - rect.Left, height = rect.Bottom - rect.Top;
+      image = Path.Combine(Path.GetTempPath(), "orbita-ocr-" + Guid.NewGuid().ToString("N") + ".png");
+      using (var bitmap = new System.Drawing.Bitmap(width, height)) {
+        using (var graphics = System.Drawing.Graphics.FromImage(bitmap)) graphics.CopyFromScreen(rect.Left, rect.Top, 0, 0, bitmap.Size);
+        bitmap.Save(image, System.Drawing.Imaging.ImageFormat.Png);
+      }
+      using var document = JsonDocument.Parse(await ReadOcrAsync(image));
+      var words = document.RootElement.ValueKind != JsonValueKind.Array ? Array.Empty<SharkWord>() : document.RootElement.EnumerateArray().Select(w => new SharkWord(w.GetProperty("Text").GetString() ?? "", w.GetProperty("X").GetDouble(), w.GetProperty("Y").GetDouble(), w.GetProperty("Width").GetDouble(), w.GetProperty("Height").GetDouble())).ToArray();
+      if (generation != sharkGeneration) return;
+      sharkReadTimes[table.Handle] = DateTime.UtcNow;
+      if (table != foreground) { sharkHandle = table.Handle; if (heroDue) nextHeroRead = now.AddSeconds(2); if (linksDue) sharkNext = now.AddSeconds(1); }
+      if (table == foreground) ReadPotOdds(table.Handle, table.Room == "CoinPoker" ? await EnhanceCoinPotAsync(image, words, width, height) : words, width, height);
+      if (heroDetectionActive) ObserveHero(table, words, width, height);
+      if (sharkEnabled) PlaceSharkNames(table, words, width, height);
+    } catch (Exception ex) {
+      if (table == foreground) potStatus.Text = "No se pudo leer la mesa: " + ex.Message; else if (sharkEnabled) sharkStatus.Text = "No se pudo leer la mesa: " + ex.Message;
+    } finally {
+      sharkBusy = false;
+      try { if (image.Length > 0) File.Delete(image); } catch (IOException) { }
+    }
+  }
+
+  /// <summary>
+  /// Finds the seated players as a name with a stack in BB right under it, which is why the links
+  /// need stacks shown in BB, and puts a SharkScope link over each one. The user's own nick gets
+  /// none. Links are rebuilt only when the names change; a table where no name was read for 30
+  /// seconds loses its links.
+  /// </summary>
+  void PlaceSharkNames(Table table, SharkWord[] words, double width, double height) {
+    bool Stack(SharkWord w) => System.Text.RegularExpressions.Regex.IsMatch(w.Text, @"^\d+(?:[.,]\d+)?\s*BB$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+      || System.Text.RegularExpressions.Regex.IsMatch(w.Text, @"^\d+(?:[.,]\d+)?$") && words.Any(b => b.Text.Equals("BB", StringComparison.OrdinalIgnoreCase) && b.X > w.X && b.X - w.X - w.Width < w.Height * 2 && Math.Abs(b.Y - w.Y) < w.Height);
+    var seats = new List<(string Nick, double X, double Y)>();
+    foreach (var stack in words.Where(Stack)) {
+      var name = words.Where(n => n.Y < stack.Y && stack.Y - n.Y < stack.Height * 3 && Math.Abs(n.X + n.Width / 2 - stack.X - stack.Width / 2) < Math.Max(n.Width, stack.Width) && !Stack(n) && !IsUiLabel(n.Text)).OrderByDescending(n => n.Y).FirstOrDefault();
+      var nick = name == null ? "" : Normalize(name.Text);
+      if (nick.Length > 0 && !nick.Equals(heroNicks.GetValueOrDefault(table.Room, ""), StringComparison.OrdinalIgnoreCase) && seats.All(s => s.Nick != nick)) seats.Add((nick, (name!.X + name.Width / 2) / width, name.Y / height));
+    }
+    sharkTables.TryGetValue(table.Handle, out var links);
+    if (seats.Count == 0) {
+      if (links != null && DateTime.UtcNow - sharkNameTimes.GetValueOrDefault(table.Handle, DateTime.MinValue) > TimeSpan.FromSeconds(30)) { foreach (var item in links) item.window.Close(); sharkTables.Remove(table.Handle); }
+      return;
+    }
+    sharkNameTimes[table.Handle] = DateTime.UtcNow;
+    if (links != null && links.Select(l => l.Kind).SequenceEqual(seats.Select(s => s.Nick))) { sharkTables[table.Handle] = seats.Zip(links, (s, l) => (l.window, s.X, s.Y, s.Nick)).ToList(); return; }
+    if (links != null) foreach (var item in links) item.window.Close();
+    var owner = new IntPtr(table.Handle);
+    sharkTables[table.Handle] = seats.Select(seat => {
+      var window = new Window { WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, AllowsTransparency = true, Background = Brushes.Transparent, ShowInTaskbar = false, ShowActivated = false };
+      var button = Btn("↗ SharkScope", () => OpenSharkScope(table.Room, seat.Nick)); button.Margin = new Thickness(0); button.ToolTip = "SharkScope · " + seat.Nick; window.Content = button;
+      // Owned by the table so it stays above it, never takes focus and is left out of captures, as
+      // the pot odds overlay.
+      window.SourceInitialized += (_, _) => {
+        var hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
+        SetWindowLongPtr(hwnd, -8, owner); SetWindowLongPtr(hwnd, -20, new IntPtr(GetWindowLongPtr(hwnd, -20).ToInt64() | 0x08000000L)); SetWindowDisplayAffinity(hwnd, 0x11u);
+      };
+      return (window, seat.X, seat.Y, seat.Nick);
+    }).ToList();
+    sharkStatus.Text = $"{sharkTables.Values.Sum(l => l.Count)} jugadores con enlace en {sharkTables.Count} mesas.";
+  }
+
+  /// <summary>
+  /// Keeps each link above its player's name while the table moves or resizes. Links of a covered
+  /// or minimized table are hidden, and those of a table no longer listed are closed.
+  /// </summary>
+  void PlaceSharkLinks() {
+    foreach (var (handle, links) in sharkTables.ToArray()) {
+      if (!state.Tables.Any(t => t.Handle == handle)) { foreach (var item in links) item.window.Close(); sharkTables.Remove(handle); sharkNameTimes.Remove(handle); sharkReadTimes.Remove(handle); continue; }
+      var visible = SharkVisible(handle); var rect = MesaNative.VisibleRect(new IntPtr(handle));
+      foreach (var item in links) {
+        if (!visible) { item.window.Hide(); continue; }
+        StyleSharkLink(item.window, rect.Right - rect.Left);
+        var dpi = VisualTreeHelper.GetDpi(item.window);
+        item.window.Left = rect.Left / dpi.DpiScaleX + (rect.Right - rect.Left) / dpi.DpiScaleX * item.X - item.window.Width / 2;
+        item.window.Top = rect.Top / dpi.DpiScaleY + (rect.Bottom - rect.Top) / dpi.DpiScaleY * item.Y - item.window.Height - 2;
+        if (!item.window.IsVisible) item.window.Show();
+      }
+    }
+  }
+
+  /// <summary>
+  /// OCR can misread a nick, so the name is shown for review before the browser opens.
+  /// </summary>
+  void OpenSharkScope(string room, string nick) {
+    if (MessageBox.Show(this, $"¿Abrir SharkScope para «{nick}» en {room}? Revisá que el apodo leído sea el correcto.", "SharkScope", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+    try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.sharkscope.com/poker-statistics/networks/" + Uri.EscapeDataString(room) + "/players/" + Uri.EscapeDataString(nick)) { UseShellExecute = true }); }
+    catch (Exception ex) { sharkStatus.Text = "No se pudo abrir el navegador: " + ex.Message; }
+  }
 }

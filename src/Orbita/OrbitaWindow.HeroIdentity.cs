@@ -232,6 +232,17 @@ public sealed partial class OrbitaWindow {
         return false;
     }
 
+    /// <summary>
+    /// Table captions and action buttons that OCR reads next to the seats; none of them is a nick.
+    /// </summary>
+    private static bool IsUiLabel(string text) => Regex.IsMatch(Normalize(text), "^(Pot|Bote|Pozo|Total|Call|Cali|Igualar|Pagar|Fold|Retirarse|Check|Pasar|Bet|Apostar|Raise|Subir|All-?in|Allin|Sit|Out|Sitting|Ausente|Dealer|Ante|Blinds?|Ciegas?|Max|Min|BB|SB)$", RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// Trims the separators and quotes OCR attaches to a word. Letters, digits, "_", "-" and "."
+    /// stay, because nicks use them.
+    /// </summary>
+    private static string Normalize(string text) => text.Trim().Trim('|', ':', ';', ',', '"', '\'', '`', '´', '[', ']', '(', ')', '{', '}', '•', '·', '«', '»', '“', '”', '‘', '’');
+
     private string HeroSessionNotice() {
         // Selected tables are split into two groups: those counted by selection alone, and those
         // with a nick that is excluded until confirmed.
