@@ -104,8 +104,9 @@ public sealed partial class OrbitaWindow : Window
   static void ValidateBackupConfiguration(JsonElement data){
     if(data.ValueKind!=JsonValueKind.Object||!data.TryGetProperty("Preferences",out var preferences)||preferences.ValueKind!=JsonValueKind.Object||!data.TryGetProperty("Profiles",out var profiles)||profiles.ValueKind!=JsonValueKind.Object) throw new IOException("El respaldo no contiene preferencias y perfiles válidos.");
     var options=new JsonSerializerOptions{PropertyNameCaseInsensitive=true};
-    // Deserializing is done only so that a shape mismatch throws here, before anything is changed.
-    JsonSerializer.Deserialize<Preferences>(preferences.GetRawText(),options);
+    // Deserializing is done only so that a shape mismatch throws here, before anything is changed;
+    // the preferences also get their range, lobby design and slot checks.
+    ValidatePreferenceBackup(preferences,options);
     foreach(var profile in profiles.EnumerateObject()){
       if(string.IsNullOrWhiteSpace(profile.Name)||profile.Value.ValueKind!=JsonValueKind.Object) throw new IOException("Perfil inválido.");
       JsonSerializer.Deserialize<ProfileData>(profile.Value.GetRawText(),options);

@@ -225,7 +225,7 @@ public sealed partial class OrbitaWindow : Window
         System.Windows.Forms.Screen s = System.Windows.Forms.Screen.PrimaryScreen; state.Monitors = new[] { new MonitorInfo { Id = s.DeviceName, Width = s.Bounds.Width, Height = s.Bounds.Height, Primary = true } };
         // A 4 × 2 grid. For example, i = 5 gives X = .05 + 1 × .22 = .27 and Y = .08 + 1 × .44 =
         // .52.
-        LayoutSlot[] mainSlots = Enumerable.Range(0, 8).Select(i => new LayoutSlot { X = .05 + i % 4 * .22, Y = .08 + i / 4 * .44, W = .19, H = .35 }).ToArray();
+        LayoutSlot[] mainSlots = Enumerable.Range(0, 8).Select(i => new LayoutSlot { X = .05 + i % 4 * .22, Y = .08 + i / 4 * .44, Width = .19, Height = .35 }).ToArray();
         state.Preferences.Slots = mainSlots;
         state.Preferences.Monitors = new[] { s.DeviceName };
         state.Preferences.GraphicLayout = true;
@@ -243,25 +243,25 @@ public sealed partial class OrbitaWindow : Window
         UpdateLayout();
         c(subprofileRows.Children.Count == 2, "subprofile cards with saved design previews");
         c(subCreateButton.IsEnabled, "creation enabled only with parent");
-        Shot("orbita-subprofiles-clear");
+        CaptureWindow("orbita-subprofiles-clear");
         BeginSubprofileDesign();
         c(editingSubprofile && !mainLayoutSave.IsEnabled, "subprofile editor cannot overwrite main profile");
         // Dropping one of 8 slots is what makes the guide text expect "7 lugares".
         draftSlots.RemoveAt(7);
         FinishSubprofileDesign();
         c(subSaveCard.Visibility == Visibility.Visible && subGuideDesign.Text.Contains("7 lugares"), "design returns to count and name step with draft intact");
-        Shot("orbita-subprofiles-step3");
+        CaptureWindow("orbita-subprofiles-step3");
         CancelSubprofileDesign();
         c(!editingSubprofile && draftSlots.Count == 8, "cancel restores parent design");
         OpenSettingsStep(2);
         UpdateExperience();
-        Shot("orbita-profiles-management");
+        CaptureWindow("orbita-profiles-management");
         Width = 1050;
         UpdateLayout();
-        Shot("orbita-profiles-compact");
+        CaptureWindow("orbita-profiles-compact");
         OpenSettingsStep(3);
         UpdateLayout();
-        Shot("orbita-subprofiles-compact");
+        CaptureWindow("orbita-subprofiles-compact");
         Width = 1500;
         StartProfileDeletion("Sesión habitual", "Mesas grandes");
         string p1 = pendingProfileDelete;

@@ -52,12 +52,12 @@ public sealed partial class OrbitaWindow : Window
     private bool capturingShortcut;
     private readonly TextBlock arrangeShortcutLabel,profilesShortcutLabel,dashboardShortcutLabel;
     private Grid? dashboardGrid;
-    private readonly Border distributionPanel;
-    private readonly StackPanel displayDiagram;
-    private readonly TextBlock dashboardClock;private Button? preserveButton,reflowButton;
+    private readonly Border distributionPanel=new();
+    private readonly StackPanel displayDiagram=new(){Orientation=Orientation.Horizontal};
+    private readonly TextBlock dashboardClock=new();private Button? preserveButton,reflowButton;
     private string diagramKey="";
-    private readonly CheckBox dashboardSizeLock;
-    private readonly StackPanel layoutHealthRows,profileOverview;
+    private readonly CheckBox dashboardSizeLock=new(){Content="Bloquear tamaño de mesas"};
+    private readonly StackPanel layoutHealthRows=new(),profileOverview=new();
     private Border? layoutHealthBox;
     private string layoutHealthKey="",profileOverviewKey="";
     private readonly StackPanel sessionCountRows;
@@ -65,10 +65,10 @@ public sealed partial class OrbitaWindow : Window
     private readonly Border sessionCountBox;
     private string sessionCountKey="";
     private Window? floatingProfiles;
-    private readonly StackPanel floatingProfileRows,floatingSubRows;
-    private readonly CheckBox floatingProfilesEnabled;
-    private readonly Slider floatingOpacity;
-    private readonly TextBlock floatingOpacityLabel;
+    private readonly StackPanel floatingProfileRows=new(),floatingSubRows=new();
+    private readonly CheckBox floatingProfilesEnabled=new(){Content="Mostrar la botonera flotante de distribuciones"};
+    private readonly Slider floatingOpacity=new(){Minimum=30,Maximum=100,Value=100,Width=240,IsSnapToTickEnabled=true,TickFrequency=5};
+    private readonly TextBlock floatingOpacityLabel=new();
     private string floatingProfileKey="";
     private bool floatingSync;
     private long floatingProfilePending;
@@ -139,38 +139,38 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private DateTime nextHeroRead=DateTime.MinValue;private TextBlock? heroFeedback;
     private readonly TextBlock profileSaveFeedback;
     private string? pendingProfileSave,pendingProfileName;
-    private readonly Canvas layoutCanvas;
-    private readonly CheckBox graphicEnabled;
+    private readonly Canvas layoutCanvas=new(){Height=230,ClipToBounds=true};
+    private readonly CheckBox graphicEnabled=new(){Content="Usar este diseño al acomodar"};
     private readonly List<LayoutSlot> draftSlots=new();
-    private readonly ComboBox layoutScreen;
-    private readonly TextBox layoutName;
+    private readonly ComboBox layoutScreen=new();
+    private readonly TextBox layoutName=new(){Width=260};
     private int selectedSlot;
-    private readonly ComboBox layoutRoom;
-    private readonly TextBox layoutColumns,layoutCount;
+    private readonly ComboBox layoutRoom=new();
+    private readonly TextBox layoutColumns=new(),layoutCount=new();
     /// <summary>
     /// Screen names are looked up case-insensitively.
     /// </summary>
     private readonly Dictionary<string,Rect> screenRects=new(StringComparer.OrdinalIgnoreCase);
     private readonly List<Window> trialWindows=new();private Window? trialControl;
-    private readonly Grid lobbyPanel;
+    private readonly Grid lobbyPanel=new(){Visibility=Visibility.Collapsed};
     private Button? lobbyNav;
-    private readonly StackPanel lobbyRows;
-    private readonly TextBlock lobbyCount;
-    private readonly ComboBox lobbyScreen,lobbyLayout,lobbyRoom;
-    private readonly TabControl lobbySections;
+    private readonly StackPanel lobbyRows=new();
+    private readonly TextBlock lobbyCount=new();
+    private readonly ComboBox lobbyScreen=new(),lobbyLayout=new(),lobbyRoom=new();
+    private readonly TabControl lobbySections=new();
     private string lobbyKey="";
-    private readonly CheckBox lobbySelectNewChoice;
-    private readonly Expander lobbyConfiguration;
+    private readonly CheckBox lobbySelectNewChoice=new(){Content="Seleccionar los lobbys nuevos"};
+    private readonly Expander lobbyConfiguration=new(){Header="Configuración de lobbys"};
     /// <summary>
     /// Three states: null means the compact mode has not been decided yet, distinct from an
     /// explicit true or false.
     /// </summary>
     private bool? lobbyCompact;
-    private readonly ComboBox lobbyProfileChoice;
-    private readonly CheckBox lobbyAutomaticChoice;
-    private readonly StackPanel lobbyDesignTools;
-    private readonly WrapPanel lobbySizing;
-    private readonly TextBox lobbyWidth,lobbyHeight,lobbyColumns,lobbyGap;
+    private readonly ComboBox lobbyProfileChoice=new();
+    private readonly CheckBox lobbyAutomaticChoice=new(){Content="Organizar los lobbys automáticamente"};
+    private readonly StackPanel lobbyDesignTools=new();
+    private readonly WrapPanel lobbySizing=new();
+    private readonly TextBox lobbyWidth=new(),lobbyHeight=new(),lobbyColumns=new(),lobbyGap=new();
     private readonly List<long> lobbyOrder=new();
     /// <summary>
     /// ConditionalWeakTable does not keep its keys alive. An entry disappears once its element is
@@ -265,7 +265,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private long sequence;
     private string topology="",monitorKey="",profileKey="";
     private IntPtr hwnd;
-    private DateTime started;
+    private DateTime started=DateTime.UtcNow;
     private Button? sessionNav,settingsNav;
     private readonly string[] args;
     /// <summary>
@@ -385,10 +385,10 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// </summary>
     private DateTime sidebarPendingUntil=DateTime.MinValue;
     private bool sidebarRefined;
-    private readonly StackPanel slotInspector;
-    private readonly TextBlock slotHeading;
-    private readonly TextBox slotNumber,slotX,slotY,slotW,slotH;
-    private readonly CheckBox slotLock;
+    private readonly StackPanel slotInspector=new();
+    private readonly TextBlock slotHeading=new();
+    private readonly TextBox slotNumber=new(){Width=70},slotX=new(){Width=90},slotY=new(){Width=90},slotW=new(){Width=90},slotH=new(){Width=90};
+    private readonly CheckBox slotLock=new(){Content="Mantener la proporción de la mesa"};
     private readonly Grid soundPanel;
     private Button? soundNav;
     private readonly WrapPanel soundPads;

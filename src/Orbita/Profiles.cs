@@ -51,6 +51,26 @@ public sealed class Preferences
 }
 
 /// <summary>
+/// One saved profile as the engine keeps it in the backup: the layout fields of Preferences that
+/// loadProfile copies back (orbita-features.ps1, $script:ProfileFields).
+/// </summary>
+public sealed class ProfileData
+{
+    public LayoutSlot[] Slots { get; set; } = [];
+    public VolumeProfile[] Subprofiles { get; set; } = [];
+    public string FixedSubprofile { get; set; } = "";
+    public bool SubprofileAutomatic { get; set; }
+    public string Monitor { get; set; } = "";
+    public string[] Monitors { get; set; } = [];
+    public bool Full { get; set; }
+    public int Columns { get; set; }
+    public int FeaturedPercent { get; set; } = 40;
+    public bool GraphicLayout { get; set; }
+    public bool KeepPositions { get; set; } = true;
+    public bool LockTableSizes { get; set; } = true;
+}
+
+/// <summary>
 /// Live table thumbnails on the tables page, kept in orbita-performance.json.
 /// </summary>
 public sealed class PerformanceOptions
