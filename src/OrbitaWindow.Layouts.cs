@@ -223,7 +223,7 @@ public sealed partial class OrbitaWindow : Window
 
     private async void ShowLobbyWindow(long handle)
     {
-        if (!await LobbyActivation.Show(new nint(handle))) CaptureFeedback("No se pudo mostrar el lobby. Puede que se haya cerrado; pulsá Actualizar.");
+        if (!await LobbyActivation.Show(new nint(handle))) CaptureFeedback("No se pudo mostrar el lobby. Puede que se haya cerrado.");
     }
 
     private void ShowLobbyPanel()

@@ -50,7 +50,7 @@ public sealed partial class OrbitaWindow : Window
     private Dictionary<int,ShortcutBinding> draftShortcuts=ShortcutRules.Defaults();
     private string shortcutSignature="";
     private bool capturingShortcut;
-    private readonly TextBlock arrangeShortcutLabel,profilesShortcutLabel,dashboardShortcutLabel;
+    private readonly TextBlock arrangeShortcutLabel=new(),profilesShortcutLabel=new(),dashboardShortcutLabel=new();
     private Grid? dashboardGrid;
     private readonly Border distributionPanel=new();
     private readonly StackPanel displayDiagram=new(){Orientation=Orientation.Horizontal};
@@ -79,7 +79,7 @@ public sealed partial class OrbitaWindow : Window
     private DateTime floatingEnabledUntil;
     private bool floatingWanted;
     private readonly CheckBox mosaicFocus;
-    private readonly TextBlock startTitle,startHint,guideTitle,guideHint;
+    private readonly TextBlock startTitle=new(),startHint=new(),guideTitle=new(),guideHint=new();
     private Button? startButton;
     private Border? guideBox;
     private TabControl? profilePages;
@@ -137,7 +137,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// MinValue means the first due-time check passes immediately.
     /// </summary>
     private DateTime nextHeroRead=DateTime.MinValue;private TextBlock? heroFeedback;
-    private readonly TextBlock profileSaveFeedback;
+    private readonly TextBlock profileSaveFeedback=new(){TextWrapping=TextWrapping.Wrap};
     private string? pendingProfileSave,pendingProfileName;
     private readonly Canvas layoutCanvas=new(){Height=230,ClipToBounds=true};
     private readonly CheckBox graphicEnabled=new(){Content="Usar este diseño al acomodar"};
@@ -231,7 +231,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private double potAnchorX=double.NaN,potAnchorY=double.NaN;
     private TextBlock? potStatus;
     private Button? subStartButton;
-    private readonly TextBlock subIntroParent;
+    private readonly TextBlock subIntroParent=new();
     private string? pendingProfileDelete,deletingProfile,deletingSubprofile;
     private readonly string root,channel;
     private readonly Process engine;
@@ -242,12 +242,12 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private readonly ScrollViewer scroll;
     private readonly TextBlock counter,status,empty,screenSummary;
     private readonly CheckBox automatic;
-    private readonly ComboBox monitor,profiles;
+    private readonly ComboBox monitor=new(),profiles=new();
     private readonly CheckBox clickProtection;
     private readonly Grid session,settings;
-    private readonly StackPanel monitorChecks;
-    private readonly CheckBox full;
-    private readonly TextBox columns,percent,profileName;
+    private readonly StackPanel monitorChecks=new();
+    private readonly CheckBox full=new(){Content="Usar toda la pantalla"};
+    private readonly TextBox columns=new(),percent=new(),profileName=new();
     private readonly List<CheckBox> screenChecks=new();
     private DateTime lastStateWrite=DateTime.MinValue;
     /// <summary>
@@ -467,23 +467,23 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private Window? studyToast;
     private System.Windows.Threading.DispatcherTimer? studyToastTimer;
     private readonly List<Window> studyNotes=new();
-    private readonly StackPanel subprofileRows;
-    private readonly TextBox subName,subMin,subMax;
-    private readonly CheckBox subAuto;
-    private readonly ComboBox subFixed,subParentChoice;
-    private readonly TextBlock subStatus,distributionVariant;
+    private readonly StackPanel subprofileRows=new();
+    private readonly TextBox subName=new(),subMin=new(),subMax=new();
+    private readonly CheckBox subAuto=new();
+    private readonly ComboBox subFixed=new(),subParentChoice=new();
+    private readonly TextBlock subStatus=new(),distributionVariant=new();
     private Border? subDesignCard,subSaveCard;
     private Button? subCreateButton;
     private bool subDesignReady,returnToSubprofileAfterMainSave;
     private string subKey="";
     private bool subSync;
-    private readonly TextBlock subGuideParent,subGuideDesign,subFeedback;
-    private readonly StackPanel subEditorGuide;
+    private readonly TextBlock subGuideParent=new(),subGuideDesign=new(),subFeedback=new();
+    private readonly StackPanel subEditorGuide=new();
     private Button? subSaveButton;
     private bool editingSubprofile,pendingSubprofileSave,activateSavedProfile;
     private Button? mainLayoutSave;
-    private readonly CheckBox lockTableSizes;
-    private readonly RadioButton keepPositions,reorderPositions;
+    private readonly CheckBox lockTableSizes=new(){Content="Bloquear el tamaño de las mesas acomodadas"};
+    private readonly RadioButton keepPositions=new(){Content="Conservar lugares",GroupName="positions"},reorderPositions=new(){Content="Reacomodar según el perfil",GroupName="positions"};
     private readonly TextBox captureFolder;
     private bool capturingTable;
     private DateTime feedbackUntil;
