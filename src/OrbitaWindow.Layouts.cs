@@ -111,6 +111,8 @@ public sealed partial class OrbitaWindow : Window
         }
         if (trialWindows.Count == 0) { CaptureFeedback("Los lugares usan pantallas desconectadas."); return; }
         trialControl = new Window { Owner = this, Title = "Prueba de distribución", Width = 300, SizeToContent = SizeToContent.Height, Topmost = true, ShowInTaskbar = false, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = Btn("Cerrar prueba", StopLayoutTrial, true) };
+        // Closing the control window from its title bar ends the trial as the button does.
+        trialControl.Closed += (_, _) => { trialControl = null; StopLayoutTrial(); };
         trialControl.Show();
     }
 
@@ -267,7 +269,7 @@ public sealed partial class OrbitaWindow : Window
         lobbyAutomaticChoice.Click += (_, _) => { if (syncing) return; state.Preferences.LobbyAutomatic = lobbyAutomaticChoice.IsChecked == true; SavePrefs(); };
         lobbySelectNewChoice.Click += (_, _) => { if (syncing) return; state.Preferences.LobbySelectNew = lobbySelectNewChoice.IsChecked == true; SavePrefs(); };
         var filters = new WrapPanel();
-        foreach (var (label, control) in new (string, Control)[] { ("Sala", lobbyRoom), ("Pantalla", lobbyScreen), ("Organización", lobbyLayout), ("Diseño de lobbys", lobbyProfileChoice) })
+        foreach (var (label, control) in new (string, Control)[] { ("Pantalla", lobbyScreen), ("Organización", lobbyLayout), ("Diseño de lobbys", lobbyProfileChoice) })
         {
             var cell = new StackPanel { Margin = new Thickness(0, 0, 16, 12) }; control.Width = 200; control.Margin = new Thickness(0, 6, 0, 0);
             cell.Children.Add(Text(label, 12, "#EDEAF5", false)); cell.Children.Add(control); filters.Children.Add(cell);
@@ -289,7 +291,9 @@ public sealed partial class OrbitaWindow : Window
         configuration.Children.Add(BuildLobbySizing());
         lobbyConfiguration.Content = configuration; lobbyConfiguration.Margin = new Thickness(0, 0, 0, 14);
         stack.Children.Add(lobbyConfiguration);
+        // The room filter only narrows the list, so it stays outside the configuration.
         var actions = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
+        lobbyRoom.Width = 180; lobbyRoom.Margin = new Thickness(0, 0, 12, 8); lobbyRoom.ToolTip = "Sala"; actions.Children.Add(lobbyRoom);
         actions.Children.Add(Btn("Organizar lobbys →", ArrangeLobbySelection, true));
         // Selection lives in the engine, so each visible lobby is sent its new state.
         actions.Children.Add(Btn("Seleccionar visibles", () => { foreach (var l in VisibleLobbies()) Send("selectLobby", new { handle = l.Handle, selected = true }); }));
@@ -356,6 +360,8 @@ public sealed partial class OrbitaWindow : Window
         floatingSync = false;
         if (!wanted)
         {
+            // The row panels are fields reused by the next bar, so they leave the closed one.
+            if (floatingProfileRows.Parent is Panel host) host.Children.Clear();
             floatingProfiles?.Close(); floatingProfiles = null; floatingProfileKey = ""; return;
         }
         if (floatingProfiles == null)

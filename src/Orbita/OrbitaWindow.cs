@@ -235,7 +235,8 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private string? pendingProfileDelete,deletingProfile,deletingSubprofile;
     private readonly string root,channel;
     private readonly Process engine;
-    private readonly System.Windows.Threading.DispatcherTimer timer;
+    // Polls state.json at the pace the bridge writes it (its loop sleeps 250 ms).
+    private readonly System.Windows.Threading.DispatcherTimer timer=new(){Interval=TimeSpan.FromMilliseconds(250)};
     private readonly Forms.NotifyIcon tray;
     private readonly List<Preview> previews=new();
     private readonly WrapPanel cards;
