@@ -50,14 +50,14 @@ public sealed partial class OrbitaWindow : Window
     private Dictionary<int,ShortcutBinding> draftShortcuts=ShortcutRules.Defaults();
     private string shortcutSignature="";
     private bool capturingShortcut;
-    private readonly TextBlock arrangeShortcutLabel,profilesShortcutLabel,dashboardShortcutLabel;
+    private readonly TextBlock arrangeShortcutLabel=new(),profilesShortcutLabel=new(),dashboardShortcutLabel=new();
     private Grid? dashboardGrid;
-    private readonly Border distributionPanel;
-    private readonly StackPanel displayDiagram;
-    private readonly TextBlock dashboardClock;private Button? preserveButton,reflowButton;
+    private readonly Border distributionPanel=new();
+    private readonly StackPanel displayDiagram=new(){Orientation=Orientation.Horizontal};
+    private readonly TextBlock dashboardClock=new();private Button? preserveButton,reflowButton;
     private string diagramKey="";
-    private readonly CheckBox dashboardSizeLock;
-    private readonly StackPanel layoutHealthRows,profileOverview;
+    private readonly CheckBox dashboardSizeLock=new(){Content="Bloquear tamaño de mesas"};
+    private readonly StackPanel layoutHealthRows=new(),profileOverview=new();
     private Border? layoutHealthBox;
     private string layoutHealthKey="",profileOverviewKey="";
     private readonly StackPanel sessionCountRows;
@@ -65,10 +65,10 @@ public sealed partial class OrbitaWindow : Window
     private readonly Border sessionCountBox;
     private string sessionCountKey="";
     private Window? floatingProfiles;
-    private readonly StackPanel floatingProfileRows,floatingSubRows;
-    private readonly CheckBox floatingProfilesEnabled;
-    private readonly Slider floatingOpacity;
-    private readonly TextBlock floatingOpacityLabel;
+    private readonly StackPanel floatingProfileRows=new(),floatingSubRows=new();
+    private readonly CheckBox floatingProfilesEnabled=new(){Content="Mostrar la botonera flotante de distribuciones"};
+    private readonly Slider floatingOpacity=new(){Minimum=30,Maximum=100,Value=100,Width=240,IsSnapToTickEnabled=true,TickFrequency=5};
+    private readonly TextBlock floatingOpacityLabel=new();
     private string floatingProfileKey="";
     private bool floatingSync;
     private long floatingProfilePending;
@@ -79,7 +79,7 @@ public sealed partial class OrbitaWindow : Window
     private DateTime floatingEnabledUntil;
     private bool floatingWanted;
     private readonly CheckBox mosaicFocus;
-    private readonly TextBlock startTitle,startHint,guideTitle,guideHint;
+    private readonly TextBlock startTitle=new(),startHint=new(),guideTitle=new(),guideHint=new();
     private Button? startButton;
     private Border? guideBox;
     private TabControl? profilePages;
@@ -138,40 +138,40 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// MinValue means the first due-time check passes immediately.
     /// </summary>
     private DateTime nextHeroRead=DateTime.MinValue;private TextBlock? heroFeedback=new();
-    private readonly TextBlock profileSaveFeedback;
+    private readonly TextBlock profileSaveFeedback=new(){TextWrapping=TextWrapping.Wrap};
     private string? pendingProfileSave,pendingProfileName;
-    private readonly Canvas layoutCanvas;
-    private readonly CheckBox graphicEnabled;
+    private readonly Canvas layoutCanvas=new(){Height=230,ClipToBounds=true};
+    private readonly CheckBox graphicEnabled=new(){Content="Usar este diseño al acomodar"};
     private readonly List<LayoutSlot> draftSlots=new();
-    private readonly ComboBox layoutScreen;
-    private readonly TextBox layoutName;
+    private readonly ComboBox layoutScreen=new();
+    private readonly TextBox layoutName=new(){Width=260};
     private int selectedSlot;
-    private readonly ComboBox layoutRoom;
-    private readonly TextBox layoutColumns,layoutCount;
+    private readonly ComboBox layoutRoom=new();
+    private readonly TextBox layoutColumns=new(),layoutCount=new();
     /// <summary>
     /// Screen names are looked up case-insensitively.
     /// </summary>
     private readonly Dictionary<string,Rect> screenRects=new(StringComparer.OrdinalIgnoreCase);
     private readonly List<Window> trialWindows=new();private Window? trialControl;
-    private readonly Grid lobbyPanel;
+    private readonly Grid lobbyPanel=new(){Visibility=Visibility.Collapsed};
     private Button? lobbyNav;
-    private readonly StackPanel lobbyRows;
-    private readonly TextBlock lobbyCount;
-    private readonly ComboBox lobbyScreen,lobbyLayout,lobbyRoom;
-    private readonly TabControl lobbySections;
+    private readonly StackPanel lobbyRows=new();
+    private readonly TextBlock lobbyCount=new();
+    private readonly ComboBox lobbyScreen=new(),lobbyLayout=new(),lobbyRoom=new();
+    private readonly TabControl lobbySections=new();
     private string lobbyKey="";
-    private readonly CheckBox lobbySelectNewChoice;
-    private readonly Expander lobbyConfiguration;
+    private readonly CheckBox lobbySelectNewChoice=new(){Content="Seleccionar los lobbys nuevos"};
+    private readonly Expander lobbyConfiguration=new(){Header="Configuración de lobbys"};
     /// <summary>
     /// Three states: null means the compact mode has not been decided yet, distinct from an
     /// explicit true or false.
     /// </summary>
     private bool? lobbyCompact;
-    private readonly ComboBox lobbyProfileChoice;
-    private readonly CheckBox lobbyAutomaticChoice;
-    private readonly StackPanel lobbyDesignTools;
-    private readonly WrapPanel lobbySizing;
-    private readonly TextBox lobbyWidth,lobbyHeight,lobbyColumns,lobbyGap;
+    private readonly ComboBox lobbyProfileChoice=new();
+    private readonly CheckBox lobbyAutomaticChoice=new(){Content="Organizar los lobbys automáticamente"};
+    private readonly StackPanel lobbyDesignTools=new();
+    private readonly WrapPanel lobbySizing=new();
+    private readonly TextBox lobbyWidth=new(),lobbyHeight=new(),lobbyColumns=new(),lobbyGap=new();
     private readonly List<long> lobbyOrder=new();
     /// <summary>
     /// ConditionalWeakTable does not keep its keys alive. An entry disappears once its element is
@@ -232,23 +232,24 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private double potAnchorX=double.NaN,potAnchorY=double.NaN;
     private TextBlock? potStatus=new();
     private Button? subStartButton;
-    private readonly TextBlock subIntroParent;
+    private readonly TextBlock subIntroParent=new();
     private string? pendingProfileDelete,deletingProfile,deletingSubprofile;
     private readonly string root,channel;
     private readonly Process engine;
-    private readonly System.Windows.Threading.DispatcherTimer timer;
+    // Polls state.json at the pace the bridge writes it (its loop sleeps 250 ms).
+    private readonly System.Windows.Threading.DispatcherTimer timer=new(){Interval=TimeSpan.FromMilliseconds(250)};
     private readonly Forms.NotifyIcon tray;
     private readonly List<Preview> previews=new();
     private readonly WrapPanel cards;
     private readonly ScrollViewer scroll;
     private readonly TextBlock counter,status,empty,screenSummary;
     private readonly CheckBox automatic;
-    private readonly ComboBox monitor,profiles;
+    private readonly ComboBox monitor=new(),profiles=new();
     private readonly CheckBox clickProtection;
     private readonly Grid session,settings;
-    private readonly StackPanel monitorChecks;
-    private readonly CheckBox full;
-    private readonly TextBox columns,percent,profileName;
+    private readonly StackPanel monitorChecks=new();
+    private readonly CheckBox full=new(){Content="Usar toda la pantalla"};
+    private readonly TextBox columns=new(),percent=new(),profileName=new();
     private readonly List<CheckBox> screenChecks=new();
     private DateTime lastStateWrite=DateTime.MinValue;
     /// <summary>
@@ -266,7 +267,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private long sequence;
     private string topology="",monitorKey="",profileKey="";
     private IntPtr hwnd;
-    private DateTime started;
+    private DateTime started=DateTime.UtcNow;
     private Button? sessionNav,settingsNav;
     private readonly string[] args;
     /// <summary>
@@ -386,10 +387,10 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// </summary>
     private DateTime sidebarPendingUntil=DateTime.MinValue;
     private bool sidebarRefined;
-    private readonly StackPanel slotInspector;
-    private readonly TextBlock slotHeading;
-    private readonly TextBox slotNumber,slotX,slotY,slotW,slotH;
-    private readonly CheckBox slotLock;
+    private readonly StackPanel slotInspector=new();
+    private readonly TextBlock slotHeading=new();
+    private readonly TextBox slotNumber=new(){Width=70},slotX=new(){Width=90},slotY=new(){Width=90},slotW=new(){Width=90},slotH=new(){Width=90};
+    private readonly CheckBox slotLock=new(){Content="Mantener la proporción de la mesa"};
     private readonly Grid soundPanel;
     private Button? soundNav;
     private readonly WrapPanel soundPads;
@@ -468,23 +469,23 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private Window? studyToast;
     private System.Windows.Threading.DispatcherTimer? studyToastTimer;
     private readonly List<Window> studyNotes=new();
-    private readonly StackPanel subprofileRows;
-    private readonly TextBox subName,subMin,subMax;
-    private readonly CheckBox subAuto;
-    private readonly ComboBox subFixed,subParentChoice;
-    private readonly TextBlock subStatus,distributionVariant;
+    private readonly StackPanel subprofileRows=new();
+    private readonly TextBox subName=new(),subMin=new(),subMax=new();
+    private readonly CheckBox subAuto=new();
+    private readonly ComboBox subFixed=new(),subParentChoice=new();
+    private readonly TextBlock subStatus=new(),distributionVariant=new();
     private Border? subDesignCard,subSaveCard;
     private Button? subCreateButton;
     private bool subDesignReady,returnToSubprofileAfterMainSave;
     private string subKey="";
     private bool subSync;
-    private readonly TextBlock subGuideParent,subGuideDesign,subFeedback;
-    private readonly StackPanel subEditorGuide;
+    private readonly TextBlock subGuideParent=new(),subGuideDesign=new(),subFeedback=new();
+    private readonly StackPanel subEditorGuide=new();
     private Button? subSaveButton;
     private bool editingSubprofile,pendingSubprofileSave,activateSavedProfile;
     private Button? mainLayoutSave;
-    private readonly CheckBox lockTableSizes;
-    private readonly RadioButton keepPositions,reorderPositions;
+    private readonly CheckBox lockTableSizes=new(){Content="Bloquear el tamaño de las mesas acomodadas"};
+    private readonly RadioButton keepPositions=new(){Content="Conservar lugares",GroupName="positions"},reorderPositions=new(){Content="Reacomodar según el perfil",GroupName="positions"};
     private readonly TextBox captureFolder;
     private bool capturingTable;
     private DateTime feedbackUntil;
