@@ -364,15 +364,15 @@ public sealed partial class OrbitaWindow:Window
   ShowOverlayGallery();
   UpdateLayout();
   Check(overlayGalleryPanel.Visibility==Visibility.Visible&&session.Visibility==Visibility.Collapsed,"gallery opens in original app");
-  CaptureWindow(this,"orbita-overlays-gallery",(int)ActualWidth,(int)ActualHeight);
+  RenderToPng(this,"orbita-overlays-gallery",(int)ActualWidth,(int)ActualHeight);
   var preview=CreateOverlayPreview(OverlayDesigns[1]);
   preview.Show();preview.UpdateLayout();
-  CaptureWindow(preview,"orbita-overlays-preview",(int)preview.ActualWidth,(int)preview.ActualHeight);
+  RenderToPng(preview,"orbita-overlays-preview",(int)preview.ActualWidth,(int)preview.ActualHeight);
   preview.Close();
   // Narrowing the window and compacting the sidebar exercises the single-column layout before the
   // compact capture.
   Width=1050;SetSidebarCompact(true);UpdateLayout();
-  CaptureWindow(this,"orbita-overlays-compact",(int)ActualWidth,(int)ActualHeight);
+  RenderToPng(this,"orbita-overlays-compact",(int)ActualWidth,(int)ActualHeight);
   ShowStudyPanel();
   Check(overlayGalleryPanel.Visibility==Visibility.Collapsed,"study navigation hides gallery");
   // Leaving the gallery through both study and tables navigation must collapse it.

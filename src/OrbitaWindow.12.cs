@@ -238,12 +238,12 @@ public sealed partial class OrbitaWindow : Window
         // This cast chain depends on the card layout from BuildCards: the body StackPanel's first
         // child is the meta DockPanel, whose second child is the flags TextBlock.
         var flags = (TextBlock)((DockPanel)((StackPanel)p.Card.Child).Children[0]).Children[1];
-        flags.Text = string.Join(" · ", (string[])[
+        flags.Text = string.Join(" · ", ((string[])[
             p.Table.Selected ? "Seleccionada" : "Sin seleccionar",
             p.Table.Pinned ? "Fija" : "",
             p.Table.Featured ? "Destacada" : "",
             p.Table.Handle == obsShown && (obs?.Connected ?? false) ? "● Mesa en vivo" : ""
-        ].Where(x => x.Length > 0).Select(OrbitaLanguage.T));
+        ]).Where(x => x.Length > 0).Select(OrbitaLanguage.T));
     }
 
     void LayoutCards()

@@ -52,23 +52,23 @@ public sealed partial class OrbitaWindow : Window
       RegisterSoundHotkeys();Check(soundBook.Clips.All(c=>soundHotkeys.Values.Contains(c.Id)||soundKeyIssues.ContainsKey(c.Id)),"each shortcut is registered or explicitly reports a conflict");
       ShowSoundboard();
       soundSearch.Text="cronica";Check(soundPads.Children.Count==1,"search ignores accent and case");soundSearch.Clear();Check(soundPads.Children.Count==57,"all 57 pads visible after clearing search");
-      Check(!Descendants(soundPads).OfType<Button>().Any(b=>b.Content as string=="Origen ↗"),"source buttons removed");
+      Check(!VisualDescendants(soundPads).OfType<Button>().Any(b=>b.Content as string=="Origen ↗"),"source buttons removed");
       // Verify the real accessible command, including modal opening before saving.
       bool edited=false;var timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(100)};
       // The edit dialog is modal, so the click below blocks until it closes. This timer tick runs
       // inside that dialog's loop, fills the first text box, combo box and slider, presses
       // Guardar, and always closes the dialog so the click can return.
-      timer.Tick+=(_,_)=>{timer.Stop();var dialog=Application.Current.Windows.OfType<Window>().FirstOrDefault(w=>w.Owner==this&&w.Title=="Editar sonido");if(dialog is null)return;try{var controls=Descendants(dialog).ToArray();controls.OfType<TextBox>().First().Text="Sonido editado desde el botón";controls.OfType<ComboBox>().First().SelectedIndex=2;controls.OfType<Slider>().First().Value=42;controls.OfType<Button>().First(e=>e.Content as string=="Guardar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));edited=true;}finally{if(dialog.IsVisible)dialog.Close();}};timer.Start();
-      Descendants(soundPads).OfType<Button>().First(b=>b.Content as string=="Editar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));timer.Stop();Check(edited&&soundBook.Clips[0].Name=="Sonido editado desde el botón"&&soundBook.Clips[0].Volume==.42&&soundLibrary.Load().Clips[0].Name==soundBook.Clips[0].Name,"real Edit button opens modal and Save persists form changes");
+      timer.Tick+=(_,_)=>{timer.Stop();var dialog=Application.Current.Windows.OfType<Window>().FirstOrDefault(w=>w.Owner==this&&w.Title=="Editar sonido");if(dialog is null)return;try{var controls=VisualDescendants(dialog).ToArray();controls.OfType<TextBox>().First().Text="Sonido editado desde el botón";controls.OfType<ComboBox>().First().SelectedIndex=2;controls.OfType<Slider>().First().Value=42;controls.OfType<Button>().First(e=>e.Content as string=="Guardar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));edited=true;}finally{if(dialog.IsVisible)dialog.Close();}};timer.Start();
+      VisualDescendants(soundPads).OfType<Button>().First(b=>b.Content as string=="Editar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));timer.Stop();Check(edited&&soundBook.Clips[0].Name=="Sonido editado desde el botón"&&soundBook.Clips[0].Volume==.42&&soundLibrary.Load().Clips[0].Name==soundBook.Clips[0].Name,"real Edit button opens modal and Save persists form changes");
       soundBook.Clips[0].Name=originalName;soundBook.Clips[0].Volume=1;soundBook.Clips[0].Color=SoundLibrary.Colors[0];SaveSoundBook();RenderSoundPads();
       // The shortcut is copied before the move so that any change to it made by reordering can be
       // detected.
       var originalOrder=soundBook.Clips.Select(c=>c.Id).ToArray();var last=soundBook.Clips.Last();var originalShortcut=last.Shortcut.Copy();soundOrdering=true;RenderSoundPads();
-      Descendants(soundPads.Children[^1]).OfType<Button>().First(b=>b.Content as string=="«").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+      VisualDescendants(soundPads.Children[^1]).OfType<Button>().First(b=>b.Content as string=="«").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
       Check(soundBook.Clips[0].Id==last.Id&&soundLibrary.Load().Clips[0].Id==last.Id&&last.Shortcut.Key==originalShortcut.Key&&last.Shortcut.Modifiers==originalShortcut.Modifiers,"move-to-first control persists order and preserves shortcut identity");
       // The search leaves a single pad, so the first « belongs to "Crónica TV". It must move to
       // index 0 of the full list, not of the filtered view.
-      soundSearch.Text="cronica";var search=soundBook.Clips.Single(c=>c.Name=="Crónica TV");Descendants(soundPads).OfType<Button>().First(b=>b.Content as string=="«").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));Check(soundBook.Clips[0].Id==search.Id,"reordering from search uses the complete library");soundSearch.Clear();
+      soundSearch.Text="cronica";var search=soundBook.Clips.Single(c=>c.Name=="Crónica TV");VisualDescendants(soundPads).OfType<Button>().First(b=>b.Content as string=="«").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));Check(soundBook.Clips[0].Id==search.Id,"reordering from search uses the complete library");soundSearch.Clear();
       // Moving each original id to position 0 in reverse order rebuilds the original sequence
       // exactly.
       foreach(var id in originalOrder.Reverse()) MoveSound(soundBook.Clips.Single(c=>c.Id==id),0);Check(soundBook.Clips.Select(c=>c.Id).SequenceEqual(originalOrder),"all order positions restore without duplicates or lost sounds");soundOrdering=false;RenderSoundPads();

@@ -1,4 +1,5 @@
 using System; using System.Collections.Generic; using System.Linq; using System.Threading.Tasks; using System.Diagnostics; using System.IO; using System.Text.Json; using System.Windows; using System.Windows.Controls; using System.Windows.Media; using WinForms=System.Windows.Forms; using System.Windows.Media.Animation; using System.Windows.Documents; using System.Globalization; using System.Timers; using System.Text; using System.Text.RegularExpressions; using System.Net.WebSockets; using System.Security.Cryptography; using Microsoft.Win32; using System.IO.Compression;
+using Table=Orbita.Table;
 public sealed partial class OrbitaWindow : Window
 {
     private static readonly System.Globalization.CultureInfo HandCulture=System.Globalization.CultureInfo.GetCultureInfo("es-AR");

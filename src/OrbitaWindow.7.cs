@@ -232,7 +232,8 @@ public sealed partial class OrbitaWindow : Window
         RenderBalanceRows();DrawBalanceChart();
         DrawUsageChart();
         TranslatePresentation(true);
-        foreach(WinForms.ToolStripItem item in tray.ContextMenuStrip.Items)
+        // A verification window has a tray icon without a menu.
+        if(tray.ContextMenuStrip!=null)foreach(WinForms.ToolStripItem item in tray.ContextMenuStrip.Items)
         {
             // The first run stores the original text in Tag, so later switches translate from that
             // source text and not from an already translated label.

@@ -51,7 +51,7 @@ public sealed partial class OrbitaWindow : Window
     void VerifyLanguageUI()
     {
         OrbitaLanguage.Set("en");
-        ShowPage(isSettings: false);
+        ShowPage(false);
         UpdateLayout();
         TranslatePresentation(force: true);
         ShowSessionPanel();
@@ -62,7 +62,7 @@ public sealed partial class OrbitaWindow : Window
         ShowLobbyPanel(); UpdateLayout(); TranslatePresentation(force: true);
         lobbySections.SelectedIndex = 1; UpdateLayout(); TranslatePresentation(force: true);
         ShowStudyPanel(); UpdateLayout(); TranslatePresentation(force: true);
-        ShowPage(isSettings: true);
+        ShowPage(true);
         foreach (TabItem item in settingsTabs.Items) { settingsTabs.SelectedItem = item; UpdateLayout(); TranslatePresentation(force: true); }
         System.IO.File.WriteAllLines(System.IO.Path.Combine(root, "orbita-language-audit.txt"), missingTranslations.OrderBy(x => x));
         // The room filters must still hold the Spanish "Todas" after translation, since that item

@@ -28,7 +28,7 @@ public sealed partial class OrbitaWindow
     {
         soundLibrary = new SoundLibrary(System.IO.Path.Combine(root, "Sonidos"));
         try { soundBook = soundLibrary.Load(); }
-        catch (Exception ex) { soundReadFailed = true; soundMessage.Text = "No se pudo cargar la biblioteca. Se conserva el archivo original. " + ex.Message; }
+        catch (Exception ex) { soundReadFailed = true; soundBook = new SoundBook(); soundMessage.Text = "No se pudo cargar la biblioteca. Se conserva el archivo original. " + ex.Message; }
         soundNav = NavBtn("sounds", "Sonidos", ShowSoundboard); soundNav.Background = Brushes.Transparent; soundNav.ToolTip = "Sonidos para la transmisión";
         // Puts the Sonidos tab right after streamMomentsNav, which must already be in nav.
         nav.Children.Insert(nav.Children.IndexOf(streamMomentsNav) + 1, soundNav);

@@ -30,11 +30,12 @@ public sealed partial class OrbitaWindow : Window
         sp.Children.Add(Text("Rendimiento", 16, "#EAE2FA", true));
         CheckBox live = new() { Content = "Mostrar miniaturas en vivo en Mis mesas", IsChecked = performanceOptions.LivePreviews, Foreground = B("#EDEAF5"), Margin = new Thickness(0, 12, 0, 10) };
         CheckBox pause = new() { Content = "Pausar miniaturas cuando Órbita está en segundo plano", IsChecked = performanceOptions.PauseInBackground, Foreground = B("#EDEAF5"), Margin = new Thickness(0, 0, 0, 10) };
-        // These handlers only change the in-memory options.
-        live.Checked += (_, _) => performanceOptions.LivePreviews = true;
-        live.Unchecked += (_, _) => performanceOptions.LivePreviews = false;
-        pause.Checked += (_, _) => performanceOptions.PauseInBackground = true;
-        pause.Unchecked += (_, _) => performanceOptions.PauseInBackground = false;
+        // Each change is saved and applied to the previews at once, as the note below says.
+        PerformanceToggles toggles = new() { window = this, live = live, pause = pause };
+        live.Checked += (_, _) => toggles.Save();
+        live.Unchecked += (_, _) => toggles.Save();
+        pause.Checked += (_, _) => toggles.Save();
+        pause.Unchecked += (_, _) => toggles.Save();
         sp.Children.Add(live);
         sp.Children.Add(pause);
         sp.Children.Add(new TextBlock { Text = "Los cambios se guardan automáticamente. Al pausar o desactivar las miniaturas se reduce el trabajo gráfico de Órbita; el acomodo de mesas, la botonera y la captura de OBS/Streamlabs continúan funcionando.", TextWrapping = TextWrapping.Wrap, Foreground = B("#A99DB7") });
@@ -243,25 +244,25 @@ public sealed partial class OrbitaWindow : Window
         UpdateLayout();
         c(subprofileRows.Children.Count == 2, "subprofile cards with saved design previews");
         c(subCreateButton.IsEnabled, "creation enabled only with parent");
-        Shot("orbita-subprofiles-clear");
+        CaptureWindow("orbita-subprofiles-clear");
         BeginSubprofileDesign();
         c(editingSubprofile && !mainLayoutSave.IsEnabled, "subprofile editor cannot overwrite main profile");
         // Dropping one of 8 slots is what makes the guide text expect "7 lugares".
         draftSlots.RemoveAt(7);
         FinishSubprofileDesign();
         c(subSaveCard.Visibility == Visibility.Visible && subGuideDesign.Text.Contains("7 lugares"), "design returns to count and name step with draft intact");
-        Shot("orbita-subprofiles-step3");
+        CaptureWindow("orbita-subprofiles-step3");
         CancelSubprofileDesign();
         c(!editingSubprofile && draftSlots.Count == 8, "cancel restores parent design");
         OpenSettingsStep(2);
         UpdateExperience();
-        Shot("orbita-profiles-management");
+        CaptureWindow("orbita-profiles-management");
         Width = 1050;
         UpdateLayout();
-        Shot("orbita-profiles-compact");
+        CaptureWindow("orbita-profiles-compact");
         OpenSettingsStep(3);
         UpdateLayout();
-        Shot("orbita-subprofiles-compact");
+        CaptureWindow("orbita-subprofiles-compact");
         Width = 1500;
         StartProfileDeletion("Sesión habitual", "Mesas grandes");
         string p1 = pendingProfileDelete;

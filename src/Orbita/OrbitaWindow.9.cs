@@ -18,11 +18,11 @@ public sealed partial class OrbitaWindow
         ((Panel)pageSubtitle.Parent).Children.Add(workspaceTabs);
         sidebarNav.Children.Clear();
         void Group(string text) { var header = Text(text, 9, "#8C7EAA", true); header.Margin = new Thickness(14, 18, 0, 10); sidebarNav.Children.Add(header); sidebarExpandedOnly.Add(header); }
-        Group("ESPACIO DE TRABAJO"); atx("home","🏠","Inicio", ShowHomeWorkspace);
-        atx("tables","🃏","Mesas", () => ShowPage(false)); atx("stream","📡","Streaming", ShowStreamingWorkspace);
-        atx("grid","🏆","Torneos", ShowTournamentGrid); atx("media","📷","Capturas y videos", ShowStudyPanel);
-        atx("stats","📊","Estadísticas", ShowTournamentHistory); atx("sounds","🔊","Sonidos", ShowSoundboard);
-        Group("PERSONALIZACIÓN"); atx("settings","⚙","Preferencias", () => ShowPage(true));
+        Group("ESPACIO DE TRABAJO"); AddWorkspaceNavButton("home","🏠","Inicio", ShowHomeWorkspace);
+        AddWorkspaceNavButton("tables","🃏","Mesas", () => ShowPage(false)); AddWorkspaceNavButton("stream","📡","Streaming", ShowStreamingWorkspace);
+        AddWorkspaceNavButton("grid","🏆","Torneos", ShowTournamentGrid); AddWorkspaceNavButton("media","📷","Capturas y videos", ShowStudyPanel);
+        AddWorkspaceNavButton("stats","📊","Estadísticas", ShowTournamentHistory); AddWorkspaceNavButton("sounds","🔊","Sonidos", ShowSoundboard);
+        Group("PERSONALIZACIÓN"); AddWorkspaceNavButton("settings","⚙","Preferencias", () => ShowPage(true));
         // The help entry is detached from its current panel first, since a WPF element can have
         // only one parent and adding it to the sidebar would otherwise throw.
         if (manualNav.Parent is Panel manualOwner) manualOwner.Children.Remove(manualNav);

@@ -146,7 +146,7 @@ public sealed partial class OrbitaWindow : Window
         var tabs = handsContent.Children.OfType<TabControl>().Single();
         ScrollViewer scroller = (ScrollViewer)handsPanel.Children[0];
         scroller.ScrollToVerticalOffset(tabs.TranslatePoint(new WPoint(), (UIElement)scroller.Content).Y - 5); UpdateLayout();
-        ((Action<int>)Descendants<Canvas>(handsPanel).First(c => c.Tag is Action<int>).Tag)(currentHands.Count); UpdateLayout();
+        ((Action<int>)FindVisualChildren<Canvas>(handsPanel).First(c => c.Tag is Action<int>).Tag)(currentHands.Count); UpdateLayout();
         Snapshot("hands-right-axis-hover-preview.png");
         var positionTab = (StackPanel)((TabItem)tabs.Items[0]).Content;
         // The last Border in the first child of the position tab is the generated totals table.

@@ -60,9 +60,9 @@ public sealed partial class OrbitaWindow : Window
     private readonly StackPanel layoutHealthRows,profileOverview;
     private Border? layoutHealthBox;
     private string layoutHealthKey="",profileOverviewKey="";
-    private readonly StackPanel sessionCountRows;
-    private readonly TextBlock sessionCountSummary;
-    private readonly Border sessionCountBox;
+    private readonly StackPanel sessionCountRows=new();
+    private readonly TextBlock sessionCountSummary=new();
+    private readonly Border sessionCountBox=new();
     private string sessionCountKey="";
     private Window? floatingProfiles;
     private readonly StackPanel floatingProfileRows,floatingSubRows;
@@ -138,7 +138,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// </summary>
     private DateTime nextHeroRead=DateTime.MinValue;private TextBlock? heroFeedback;
     private readonly TextBlock profileSaveFeedback;
-    private string? pendingProfileSave,pendingProfileName;
+    private string? pendingProfileSave="",pendingProfileName="";
     private readonly Canvas layoutCanvas;
     private readonly CheckBox graphicEnabled;
     private readonly List<LayoutSlot> draftSlots=new();
@@ -181,15 +181,15 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// Ordinal comparison, so keys that differ only in case are tracked as separate entries.
     /// </summary>
     private readonly HashSet<string> missingTranslations=new(StringComparer.Ordinal);
-    private readonly ComboBox languageChoice;
+    private readonly ComboBox languageChoice=new(){MinWidth=220,HorizontalAlignment=HorizontalAlignment.Left};
     private DateTime nextIdleTranslation;
     private string lastPresentationLanguage="";
     private Button? manualNav;
-    private readonly TextBlock pageTitle,pageSubtitle,pageEyebrow;
-    private readonly TextBlock detectedMetric,selectedMetric,roomsMetric;
-    private readonly ComboBox quickProfiles;
-    private readonly TextBlock profilePlaceholder;
-    private readonly Grid emptyState;
+    private readonly TextBlock pageTitle=new(),pageSubtitle=new(),pageEyebrow=new();
+    private readonly TextBlock detectedMetric=new(),selectedMetric=new(),roomsMetric=new();
+    private readonly ComboBox quickProfiles=new();
+    private readonly TextBlock profilePlaceholder=new();
+    private readonly Grid emptyState=new();
     private TabControl? settingsTabs;
     private Rectangle? obsLiveRect;
     private Window? obsLiveFrame;
@@ -232,22 +232,22 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private TextBlock? potStatus;
     private Button? subStartButton;
     private readonly TextBlock subIntroParent;
-    private string? pendingProfileDelete,deletingProfile,deletingSubprofile;
-    private readonly string root,channel;
+    private string? pendingProfileDelete="",deletingProfile="",deletingSubprofile="";
+    private readonly string root=AppDir,channel;
     private readonly Process engine;
-    private readonly System.Windows.Threading.DispatcherTimer timer;
+    private readonly System.Windows.Threading.DispatcherTimer timer=new(){Interval=TimeSpan.FromSeconds(1)};
     private readonly Forms.NotifyIcon tray;
     private readonly List<Preview> previews=new();
-    private readonly WrapPanel cards;
-    private readonly ScrollViewer scroll;
-    private readonly TextBlock counter,status,empty,screenSummary;
-    private readonly CheckBox automatic;
-    private readonly ComboBox monitor,profiles;
-    private readonly CheckBox clickProtection;
-    private readonly Grid session,settings;
-    private readonly StackPanel monitorChecks;
-    private readonly CheckBox full;
-    private readonly TextBox columns,percent,profileName;
+    private readonly WrapPanel cards=new();
+    private readonly ScrollViewer scroll=new();
+    private readonly TextBlock counter=new(),status=new(),empty=new(),screenSummary=new();
+    private readonly CheckBox automatic=new();
+    private readonly ComboBox monitor=new(),profiles=new();
+    private readonly CheckBox clickProtection=new(){Content="Proteger de clics accidentales las mesas recién movidas",Margin=new Thickness(0,0,0,10)};
+    private readonly Grid session=new(),settings=new();
+    private readonly StackPanel monitorChecks=new();
+    private readonly CheckBox full=new(){Content="Usar también el espacio de la barra de tareas"};
+    private readonly TextBox columns=new(),percent=new(),profileName=new();
     private readonly List<CheckBox> screenChecks=new();
     private DateTime lastStateWrite=DateTime.MinValue;
     /// <summary>
@@ -292,10 +292,10 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
 <Style TargetType="ScrollBar"><Setter Property="Width" Value="10"/><Setter Property="Background" Value="Transparent"/><Setter Property="Template"><Setter.Value><ControlTemplate TargetType="ScrollBar"><Grid Background="Transparent"><Track x:Name="PART_Track" Orientation="{TemplateBinding Orientation}" Minimum="{TemplateBinding Minimum}" Maximum="{TemplateBinding Maximum}" Value="{TemplateBinding Value}" ViewportSize="{TemplateBinding ViewportSize}" IsDirectionReversed="True"><Track.DecreaseRepeatButton><RepeatButton Command="ScrollBar.PageUpCommand" Focusable="False"><RepeatButton.Template><ControlTemplate TargetType="RepeatButton"><Border Background="Transparent"/></ControlTemplate></RepeatButton.Template></RepeatButton></Track.DecreaseRepeatButton><Track.Thumb><Thumb><Thumb.Template><ControlTemplate TargetType="Thumb"><Border CornerRadius="4" Margin="2,0" Background="#584566"/></ControlTemplate></Thumb.Template></Thumb></Track.Thumb><Track.IncreaseRepeatButton><RepeatButton Command="ScrollBar.PageDownCommand" Focusable="False"><RepeatButton.Template><ControlTemplate TargetType="RepeatButton"><Border Background="Transparent"/></ControlTemplate></RepeatButton.Template></RepeatButton></Track.IncreaseRepeatButton></Track></Grid></ControlTemplate></Setter.Value></Setter></Style>
 </ResourceDictionary>
 """;
-    private readonly StackPanel reminderRows;
-    private readonly TextBox reminderMinutes,reminderNote;
-    private readonly TextBlock reminderVoiceStatus;
-    private readonly System.Windows.Threading.DispatcherTimer reminderClock;
+    private readonly StackPanel reminderRows=new();
+    private readonly TextBox reminderMinutes=new(){Width=140},reminderNote=new(){Width=360};
+    private readonly TextBlock reminderVoiceStatus=new(){TextWrapping=TextWrapping.Wrap,Foreground=B("#B7A7CC"),Margin=new Thickness(0,4,0,10)};
+    private readonly System.Windows.Threading.DispatcherTimer reminderClock=new(){Interval=TimeSpan.FromSeconds(1)};
     private List<OrbitaReminder> reminders=new();
     private bool remindersReadable=true,voiceBusy,remindersClosing;
     private Process? reminderVoiceProcess;
@@ -307,25 +307,25 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// </summary>
     private readonly CancellationTokenSource replayClosing=new();
     private readonly TextBlock replayMessage;
-    private readonly ComboBox balanceSession,balanceRoom,balanceCurrency,chartRoom,chartCurrency,balanceChartMode;
-    private readonly TextBox balanceInitial,balanceFinal;
-    private readonly DatePicker balanceFrom,balanceTo;
-    private readonly StackPanel balanceRows;
-    private readonly TextBlock balanceChartSummary,balanceHint,balanceReadout;
-    private readonly Canvas balanceChart;
+    private readonly ComboBox balanceSession=new(){MinWidth=320},balanceRoom=new(){MinWidth=160},balanceCurrency=new(){MinWidth=110},chartRoom=new(){MinWidth=160},chartCurrency=new(){MinWidth=110},balanceChartMode=new(){MinWidth=240};
+    private readonly TextBox balanceInitial=new(){Width=160},balanceFinal=new(){Width=160};
+    private readonly DatePicker balanceFrom=new(),balanceTo=new();
+    private readonly StackPanel balanceRows=new();
+    private readonly TextBlock balanceChartSummary=new(),balanceHint=new(),balanceReadout=new(){Foreground=B("#B7A7CC"),FontSize=12,TextWrapping=TextWrapping.Wrap};
+    private readonly Canvas balanceChart=new(){Height=240,Background=System.Windows.Media.Brushes.Transparent,ClipToBounds=true};
     private bool balanceSync;
     private string balanceSessionsKey="";
-    private readonly Grid sessionPanel;
+    private readonly Grid sessionPanel=new();
     /// <summary>
     /// Started during field initialisation, which runs before the constructor body, so elapsed time
     /// includes construction.
     /// </summary>
     private readonly Stopwatch sessionClock=Stopwatch.StartNew();
     private SessionStore sessionStore;
-    private readonly TextBlock playedLabel,activeLabel,tournamentLabel,expenseLabel,sessionHint,roomsLabel;
-    private readonly StackPanel tournamentRows,expenseRows;
-    private readonly ComboBox expenseCurrency,expenseType,historyChoice;
-    private readonly TextBox expenseAmount,expenseNote;
+    private readonly TextBlock playedLabel=new(),activeLabel=new(),tournamentLabel=new(),expenseLabel=new(),sessionHint=new(),roomsLabel=new();
+    private readonly StackPanel tournamentRows=new(),expenseRows=new();
+    private readonly ComboBox expenseCurrency=new(),expenseType=new(),historyChoice=new();
+    private readonly TextBox expenseAmount=new(),expenseNote=new(){Width=260};
     private Button? panelNav,pauseSession;
     /// <summary>
     /// MinValue means the first save check is already due.
@@ -333,10 +333,10 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private DateTime nextSessionSave=DateTime.MinValue;
     private string sessionViewKey="";
     private bool historyMode,sessionFileReadable=true;
-    private readonly StackPanel operationalReport,usageRows;
-    private readonly TextBlock usageStats,usagePeak,usageReadout;
-    private readonly Canvas usageChart;
-    private readonly ComboBox comfortChoice;
+    private readonly StackPanel operationalReport=new(),usageRows=new();
+    private readonly TextBlock usageStats=new(),usagePeak=new(),usageReadout=new(){Text="Pasá el mouse por el gráfico para ver cada tramo.",Foreground=B("#B7A7CC"),FontSize=12,TextWrapping=TextWrapping.Wrap};
+    private readonly Canvas usageChart=new(){Height=250,Background=System.Windows.Media.Brushes.Transparent,ClipToBounds=true};
+    private readonly ComboBox comfortChoice=new(){MinWidth=180};
     private PlaySession reportSession=new();
     private string comfortSessionId="";
     /// <summary>
@@ -356,8 +356,8 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// MinValue means the first report is due at once.
     /// </summary>
     private System.DateTime nextReport=System.DateTime.MinValue;
-    private readonly TextBox storyTournamentCount;
-    private readonly TextBlock storyDataFeedback;
+    private readonly TextBox storyTournamentCount=new();
+    private readonly TextBlock storyDataFeedback=new(){TextWrapping=TextWrapping.Wrap,Foreground=B("#F0B75E"),Margin=new Thickness(0,0,0,10)};
     /// <summary>
     /// Each table handle maps to the overlay windows placed for it, with their offsets and a kind
     /// label.
@@ -389,11 +389,11 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private readonly TextBlock slotHeading;
     private readonly TextBox slotNumber,slotX,slotY,slotW,slotH;
     private readonly CheckBox slotLock;
-    private readonly Grid soundPanel;
+    private readonly Grid soundPanel=new(){Visibility=Visibility.Collapsed};
     private Button? soundNav;
-    private readonly WrapPanel soundPads;
-    private readonly TextBlock soundMessage;
-    private readonly TextBox soundSearch;
+    private readonly WrapPanel soundPads=new();
+    private readonly TextBlock soundMessage=new(){TextWrapping=TextWrapping.Wrap,Foreground=B("#B7A7CC"),Margin=new Thickness(0,0,0,12)};
+    private readonly TextBox soundSearch=new(){Width=260};
     /// <summary>
     /// Player keys are case-sensitive, unlike the key-issue map below, which ignores case.
     /// </summary>
@@ -404,7 +404,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// </summary>
     private readonly Dictionary<string,string> soundKeyIssues=new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string,TextBlock> soundPlayLabels=new(StringComparer.Ordinal);
-    private readonly System.Windows.Threading.DispatcherTimer soundSaveTimer;
+    private readonly System.Windows.Threading.DispatcherTimer soundSaveTimer=new(){Interval=TimeSpan.FromMilliseconds(600)};
     private SoundLibrary soundLibrary=new();
     private SoundBook soundBook;
     private bool soundReadFailed,soundOrdering;
@@ -482,9 +482,9 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private Button? subSaveButton;
     private bool editingSubprofile,pendingSubprofileSave,activateSavedProfile;
     private Button? mainLayoutSave;
-    private readonly CheckBox lockTableSizes;
-    private readonly RadioButton keepPositions,reorderPositions;
-    private readonly TextBox captureFolder;
+    private readonly CheckBox lockTableSizes=new(){Content="Bloquear el tamaño de las mesas acomodadas",Margin=new Thickness(0,8,0,6)};
+    private readonly RadioButton keepPositions=new(){Content="Mantener el lugar de las mesas abiertas",Margin=new Thickness(0,10,0,6)},reorderPositions=new(){Content="Reacomodar las mesas en los primeros lugares",Margin=new Thickness(0,10,0,6)};
+    private readonly TextBox captureFolder=new(){Width=420};
     private bool capturingTable;
     private DateTime feedbackUntil;
     private ToolbarOptions toolbarOptions=new();
@@ -523,9 +523,9 @@ Finalizaciones tempranas = puesto > 90% del field. Finalizaciones tardías = pue
 Fechas en día/mes/año, según el inicio informado por la sala, sin conversión de zona horaria. Torneos por día usa días con actividad. Rachas máximas: días calendario consecutivos con cobrado mayor, igual o menor a inversión. Un día sin actividad corta la racha. Tickets excluidos.
 
 Gráfico: eje horizontal = fechas calendario; eje vertical = beneficio neto acumulado en la moneda seleccionada. Parte de cero antes del primer día, incorpora cada resultado al día de inicio del torneo y conserva el acumulado en días sin actividad.";
-    private readonly Grid workspacePanel;
-    private readonly StackPanel workspaceBody;
-    private readonly WrapPanel workspaceTabs;
+    private readonly Grid workspacePanel=new(){Visibility=Visibility.Collapsed};
+    private readonly StackPanel workspaceBody=new();
+    private readonly WrapPanel workspaceTabs=new(){Margin=new Thickness(0,0,0,4)};
     private readonly Dictionary<string,Button> workspaceNav=new();
     private string workspacePage="";
     private string workspaceNavKey="";
