@@ -83,7 +83,7 @@ public sealed partial class OrbitaWindow : Window
   if(historyMode)return;
   UpdateSessionCountDetails();
   if(DateTime.UtcNow>=nextReport){nextReport=DateTime.UtcNow.AddSeconds(1);RenderOperationalReport(s);}
-  playedLabel.Text=TimeSpan.FromSeconds(SessionSeconds).ToString(@"hh\:mm\:ss");activeLabel.Text=state.Tables.Count(CountsAsPlayed).ToString();roomsLabel.Text=string.Join(" · ",state.Tables.Where(CountsAsPlayed).GroupBy(x=>x.Room).Select(x=>$"{x.Key}: {x.Count()}"));
+  playedLabel.Text=UsageDuration(SessionSeconds);activeLabel.Text=state.Tables.Count(CountsAsPlayed).ToString();roomsLabel.Text=string.Join(" · ",state.Tables.Where(CountsAsPlayed).GroupBy(x=>x.Room).Select(x=>$"{x.Key}: {x.Count()}"));
   tournamentLabel.Text=(s?.Tournaments.Count??0).ToString();expenseLabel.Text=s==null||s.Expenses.Count==0?"0":SessionRules.Totals(s.Expenses);
   pauseSession.Content=sessionClock.IsRunning?"Pausar":"Reanudar";pauseSession.IsEnabled=s!=null;
   int untitled=state.Tables.Count(x=>SessionRules.Tournament(x)==null);
@@ -96,7 +96,7 @@ public sealed partial class OrbitaWindow : Window
  {
   sessionCountBox.Visibility=Visibility.Collapsed;
   RefreshBalanceSessions(entry);
-  playedLabel.Text=TimeSpan.FromSeconds(entry.PlayedSeconds).ToString(@"hh\:mm\:ss");activeLabel.Text=entry.PeakTables+" (máximo)";roomsLabel.Text=$"{entry.Started:dd/MM/yyyy HH:mm} → {entry.Ended:HH:mm}";
+  playedLabel.Text=UsageDuration(entry.PlayedSeconds);activeLabel.Text=entry.PeakTables+" (máximo)";roomsLabel.Text=$"{entry.Started:dd/MM/yyyy HH:mm} → {entry.Ended:HH:mm}";
   tournamentLabel.Text=entry.Tournaments.Count.ToString();expenseLabel.Text=entry.Expenses.Count==0?"0":SessionRules.Totals(entry.Expenses);
   sessionHint.Text="Sesión finalizada · los gastos corresponden a carga manual.";RenderRows(entry);RenderOperationalReport(entry);
  }

@@ -222,7 +222,7 @@ public sealed partial class OrbitaWindow : W.Window
     {
         // If the file failed to load, saving is refused entirely, so the unreadable original is
         // never overwritten with a partial list.
-        if (!remindersReadable) return false;
+        if (!remindersReadable) { CaptureFeedback("No se puede guardar porque el archivo de recordatorios no se pudo leer."); return false; }
         var temporary = ReminderPath + ".tmp";
         // Writing to a temporary file and then moving it over the target means a failed write
         // leaves the previous reminders file intact.

@@ -119,10 +119,9 @@ public sealed partial class OrbitaWindow : Window
 
         public override string ToString()
         {
-            // The hh format only shows the hours part of the TimeSpan, so 90000 played seconds (25
-            // hours) displays as 01:00:00.
+            // Whole hours, so 90000 played seconds (25 hours) shows as 25:00:00.
             return $"{Session.Started:dd/MM/yyyy HH:mm}"
-                   + $" · {TimeSpan.FromSeconds(Session.PlayedSeconds):hh\\:mm\\:ss}"
+                   + $" · {UsageDuration(Session.PlayedSeconds)}"
                    + $" · {Session.Tournaments.Count} torneos";
         }
     }

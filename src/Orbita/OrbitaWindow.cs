@@ -254,7 +254,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// -1 cannot equal any real file length, so the first comparison always sees a change.
     /// </summary>
     private long lastStateLength=-1;
-    private string? activeProfile;
+    private string? activeProfile="";
     private bool startupProfileSynced;
     /// <summary>
     /// -1 cannot match a real revision number, so the first revision read is always treated as new.
