@@ -30,11 +30,12 @@ public sealed partial class OrbitaWindow : Window
         sp.Children.Add(Text("Rendimiento", 16, "#EAE2FA", true));
         CheckBox live = new() { Content = "Mostrar miniaturas en vivo en Mis mesas", IsChecked = performanceOptions.LivePreviews, Foreground = B("#EDEAF5"), Margin = new Thickness(0, 12, 0, 10) };
         CheckBox pause = new() { Content = "Pausar miniaturas cuando Órbita está en segundo plano", IsChecked = performanceOptions.PauseInBackground, Foreground = B("#EDEAF5"), Margin = new Thickness(0, 0, 0, 10) };
-        // These handlers only change the in-memory options.
-        live.Checked += (_, _) => performanceOptions.LivePreviews = true;
-        live.Unchecked += (_, _) => performanceOptions.LivePreviews = false;
-        pause.Checked += (_, _) => performanceOptions.PauseInBackground = true;
-        pause.Unchecked += (_, _) => performanceOptions.PauseInBackground = false;
+        // Each change is saved and applied to the previews at once, as the note below says.
+        PerformanceToggles toggles = new() { window = this, live = live, pause = pause };
+        live.Checked += (_, _) => toggles.Save();
+        live.Unchecked += (_, _) => toggles.Save();
+        pause.Checked += (_, _) => toggles.Save();
+        pause.Unchecked += (_, _) => toggles.Save();
         sp.Children.Add(live);
         sp.Children.Add(pause);
         sp.Children.Add(new TextBlock { Text = "Los cambios se guardan automáticamente. Al pausar o desactivar las miniaturas se reduce el trabajo gráfico de Órbita; el acomodo de mesas, la botonera y la captura de OBS/Streamlabs continúan funcionando.", TextWrapping = TextWrapping.Wrap, Foreground = B("#A99DB7") });
