@@ -34,9 +34,9 @@ public sealed partial class OrbitaWindow {
   Window windowA=new Window{Title="Toolbar owned fixture",Width=900,Height=650,ShowActivated=false,ShowInTaskbar=false}; Window windowB=new Window{Title="Toolbar reopened fixture",Width=1100,Height=750,ShowActivated=false,ShowInTaskbar=false};
   try{
    // Exhaustively measure every selected-subset/size combination through the real bar template.
-   for(int mask=0;mask<32;mask++) foreach(bool large in new[]{false,true}){
-    // Bit i of mask selects ToolbarOptions.Actions[i], so 0..31 covers every subset of five
-    // actions. With the two sizes that gives 64 layouts. An empty mask is measured too.
+   for(int mask=0;mask<64;mask++) foreach(bool large in new[]{false,true}){
+    // Bit i of mask selects ToolbarOptions.Actions[i], so 0..63 covers every subset of the six
+    // actions. With the two sizes that gives 128 layouts. An empty mask is measured too.
     toolbarOptions.Buttons=ToolbarOptions.Actions.Where((_,i)=>(mask&(1<<i))!=0).ToArray();
     var probe=new CaptureBadge{Table=new Table(),Compact=large};
     var strip=BuildTableActionStrip(probe); double width=toolbarOptions.Width(large);
@@ -100,7 +100,7 @@ public sealed partial class OrbitaWindow {
    renderTarget.Render(custom);
    var encoder=new System.Windows.Media.Imaging.PngBitmapEncoder();encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(renderTarget));
    using(var stream=File.Create(Path.Combine(AppContext.BaseDirectory,"toolbar-options-preview.png")))encoder.Save(stream);
-   File.WriteAllText(Path.Combine(AppContext.BaseDirectory,"toolbar-options-validation.txt"),"PASS: 64 button subset/size layouts; selected controls only, readable widths; hidden-all recovery; two-button native bar shrinks to 208 DIP; real disk reload retains selected controls and relative placement across new native handles and table sizes; per-room saved position and reset to center. Owned fixtures only.");
+   File.WriteAllText(Path.Combine(AppContext.BaseDirectory,"toolbar-options-validation.txt"),"PASS: 128 button subset/size layouts; selected controls only, readable widths; hidden-all recovery; two-button native bar shrinks to 208 DIP; real disk reload retains selected controls and relative placement across new native handles and table sizes; per-room saved position and reset to center. Owned fixtures only.");
   } finally {
     // The badges are snapshotted with ToArray before closing, because closing a badge may change
     // captureButtons during enumeration.

@@ -57,7 +57,7 @@ public sealed partial class OrbitaWindow : Window
             // The real connection is replaced by the mock, so the mosaic steps below send nothing
             // to OBS.
             foreach(var w in fixtures)w.Show();var mock=new MosaicMockConnection();obs=mock;obsOptions.Source="Mesa";
-            state.Tables=fixtures.Select(w=>new Table{Handle=new System.Windows.Interop.WindowInteropHelper(w).Handle.ToInt64(),Title=w.Title,Room="GG"}).ToArray();
+            state.Tables=fixtures.Select(w=>new Orbita.Table{Handle=new System.Windows.Interop.WindowInteropHelper(w).Handle.ToInt64(),Title=w.Title,Room="GG"}).ToArray();
             var profile=new StreamMosaicProfile{Count=3,Columns=1,FocusLayout=true};
             var identities=state.Tables.Select(t=>WindowObsIdentity(new IntPtr(t.Handle))).ToArray();
             var driver=new MosaicDriver(mock);string foreign=mock.Fixture.Foreign();
@@ -79,7 +79,7 @@ public sealed partial class OrbitaWindow : Window
         {
             // The test windows, the connection, the mosaic watches and the table list are reset
             // even if a check throws. This keeps fixtures from leaking into the live state.
-            foreach(var w in fixtures)w.Close();obs=null;mosaicWatches.Clear();state.Tables=Array.Empty<Table>();
+            foreach(var w in fixtures)w.Close();obs=null;mosaicWatches.Clear();state.Tables=Array.Empty<Orbita.Table>();
         }
         SaveStreamSetup(new OriginalStreamSetup{Step=1,Paused=true});
         check(ReadStreamSetup().Step==1&&ReadStreamSetup().Paused,"streaming setup resumes from saved step");

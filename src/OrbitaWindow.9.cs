@@ -272,7 +272,11 @@ public sealed partial class OrbitaWindow : Window
         SetBroadcastStatus("Conectado a " + BroadcastName, obsShown == 0 ? (obs is StreamlabsConnection streamlabs && streamlabs.StudioMode?"Streamlabs conectado · Modo estudio: verificá la mesa en la salida. El borde en vivo queda apagado.":BroadcastName + " conectado · Sin mesa identificada en una fuente activa") : BroadcastName + " conectado · Mesa en vivo: " + state.Tables.First(t => t.Handle == obsShown).Title, "#64D5B7");
         UpdateObsHighlights();
     }
-    async void ShowTableInObs(Table table)
+    /// <summary>
+    /// Mostrar Mesa for a listed table, awaitable by the self-checks; the buttons discard the task.
+    /// </summary>
+    Task ShowObsSelected(long handle) => ShowTableInObs(state.Tables.First(t => t.Handle == handle));
+    async Task ShowTableInObs(Table table)
     {
         if (obsBusy) { CaptureFeedback(BroadcastName + " está procesando una operación. Volvé a intentar."); return; }
         if (obs?.Connected != true || obsOptions.Source.Length == 0)

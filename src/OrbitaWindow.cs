@@ -24,6 +24,7 @@ public sealed partial class OrbitaWindow : Window
         var report = Path.Combine(AppContext.BaseDirectory, "coin-capture-validation.txt");
         File.WriteAllText(report, "");
         void Verify(bool condition, string text) { if (!condition) throw new Exception(text); File.AppendAllText(report, "PASS " + text + Environment.NewLine); }
+        void ShowObsNow() => new TableActionTest { window = this, report = report }.WaitForTableAction();
         var fixture = Path.Combine(root, "coin-fixture-" + Guid.NewGuid().ToString("N") + ".json");
         var processInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Orbita.exe"), $"--coin-window-fixture \"{fixture}\"") { UseShellExecute = false, CreateNoWindow = true };
         using var process = Process.Start(processInfo);

@@ -147,9 +147,8 @@ public sealed partial class OrbitaWindow : W.Window
         amount.SelectionChanged+=(_,_)=>{int desired=(int)amount.SelectedItem;int kept=0;foreach(var check in checks){check.IsChecked=false;if(check.Tag is int i&&tables[i].Handle==clicked.Handle&&kept<desired){check.IsChecked=true;kept=1;continue;}if(check.Tag is int j&&tables[j].Handle!=clicked.Handle&&kept<desired){check.IsChecked=true;kept++;}}updateChecks();};
         updateChecks();
         show.Click+=async(_,_)=>{try{var chosen=checks.Where(c=>c.IsChecked==true).Select(c=>tables[(int)c.Tag]).ToArray();await ApplyQuickMosaic((int)amount.SelectedItem,chosen);popup.Close();}catch(Exception error){feedback.Text=error.Message;}};
-        // Hands every broadcast mosaic watch back and sends each table's token, returning the
-        // single-table view.
-        back.Click+=(_,_)=>{foreach(var c in mosaicWatches)if(c.Provider==BroadcastName){c.ExternalOwner=false;Send("token&"+WebUtility.UrlEncode(HeadlessId(c.Handle)));}popup.Close();};
+        // Returns every showing mosaic to the individual capture, as the mosaic page's button does.
+        back.Click+=(_,_)=>{ReturnFromMosaic();popup.Close();};
         popup.Show();
     }
     async Task ApplyQuickMosaic(int count,Table[] chosen)

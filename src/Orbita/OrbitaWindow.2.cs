@@ -280,6 +280,8 @@ public sealed partial class OrbitaWindow : Window
         // a screenshot next to the executable. It overwrites the saved options and credentials of
         // both providers.
         string report = Path.Combine(AppContext.BaseDirectory, "orbita-streamlabs-validation.txt");
+        // StreamlabsVerification.Run has already started the report; these checks append to it.
+        void Check(bool ok, string label) { if (!ok) throw new Exception(label); File.AppendAllText(report, "PASS " + label + Environment.NewLine); }
         obsRemember.IsChecked = true; obsPassword.Password = "fixture-obs-password"; obsOptions.Source = "Mesa OBS"; SaveObsCredentials();
         broadcastChoice.SelectedItem = "Streamlabs Desktop";
         Check(IsStreamlabs && obsPort.Text == "59650" && obsPassword.Password.Length == 0, "provider selector opens dedicated Streamlabs port and token");

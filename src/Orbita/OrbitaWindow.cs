@@ -22,18 +22,18 @@ using Image = System.Windows.Controls.Image;
 public sealed partial class OrbitaWindow : Window
 {
     private string broadcastProvider;
-    private readonly ComboBox broadcastChoice;
-    private readonly TextBlock broadcastGuide,broadcastSecretLabel;
-    private readonly CheckBox streamlabsModernCapture;
-    private readonly TextBlock streamlabsCaptureHelp;
-    private readonly CheckBox broadcastKeepSize;
-    private readonly WrapPanel broadcastActions;
+    private readonly ComboBox broadcastChoice=new(){MinWidth=260,HorizontalAlignment=HorizontalAlignment.Left,Margin=new(0,8,0,16)};
+    private readonly TextBlock broadcastGuide=new(){TextWrapping=TextWrapping.Wrap},broadcastSecretLabel=new();
+    private readonly CheckBox streamlabsModernCapture=new(){Content="Captura moderna de Windows (excluye la botonera)",Margin=new(0,0,0,8)};
+    private readonly TextBlock streamlabsCaptureHelp=new(){TextWrapping=TextWrapping.Wrap,FontSize=11,Margin=new(0,0,0,14)};
+    private readonly CheckBox broadcastKeepSize=new(){Margin=new(0,0,0,10)};
+    private readonly WrapPanel broadcastActions=new(){Margin=new(0,0,0,16)};
     private bool broadcastLoading;
-    private readonly TextBlock broadcastStateTitle;
-    private readonly Border broadcastStateCard;
+    private readonly TextBlock broadcastStateTitle=new(){FontSize=15,FontWeight=FontWeights.SemiBold};
+    private readonly Border broadcastStateCard=new(){Padding=new(14),CornerRadius=new(12),BorderThickness=new(1),Margin=new(0,12,0,16)};
     private bool broadcastSourcesPending;
     private readonly Dictionary<long,CaptureBadge> captureButtons=new();
-    private readonly Slider tableBarOpacity;private readonly TextBlock tableBarOpacityLabel;
+    private readonly Slider tableBarOpacity=new(){Minimum=20,Maximum=100,Value=100,MaxWidth=420,HorizontalAlignment=HorizontalAlignment.Left};private readonly TextBlock tableBarOpacityLabel=new(){Foreground=B("#A99DB7")};
     /// <summary>
     /// Null means no preview is active. A value overrides the stored opacity while a preview is
     /// shown.
@@ -78,7 +78,7 @@ public sealed partial class OrbitaWindow : Window
     /// </summary>
     private DateTime floatingEnabledUntil;
     private bool floatingWanted;
-    private readonly CheckBox mosaicFocus;
+    private readonly CheckBox mosaicFocus=new(){Content="Principal grande y miniaturas",Margin=new(0,0,0,14)};
     private readonly TextBlock startTitle,startHint,guideTitle,guideHint;
     private Button? startButton;
     private Border? guideBox;
@@ -195,14 +195,14 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private Window? obsLiveFrame;
     private long obsFrameTable;
     private TextBlock? obsLiveLabel;
-    private readonly CheckBox obsRemember;
+    private readonly CheckBox obsRemember=new(){Margin=new(0,0,0,8)};
     private bool obsCredentialSync;
     private ObsConnection? obs;
     private ObsOptions obsOptions;
-    private readonly TextBox obsPort;
-    private readonly PasswordBox obsPassword;
-    private readonly ComboBox obsSource;
-    private readonly TextBlock obsStatus;
+    private readonly TextBox obsPort=new(){Width=160};
+    private readonly PasswordBox obsPassword=new(){Width=320};
+    private readonly ComboBox obsSource=new(){MinWidth=260};
+    private readonly TextBlock obsStatus=new(){TextWrapping=TextWrapping.Wrap};
     private readonly System.Windows.Threading.DispatcherTimer obsTimer = new() { Interval = TimeSpan.FromSeconds(2) };
     private bool obsBusy,obsSync;
     private long obsShown,obsAssigned;
@@ -211,7 +211,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private string obsWindow="";
     private Process? sharedOcr;
     private string sharedOcrScript="";
-    private readonly Grid overlayGalleryPanel;
+    private readonly Grid overlayGalleryPanel=new(){Visibility=Visibility.Collapsed};
     private Button? overlayGalleryNav;
     private bool overlayGalleryBuilt;
     private PerformanceOptions performanceOptions=new();
@@ -413,37 +413,37 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     /// -1 means no undo position is held. The index is only meaningful while soundUndo is non-null.
     /// </summary>
     private int soundUndoIndex=-1;
-    private readonly Grid streamMomentsPanel;
+    private readonly Grid streamMomentsPanel=new(){Visibility=Visibility.Collapsed};
     private Button? streamMomentsNav;
-    private readonly StackPanel momentRows;
-    private readonly ComboBox momentRunChoice;
-    private readonly TextBlock momentMessage;
-    private readonly TextBox momentOffset,momentBefore;
+    private readonly StackPanel momentRows=new();
+    private readonly ComboBox momentRunChoice=new(){MinWidth=260};
+    private readonly TextBlock momentMessage=new(){TextWrapping=TextWrapping.Wrap,Foreground=B("#B9BED0")};
+    private readonly TextBox momentOffset=new(){Width=120},momentBefore=new(){Width=120};
     private StreamMomentBook momentBook=new();
     private bool momentLoadFailed,momentBusy,momentChoiceSync,splitNextMoment;
     private StreamMomentRun? selectedMomentRun;
     private readonly List<MosaicWatch> mosaicWatches=new();
     private readonly Dictionary<string,StreamMosaicSettings> mosaicStores=new(StringComparer.OrdinalIgnoreCase);
-    private readonly Grid mosaicPanel;
+    private readonly Grid mosaicPanel=new(){Visibility=Visibility.Collapsed};
     private Button? mosaicNav;
-    private readonly ComboBox mosaicCount,mosaicColumns;
+    private readonly ComboBox mosaicCount=new(){MinWidth=120},mosaicColumns=new(){MinWidth=120};
     /// <summary>
     /// Fixed at six table pickers, indexed 0 to 5. An index from a count above six would overrun
     /// this array.
     /// </summary>
-    private readonly ComboBox[] mosaicTables=new ComboBox[6];
+    private readonly ComboBox[] mosaicTables=[new(),new(),new(),new(),new(),new()];
     /// <summary>
     /// Parallel to mosaicTables: index i here is the container of picker i.
     /// </summary>
     private readonly Border[] mosaicTableBoxes=new Border[6];
-    private readonly StackPanel mosaicCopy;
-    private readonly WrapPanel mosaicActions;
-    private readonly Canvas mosaicCanvas;
-    private readonly TextBlock mosaicMessage,mosaicSceneLabel;
+    private readonly StackPanel mosaicCopy=new();
+    private readonly WrapPanel mosaicActions=new();
+    private readonly Canvas mosaicCanvas=new();
+    private readonly TextBlock mosaicMessage=new(){TextWrapping=TextWrapping.Wrap},mosaicSceneLabel=new(){FontSize=11,Foreground=B("#A49BB7"),Margin=new(0,4,0,12)};
     /// <summary>
-    /// Four area inputs, indexed 0 to 3.
+    /// Five area inputs, indexed 0 to 4: left, top, width, height and gap.
     /// </summary>
-    private readonly TextBox[] mosaicArea=new TextBox[4];
+    private readonly TextBox[] mosaicArea=[new(){Width=110},new(){Width=110},new(){Width=110},new(){Width=110},new(){Width=110}];
     private bool mosaicLoading,mosaicBusy;
     /// <summary>
     /// Starts as "Auto" until a provider is chosen.
@@ -451,16 +451,16 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private string mosaicUiProvider="Auto";
     private readonly HashSet<string> studySelected=new(StringComparer.Ordinal);
     private Button? studyDeleteSelected;
-    private readonly TextBlock studySelectionCount;
-    private readonly Grid studyPanel;
+    private readonly TextBlock studySelectionCount=new(){Foreground=B("#A99DB7"),VerticalAlignment=VerticalAlignment.Center};
+    private readonly Grid studyPanel=new(){Visibility=Visibility.Collapsed};
     private Button? studyNav;
-    private readonly StackPanel studyRows;
-    private readonly ComboBox studyTag,studyReview,studyKind;
+    private readonly StackPanel studyRows=new();
+    private readonly ComboBox studyTag=new(),studyReview=new(),studyKind=new();
     private bool studySelectionMode;
     private Button? studyPrevious,studyNext;
-    private readonly TextBox studySearch;
-    private readonly CheckBox studySession;
-    private readonly TextBlock studyCount;
+    private readonly TextBox studySearch=new();
+    private readonly CheckBox studySession=new(){Content="Solo la sesión actual"};
+    private readonly TextBlock studyCount=new(){Foreground=B("#A99DB7"),VerticalAlignment=VerticalAlignment.Center,Margin=new(0,0,10,0)};
     private List<StudyCapture> studyRecords=new();
     private bool studyReadable,studyReady;
     private int studyPage;
