@@ -161,7 +161,8 @@ public sealed partial class OrbitaWindow : Window
         try
         {
             obsTimer.Stop(); obs?.Dispose(); obs = null;
-            ObsConnection connection = IsStreamlabs ? new StreamlabsConnection { UseModernCapture = obsOptions.StreamlabsModernCapture } : new ObsConnection();
+            // Streamlabs reports each step of its handshake in the status card.
+            ObsConnection connection = IsStreamlabs ? new StreamlabsConnection { UseModernCapture = obsOptions.StreamlabsModernCapture, ConnectionProgress = step => SetBroadcastStatus(step, "Esperando respuesta. Si no aparece, verificá el puerto y la credencial.", "#DDBB69") } : new ObsConnection();
             try { await connection.Connect(obsOptions.Port, obsPassword.Password); }
             catch { connection.Dispose(); throw; }
             obs = connection;
