@@ -45,7 +45,7 @@ public sealed partial class OrbitaWindow:Window
  if((liveStyle.ToInt64()&0x08000020)!=0x08000020||GetWindowLongPtr(owner,-8)!=new IntPtr(table.Handle))throw new Exception("Live frame must be click-through, no-activate and owned by table");
  var card=captureButtons[table.Handle];
  if(card.ObsButton?.Content.ToString()!="Mostrar Mesa"||card.ObsButton.Background.ToString()!=B("#197E68").ToString())throw new Exception("OBS button highlight failed");
- if(previews.First(x=>x.Table.Handle==table.Handle).Card.BorderBrush.ToString()!=B("#55E6BD").ToString())throw new Exception("Table card highlight failed");
+ if(previews.First(new TablePreviewMatch{table=table}.Matches).Card.BorderBrush.ToString()!=B("#55E6BD").ToString())throw new Exception("Table card highlight failed");
  // Showing the same table twice must not change the fixed 800x560 area.
  ShowTableInObs(table);
  if(socket.BoundsWidth!=800||socket.BoundsHeight!=560)throw new Exception("OBS area changed after source size changed");
