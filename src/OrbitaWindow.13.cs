@@ -156,11 +156,11 @@ public sealed partial class OrbitaWindow : Window {
         stack.Children.Add(new TextBlock{Text="Habilitá Búfer de repetición en OBS una vez. Aplicar duración reinicia solo el búfer si hace falta: se pierde su historial y hay que acumular de nuevo. En Streamlabs, configurá los tiempos y guardá el replay manualmente; podés importar el archivo aquí.",TextWrapping=TextWrapping.Wrap,FontSize=12,Foreground=B("#A99DB7"),Margin=new Thickness(0,0,0,12)});
         var actions=new WrapPanel();
         // The history field must not be blank; the reaction field may be blank.
-        actions.Children.Add(Btn("Guardar duración",()=>{ try { int pre=ReplaySeconds(before.Text); int post=ReplaySeconds(reaction.Text,allowBlank:true); SaveReplayPreferences(pre,post); replayMessage.Text="Duración guardada. Podés aplicarla en OBS cuando estés listo."; CaptureFeedback(replayMessage.Text);}catch(Exception exception){replayMessage.Text=exception.Message;}},false));
+        actions.Children.Add(Btn("Guardar duración",()=>{ try { int pre=OrbitaConfiguration.Current.ValidateReplaySeconds(OrbitaConfiguration.Current.ReplayHistoryUnit,before.Text); int post=OrbitaConfiguration.Current.ValidateReplaySeconds(OrbitaConfiguration.Current.ReplayReactionUnit,reaction.Text,allowBlank:true); SaveReplayPreferences(pre,post); replayMessage.Text="Duración guardada. Podés aplicarla en OBS cuando estés listo."; CaptureFeedback(replayMessage.Text);}catch(Exception exception){replayMessage.Text=exception.Message;}},false));
         // The typed values are saved only after OBS accepts them. A failed apply leaves the stored
         // preferences unchanged. Cancellation on close is swallowed so no message is written to a
         // closing window.
-        actions.Children.Add(Btn("Aplicar duración en OBS",async()=>{ if(replayPending||replayApplying)return; try { int pre=ReplaySeconds(before.Text); int post=ReplaySeconds(reaction.Text,allowBlank:true); replayApplying=true; RefreshReplayButtons(); replayMessage.Text="Aplicando duración en OBS. Puede reiniciar el búfer sin desconectarse…"; await ReplayService(pre,post).ApplyDuration(); SaveReplayPreferences(pre,post); replayMessage.Text="OBS mantendrá ahora ese tiempo en memoria. Solo se cambió este ajuste."; CaptureFeedback(replayMessage.Text);}catch(OperationCanceledException){}catch(Exception exception){replayMessage.Text=exception.Message;}finally{replayApplying=false;RefreshReplayButtons();}},false));
+        actions.Children.Add(Btn("Aplicar duración en OBS",async()=>{ if(replayPending||replayApplying)return; try { int pre=OrbitaConfiguration.Current.ValidateReplaySeconds(OrbitaConfiguration.Current.ReplayHistoryUnit,before.Text); int post=OrbitaConfiguration.Current.ValidateReplaySeconds(OrbitaConfiguration.Current.ReplayReactionUnit,reaction.Text,allowBlank:true); replayApplying=true; RefreshReplayButtons(); replayMessage.Text="Aplicando duración en OBS. Puede reiniciar el búfer sin desconectarse…"; await ReplayService(pre,post).ApplyDuration(); SaveReplayPreferences(pre,post); replayMessage.Text="OBS mantendrá ahora ese tiempo en memoria. Solo se cambió este ajuste."; CaptureFeedback(replayMessage.Text);}catch(OperationCanceledException){}catch(Exception exception){replayMessage.Text=exception.Message;}finally{replayApplying=false;RefreshReplayButtons();}},false));
         actions.Children.Add(Btn("Iniciar / comprobar búfer",async()=>{try{await ReplayService().Prepare();replayMessage.Text="El búfer está activo. Jugá y guardá la mano actual cuando corresponda.";}catch(OperationCanceledException){}catch(Exception exception){replayMessage.Text=exception.Message;}},false));
         actions.Children.Add(Btn("Guardar esta mano",()=>SaveReplayVideo(Selected()),true));
         actions.Children.Add(Btn("Importar videos",ImportStudyVideos,false));
@@ -168,16 +168,6 @@ public sealed partial class OrbitaWindow : Window {
         actions.Children.Add(Btn("Guía de videos",ShowReplayGuide,false));
         stack.Children.Add(actions); stack.Children.Add(replayMessage);
         return new Border { Child = stack, Padding = new Thickness(20), Margin = new Thickness(0,0,0,24), CornerRadius = new CornerRadius(16), Background = B("#1C1729"), BorderBrush = B("#47345F"), BorderThickness = new Thickness(1) };
-    }
-    /// <summary>
-    /// Reads a whole number of seconds typed in a replay field; a blank reaction means none. The
-    /// ranges are checked by ReplayPreferences.Validate and HandReplay, which both callers reach.
-    /// </summary>
-    static int ReplaySeconds(string text, bool allowBlank = false) {
-        text = text.Trim();
-        if (allowBlank && text.Length == 0) return 0;
-        if (!int.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var seconds)) throw new IOException("Escribí los segundos como un número entero.");
-        return seconds;
     }
     /// <summary>
     /// The table on air in OBS labels the clip; with none shown it is labelled as the broadcast
