@@ -98,8 +98,9 @@ public sealed partial class OrbitaWindow : Window {
             MesaNative.SetCurrentProcessExplicitAppUserModelID("Orbita.TableOrganizer.Wpf");
             System.Windows.Interop.HwndSource.FromHwnd(hwnd)?.AddHook(Hook);
             ApplyRegisteredShortcuts(state.Preferences.Shortcuts); RegisterSoundHotkeys(); };
-        // Polling and profile sync run only while CheckLicenseLifetime returns true.
-        timer.Tick += (_, _) => { if (CheckLicenseLifetime()) { Poll(); SyncFloatingProfiles(); TranslatePresentation(false); } };
+        // Polling and profile sync run only while CheckLicenseLifetime returns true. Pages opened
+        // from a card or a guide step, not from the sidebar, get their highlight and tabs here.
+        timer.Tick += (_, _) => { if (CheckLicenseLifetime()) { Poll(); SyncFloatingProfiles(); TranslatePresentation(false); } UpdateWorkspaceNavigation(); };
         Loaded += (_, _) => {
             timer.Start(); Poll();
             if (args.Contains("--snapshot") || args.Contains("--snapshot-settings") || args.Contains("--snapshot-session")) {
