@@ -480,7 +480,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private string subKey="";
     private bool subSync;
     private readonly TextBlock subGuideParent=new(),subGuideDesign=new(),subFeedback=new();
-    private readonly StackPanel subEditorGuide=new();
+    private readonly StackPanel subEditorGuide=new(){Visibility=Visibility.Collapsed};
     private Button? subSaveButton;
     private bool editingSubprofile,pendingSubprofileSave,activateSavedProfile;
     private Button? mainLayoutSave;
