@@ -21,7 +21,7 @@ using Image = System.Windows.Controls.Image;
 
 public sealed partial class OrbitaWindow : Window
 {
-    private string broadcastProvider;
+    private string broadcastProvider="OBS Studio";
     private readonly ComboBox broadcastChoice=new(){MinWidth=260,HorizontalAlignment=HorizontalAlignment.Left,Margin=new(0,8,0,16)};
     private readonly TextBlock broadcastGuide=new(){TextWrapping=TextWrapping.Wrap},broadcastSecretLabel=new();
     private readonly CheckBox streamlabsModernCapture=new(){Content="Captura moderna de Windows (excluye la botonera)",Margin=new(0,0,0,8)};
