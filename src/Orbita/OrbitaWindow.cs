@@ -232,7 +232,7 @@ Las definiciones se explicitan porque los trackers pueden usar oportunidades dis
     private double potAnchorX=double.NaN,potAnchorY=double.NaN;
     private TextBlock? potStatus=new();
     private Button? subStartButton;
-    private readonly TextBlock subIntroParent;
+    private readonly TextBlock subIntroParent=new();
     private string? pendingProfileDelete="",deletingProfile="",deletingSubprofile="";
     private readonly string root=AppDir,channel;
     private readonly Process engine;
