@@ -51,7 +51,7 @@ try {
             if ([WindowEvents]::TakeChanged() -or $script:Rescan -or [DateTime]::UtcNow -ge $nextScan) {
                 $script:Rescan = $false; $nextScan = [DateTime]::UtcNow.AddSeconds(2)
                 $script:Monitors = @(Get-Monitors)
-                Update-Windows @(Get-RoomWindows) | Out-Null
+                Update-Windows @(Get-RoomWindows)
                 Restore-LockedSizes
             }
             [ClickGuard]::Enabled = [bool]$script:Settings.Preferences.ClickProtection

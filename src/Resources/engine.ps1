@@ -30,9 +30,8 @@ function Get-WindowKind($handle, $title) {
 }
 
 # Merges a scan into the table and lobby lists: known windows keep their flags and first-seen
-# order, new ones are appended unselected. Returns true when the set of tables changed.
+# order, new ones are appended unselected.
 function Update-Windows($found) {
-    $before = ($script:Tables | ForEach-Object { $_.Handle }) -join '|'
     $excluded = @($script:Settings.Preferences.ExcludedRooms)
     $tables = @(); $lobbies = @()
     foreach ($w in $found) {
@@ -54,8 +53,6 @@ function Update-Windows($found) {
     $script:Tables = @($script:Tables | Where-Object { $known -contains $_.Handle }) + @($tables | Where-Object { $old -notcontains $_.Handle })
     $script:Lobbies = $lobbies
     foreach ($h in @($script:Manual.Keys)) { if ($open -notcontains $h) { $script:Manual.Remove($h) } }
-    $after = ($script:Tables | ForEach-Object { $_.Handle }) -join '|'
-    return $after -ne $before
 }
 
 function Find-Table($handle) { $script:Tables | Where-Object { $_.Handle -eq [int64]$handle } | Select-Object -First 1 }

@@ -49,7 +49,7 @@ public class EngineTests : IDisposable
             . '{dir}/engine.ps1'; . '{dir}/orbita-features.ps1'
             $script:Moved = @(); function Move-Windows($rects) {"{"} $script:Moved += @($rects) {"}"}
             Import-Settings '{dir}/settings.json'; $script:Channel = '{Channel}'; $script:Monitors = @({monitors})
-            Update-Windows @({tables}) | Out-Null
+            Update-Windows @({tables})
             Invoke-Channel; Write-State
             {after}
             """);
