@@ -1,4 +1,4 @@
-# Listens once to the default microphone with Windows speech recognition and prints what it heard
+﻿# Listens once to the default microphone with Windows speech recognition and prints what it heard
 # as JSON for Órbita's reminders: {"Text":"..."} or {"Error":"..."}. Órbita reads the time and the
 # reason from the text (ReminderRules.Parse) and stops this script after 18 seconds.
 param([string]$Language = 'es')
