@@ -180,7 +180,8 @@ function Get-RoomWindows {
         if (-not $names.ContainsKey($id)) { $names[$id] = (Get-Process -Id $id -ErrorAction SilentlyContinue).ProcessName }
         $room = Get-Room $names[$id]
         $r = [OrbitaNative]::Visible($h)
-        # Small helper windows (tooltips, notifications) are left out, as in MesaNative.List.
+        # Small helper windows (tooltips, notifications) are left out: below 200 × 120, the size
+        # MesaNative.List asks of untitled windows.
         if (-not $room -or $r[2] - $r[0] -lt 200 -or $r[3] - $r[1] -lt 120) { continue }
         if ($r[3] -gt $r[1]) { $script:Ratio[[int64]$h] = ($r[2] - $r[0]) / ($r[3] - $r[1]) }
         [pscustomobject]@{ Handle = [int64]$h; Title = $title; Room = $room; ProcessId = $id }
