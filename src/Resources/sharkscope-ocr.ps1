@@ -4,6 +4,9 @@
 # [{Text,X,Y,Width,Height}] in image pixels or {"Error": "..."}. It ends when the input closes.
 param([switch]$Worker)
 $ErrorActionPreference = 'Stop'
+# Windows PowerShell adds a Count property to arrays that ConvertTo-Json would write as
+# {"value":[...],"Count":n} when a function returns them; the readers need plain arrays.
+Remove-TypeData System.Array -ErrorAction SilentlyContinue
 
 Add-Type -AssemblyName System.Runtime.WindowsRuntime
 $null = [Windows.Storage.StorageFile, Windows.Storage, ContentType = WindowsRuntime]
