@@ -347,15 +347,7 @@ public partial class TournamentGridView : UserControl
 
     private void OpenFinalTable(string imported = null) => BuildFinalTableEditor(imported).ShowDialog();
 
-    private static IEnumerable<FrameworkElement> VisualTree(DependencyObject parent)
-    {
-        for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
-        {
-            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
-            if (child is FrameworkElement element) yield return element;
-            foreach (var descendant in VisualTree(child)) yield return descendant;
-        }
-    }
+    private static IEnumerable<FrameworkElement> VisualTree(DependencyObject parent) => OrbitaWindow.FindVisualChildren<FrameworkElement>(parent);
 
     // The logical tree exists before layout, so the check can find controls the page has not drawn yet.
     private static IEnumerable<DependencyObject> LogicalDescendants(DependencyObject parent)
