@@ -316,10 +316,7 @@ public sealed partial class OrbitaWindow : Window {
       // SharkVisible has checked that nothing covers the table, so the screen shows it as it is.
       var rect = MesaNative.VisibleRect(new IntPtr(table.Handle)); int width = rect.Right - rect.Left, height = rect.Bottom - rect.Top;
       image = Path.Combine(Path.GetTempPath(), "orbita-ocr-" + Guid.NewGuid().ToString("N") + ".png");
-      using (var bitmap = new System.Drawing.Bitmap(width, height)) {
-        using (var graphics = System.Drawing.Graphics.FromImage(bitmap)) graphics.CopyFromScreen(rect.Left, rect.Top, 0, 0, bitmap.Size);
-        bitmap.Save(image, System.Drawing.Imaging.ImageFormat.Png);
-      }
+      SaveScreenArea(rect, image);
       using var document = JsonDocument.Parse(await ReadOcrAsync(image));
       var words = document.RootElement.ValueKind != JsonValueKind.Array ? Array.Empty<SharkWord>() : document.RootElement.EnumerateArray().Select(w => new SharkWord(w.GetProperty("Text").GetString() ?? "", w.GetProperty("X").GetDouble(), w.GetProperty("Y").GetDouble(), w.GetProperty("Width").GetDouble(), w.GetProperty("Height").GetDouble())).ToArray();
       if (generation != sharkGeneration) return;
