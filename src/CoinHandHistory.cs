@@ -11,7 +11,7 @@ public static class CoinHandHistory
 {
     // Cash: "CoinPoker Hand #123: Hold'em No Limit (₮0.05/₮0.10) - 2026/10/25 11:50:09 UTC".
     // Tournament: "CoinPoker Hand #123: Tournament #45, Name Hold'em No Limit - Level IV (50/100) - ...".
-    static readonly Regex Header = new(@"^CoinPoker Hand #([^:]+):\s*(.*?)\s*(?:- Level ([IVXLC]+|\d+) ?)?\(([$€¥]?[\d,.]+)/([$€¥]?[\d,.]+)[^)\r\n]*\)\s*-\s*(\d{4})[/-](\d{2})[/-](\d{2}) (\d{2}:\d{2}:\d{2})");
+    static readonly Regex Header = new(@"^CoinPoker Hand #([^:]+):\s*(.*?)\s*(?:- Level (?:[IVXLC]+|\d+) ?)?\(([$€¥]?[\d,.]+)/([$€¥]?[\d,.]+)[^)\r\n]*\)\s*-\s*(\d{4})[/-](\d{2})[/-](\d{2}) (\d{2}:\d{2}:\d{2})");
 
     public static string ForAnalysis(string raw)
     {
@@ -22,23 +22,9 @@ public static class CoinHandHistory
         var m = Header.Match(text);
         // The result must never start with "CoinPoker Hand #", or Parse would call itself forever.
         if (!m.Success) throw new InvalidDataException("Encabezado de CoinPoker no reconocido.");
-        // Cash games have no blind level; Level0 keeps the blinds where the parsers read them.
-        var level = m.Groups[3].Success ? Level(m.Groups[3].Value) : 0;
-        return "Poker Hand #" + m.Groups[1].Value + ": " + m.Groups[2].Value + " - Level" + level + "(" + m.Groups[4].Value + "/" + m.Groups[5].Value + ") - "
-            + m.Groups[6].Value + "/" + m.Groups[7].Value + "/" + m.Groups[8].Value + " " + m.Groups[9].Value + text.Substring(m.Length);
-    }
-
-    // Tournament levels are Roman numerals in this format ("Level IV").
-    static int Level(string text)
-    {
-        if (int.TryParse(text, out var number)) return number;
-        int total = 0, highest = 0;
-        for (var i = text.Length - 1; i >= 0; i--)
-        {
-            var value = text[i] switch { 'I' => 1, 'V' => 5, 'X' => 10, 'L' => 50, _ => 100 };
-            total += value < highest ? -value : value;
-            highest = Math.Max(highest, value);
-        }
-        return total;
+        // The parsers read only the blinds after "Level<digits>", so every hand, cash or
+        // tournament, gets Level0.
+        return "Poker Hand #" + m.Groups[1].Value + ": " + m.Groups[2].Value + " - Level0(" + m.Groups[3].Value + "/" + m.Groups[4].Value + ") - "
+            + m.Groups[5].Value + "/" + m.Groups[6].Value + "/" + m.Groups[7].Value + " " + m.Groups[8].Value + text.Substring(m.Length);
     }
 }
