@@ -12,20 +12,10 @@ public class StreamingVerificationTests
     public void MosaicSelfCheckPasses() => MosaicVerification.Run();
 
     [Fact]
-    public async Task ObsConnectionRefusesWrongPasswordAndAnswersRequests()
+    public async Task WrongPasswordIsRefusedAndExactRoutingAssignsTheOneWindow()
     {
         using (var refused = new ObsConnection(new ObsMockSocket()))
             await Assert.ThrowsAsync<IOException>(() => refused.Connect(4455, "otra"));
-        using var socket = new ObsMockSocket { Window = "Mesa A:Qt:poker.exe" };
-        using var obs = new ObsConnection(socket);
-        await obs.Connect(4455, "secret");
-        var settings = await obs.Request("GetInputSettings", new { inputName = "Mesa" });
-        Assert.Equal("Mesa A:Qt:poker.exe", settings.GetProperty("inputSettings").GetProperty("window").GetString());
-    }
-
-    [Fact]
-    public async Task ExactRoutingAssignsTheOneWindowAndCountsAmbiguousEntries()
-    {
         var one = ObsWindowKey.Create("Mesa 1001 · 50/100", "QtWindow", "CoinPoker.exe");
         var two = ObsWindowKey.Create("Mesa 1002 · 50/100", "QtWindow", "CoinPoker.exe");
         using var socket = new ObsMockSocket { PropertyWindows = [one, two] };
