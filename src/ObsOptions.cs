@@ -5,10 +5,12 @@
 /// </summary>
 public sealed class ObsOptions
 {
+    private string protectedPassword = "";
     public int Port { get; set; } = 4455;
     public string Source { get; set; } = "";
     public bool KeepSize { get; set; } = true;
     public bool RememberPassword { get; set; } = true;
-    public string ProtectedPassword { get; set; } = "";
+    // Callers read its Length, so a null from an edited file is stored as "".
+    public string ProtectedPassword { get => protectedPassword; set => protectedPassword = value ?? ""; }
     public bool StreamlabsModernCapture { get; set; } = true;
 }
