@@ -7,14 +7,15 @@ public sealed partial class OrbitaWindow : Window {
 
     /// <summary>
     /// Runs on every tick before Poll. While the licence or trial is not valid, the reason stays
-    /// in the status line and polling stops; the message box is shown once, and the flag is set
-    /// first because ticks keep coming while it is open.
+    /// in the status line and polling stops; the engine is sent "exit" and the message box is
+    /// shown once, and the flag is set first because ticks keep coming while it is open.
     /// </summary>
     bool CheckLicenseLifetime() {
         if (LicenseGate.ValidNow(out string error)) return true;
         status.Text = error;
         if (!licenseWarned) {
             licenseWarned = true;
+            Send("exit", null);
             System.Windows.MessageBox.Show(this, error, "Licencia de Órbita", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         return false;

@@ -1,8 +1,9 @@
 ﻿# Table engine entry, started by the window: powershell.exe -STA -File bridge.ps1 -channel <folder>
 # -settings <root>\orbita-settings.json -licensePath <file> -ownerPid <pid>. It re-checks the
 # licence, then handles the window's commands, rescans the windows and writes state.json until the
-# window is gone or sends exit.
-param([string]$channel, [string]$settings, [string]$licensePath, [int]$ownerPid)
+# window is gone or sends exit. The settings path is held as $settingsFile: PowerShell names ignore
+# case, and a [string] $settings would be the $script:Settings that the dot-sourced scripts fill.
+param([string]$channel, [Alias('settings')][string]$settingsFile, [string]$licensePath, [int]$ownerPid)
 $ErrorActionPreference = 'Stop'
 $here = $PSScriptRoot
 
@@ -41,7 +42,7 @@ try {
     # {"value":[...],"Count":n}; the window needs plain arrays.
     Remove-TypeData System.Array -ErrorAction SilentlyContinue
     Initialize-Native
-    Import-Settings $settings; $script:Channel = $channel
+    Import-Settings $settingsFile; $script:Channel = $channel
     [WindowEvents]::Start(); [ClickGuard]::Start()
     $arranged = ''; $nextScan = [DateTime]::MinValue
     while (-not $script:Exit -and (Get-Process -Id $ownerPid -ErrorAction SilentlyContinue)) {
@@ -58,11 +59,12 @@ try {
             # Automatic mode arranges again whenever the set of tables to arrange changed.
             $current = ($script:Tables | Where-Object { $_.Selected -and -not $_.Pinned } | ForEach-Object { $_.Handle }) -join '|'
             if ($current -ne $arranged) { $arranged = $current; if ($current -and $script:Settings.Preferences.Automatic) { Invoke-Arrange } }
+            Invoke-LobbyAutomatic
             Write-State
         } catch { $script:Status = 'Error del motor de mesas: ' + $_.Exception.Message }
         Start-Sleep -Milliseconds 250
     }
 } catch {
-    [IO.File]::WriteAllText((Join-Path (Split-Path -Parent $settings) 'orbita-app-error.txt'), $_.ToString())
+    [IO.File]::WriteAllText((Join-Path (Split-Path -Parent $settingsFile) 'orbita-app-error.txt'), $_.ToString())
     exit 1
 }

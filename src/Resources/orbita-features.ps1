@@ -4,7 +4,7 @@
 # The layout fields that a profile keeps and loadProfile copies back into the preferences.
 $script:ProfileFields = 'Slots', 'Subprofiles', 'FixedSubprofile', 'SubprofileAutomatic', 'Monitor', 'Monitors', 'Full', 'Columns', 'FeaturedPercent', 'GraphicLayout', 'KeepPositions', 'LockTableSizes'
 $script:ActiveSubprofile = ''; $script:SaveId = ''; $script:SaveError = ''; $script:LastState = ''
-$script:LobbySlotOf = @{}; $script:Rescan = $false; $script:Exit = $false
+$script:LobbySlotOf = @{}; $script:LobbyArranged = @{}; $script:Rescan = $false; $script:Exit = $false
 
 function Set-Field($object, $name, $value) { $object | Add-Member -NotePropertyName $name -NotePropertyValue $value -Force }
 
@@ -98,13 +98,15 @@ function Remove-Profile($c) {
     Save-Settings
 }
 
-# Moves one window to slot i, swapping with the window that held it; returns the rectangles.
+# Moves one window to slot i, swapping with the window that held it; returns the rectangles still
+# to move. A window without a slot is moved at once, and the occupant takes the place it left.
 function Get-SwapRects($map, $handle, $i, $slots, $full) {
     $handle = [int64]$handle; $rects = @(Get-SlotRect $handle $slots[$i] $full)
     $other = @($map.Keys) | Where-Object { $_ -ne $handle -and $map[$_] -eq $i } | Select-Object -First 1
     if ($null -ne $other) {
         $map.Remove($other)
         if ($map.ContainsKey($handle)) { $map[$other] = $map[$handle]; $rects += Get-SlotRect $other $slots[$map[$handle]] $full }
+        else { $rects = @(Move-Windows $rects | ForEach-Object { New-Rect $other $_.X $_.Y $_.Width $_.Height }) }
     }
     $map[$handle] = $i
     return @($rects | Where-Object { $_ })
@@ -143,6 +145,20 @@ function Invoke-LobbyCommand($c) {
             Move-Windows @($rects | Where-Object { $_ }) | Out-Null
         }
         'arrangeLobbies' { Move-Windows @(Get-LobbyRects $c) | Out-Null }
+    }
+}
+
+# With LobbyAutomatic, the bridge's loop calls this on every pass: when the selected lobbies of a
+# kind changed, they are arranged as "Organizar lobbys" does, with the stored lobby choices.
+function Invoke-LobbyAutomatic {
+    $p = $script:Settings.Preferences
+    foreach ($kind in 'Torneo', 'Sala') {
+        $handles = @($script:Lobbies | Where-Object { $_.Selected -and $_.Kind -eq $kind } | ForEach-Object { $_.Handle })
+        if (($handles -join '|') -eq $script:LobbyArranged[$kind]) { continue }
+        $script:LobbyArranged[$kind] = $handles -join '|'
+        if (-not $handles -or -not $p.LobbyAutomatic) { continue }
+        if ($p.LobbyLayout -eq 'profile') { Invoke-LobbyCommand ([pscustomobject]@{ Action = 'arrangeLobbyDesign'; kind = $kind; handles = $handles; design = $(if ($kind -eq 'Torneo') { $p.LobbyTournamentProfile } else { $p.LobbyRoomProfile }) }) }
+        else { Invoke-LobbyCommand ([pscustomobject]@{ Action = 'arrangeLobbies'; monitor = $p.LobbyMonitor; layout = $p.LobbyLayout; handles = $handles; size = [pscustomobject]@{ width = $p.LobbyWidth; height = $p.LobbyHeight; columns = $p.LobbyColumns; gap = $p.LobbyGap } }) }
     }
 }
 

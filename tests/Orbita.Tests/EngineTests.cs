@@ -3,8 +3,9 @@ using System.Text.Json;
 
 /// <summary>
 /// Runs the table engine's command and state functions (the embedded engine.ps1 and
-/// orbita-features.ps1, not the bridge with its licence check) under PowerShell 7, with the Win32
-/// window move replaced by a recorder. Commands go through the channel folder as the window writes them.
+/// orbita-features.ps1 under the bridge's own param line, not the bridge with its licence check)
+/// under PowerShell 7, with the Win32 window move replaced by a recorder that returns where each
+/// window was. Commands go through the channel folder as the window writes them.
 /// </summary>
 public class EngineTests : IDisposable
 {
@@ -12,6 +13,7 @@ public class EngineTests : IDisposable
     const string Two = One + @", [pscustomobject]@{ Id = '\\.\DISPLAY2'; Width = 1280; Height = 1024; Primary = $false; Bounds = @{ X = 1920; Y = 0; Width = 1280; Height = 1024 }; Work = @{ X = 1920; Y = 0; Width = 1280; Height = 1024 } }";
     readonly string dir = Directory.CreateTempSubdirectory("orbita-engine-").FullName;
     string Channel => Path.Combine(dir, "channel");
+    readonly string parameters;
     int sequence;
 
     public EngineTests()
@@ -23,6 +25,8 @@ public class EngineTests : IDisposable
             using var file = File.Create(Path.Combine(dir, name));
             resource.CopyTo(file);
         }
+        using var bridge = new StreamReader(typeof(LayoutSlot).Assembly.GetManifestResourceStream("Orbita.bridge.ps1")!);
+        parameters = bridge.ReadToEnd().Split('\n').Single(line => line.StartsWith("param("));
     }
 
     public void Dispose() => Directory.Delete(dir, true);
@@ -45,16 +49,18 @@ public class EngineTests : IDisposable
     string Run(string tables = "", string monitors = Two, string after = "")
     {
         File.WriteAllText(Path.Combine(dir, "test.ps1"), $"""
+            {parameters}
             $ErrorActionPreference = 'Stop'
             . '{dir}/engine.ps1'; . '{dir}/orbita-features.ps1'
-            $script:Moved = @(); function Move-Windows($rects) {"{"} $script:Moved += @($rects) {"}"}
+            $script:Moved = @(); $script:At = @{"{}"}
+            function Move-Windows($rects) {"{"} foreach ($r in $rects) {"{"} if ($script:At.ContainsKey($r.Handle)) {"{"} $script:At[$r.Handle] {"}"}; $script:At[$r.Handle] = $r {"}"}; $script:Moved += @($rects) {"}"}
             Import-Settings '{dir}/settings.json'; $script:Channel = '{Channel}'; $script:Monitors = @({monitors})
             Update-Windows @({tables})
             Invoke-Channel; Write-State
             {after}
             """);
         var start = new ProcessStartInfo("pwsh") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-File", Path.Combine(dir, "test.ps1") }) start.ArgumentList.Add(argument);
+        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-File", Path.Combine(dir, "test.ps1"), "-channel", Channel, "-settings", Path.Combine(dir, "settings.json") }) start.ArgumentList.Add(argument);
         using var process = Process.Start(start)!;
         string output = process.StandardOutput.ReadToEnd(), error = process.StandardError.ReadToEnd();
         process.WaitForExit();
@@ -169,5 +175,28 @@ public class EngineTests : IDisposable
         Assert.Equal(["200:0,0,768,549", "100:768,0,1152,823", "300:1920,0,1280,914"], Rects(moved));
         // Undo also pauses automatic arranging ("Deshacer y pausar automático").
         Assert.False(Read("settings.json").GetProperty("Preferences").GetProperty("Automatic").GetBoolean());
+
+        // Two slots, three tables placed by the grid first: the third gets no slot, and moved into
+        // slot 1 it swaps with that slot's table, which takes the place the third one left.
+        Send("preferences", new { Preferences = new { Monitors = new[] { @"\\.\DISPLAY1" } } });
+        Send("all");
+        Send("arrange");
+        Send("preferences", new { Preferences = new { GraphicLayout = true, Slots = new[] { Slot(@"\\.\DISPLAY1", 0, 0), Slot(@"\\.\DISPLAY1", .5, 0) } } });
+        Send("arrange");
+        Send("moveToSlot", new { Handle = 300L, slot = 1, revision = 4L, subprofile = "" });
+        moved = Run(Tables((100, "GG"), (200, "GG"), (300, "GG")), after: "ConvertTo-Json -InputObject @($script:Moved) -Compress");
+        Assert.Equal(["100:0,0,728,520", "200:960,0,728,520", "300:0,520,728,520", "100:0,0,960,520", "200:960,0,960,520", "300:0,0,960,520", "100:0,520,728,520"], Rects(moved));
+    }
+
+    [Fact]
+    public void AutomaticLobbiesArrangeWhenTheirSelectionChanges()
+    {
+        Send("preferences", new { Preferences = new { LobbyAutomatic = true, LobbyLayout = "cascade", LobbyMonitor = @"\\.\DISPLAY2" } });
+        foreach (var handle in new[] { 7L, 8L }) Send("selectLobby", new { handle, selected = true });
+        // Each kind is arranged on its own; a pass with the same selection moves nothing.
+        var moved = Run("[pscustomobject]@{ Handle = [int64]7; Title = 'GG Lobby - Torneos'; Room = 'GG'; ProcessId = 42 }, [pscustomobject]@{ Handle = [int64]8; Title = 'GG Lobby'; Room = 'GG'; ProcessId = 42 }, " +
+            "[pscustomobject]@{ Handle = [int64]9; Title = 'GG Lobby - Torneo 2'; Room = 'GG'; ProcessId = 42 }",
+            after: "Invoke-LobbyAutomatic; Invoke-LobbyAutomatic; $script:Lobbies[2].Selected = $true; Invoke-LobbyAutomatic; ConvertTo-Json -InputObject @($script:Moved) -Compress");
+        Assert.Equal(["7:1920,0,768,614", "8:1920,0,768,614", "7:1920,0,768,614", "9:1952,32,768,614"], Rects(moved));
     }
 }
