@@ -1,13 +1,15 @@
 using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
+using Orbita.Overlay.Hand;
 
 public class HandTests
 {
     // Hero on the button 3-bets C's open from the cutoff; everyone folds.
     const string Gg = "Poker Hand #1001: Tournament #1, Test Hold'em No Limit - Level1(5/10) - 2026/10/25 11:50:09\nTable '1' 4-max Seat #1 is the button\nSeat 1: Hero (1000 in chips)\nSeat 2: A (1000 in chips)\nSeat 3: B (1000 in chips)\nSeat 4: C (1000 in chips)\nA: posts small blind 5\nB: posts big blind 10\n*** HOLE CARDS ***\nDealt to Hero [As Ad]\nC: raises 15 to 25\nHero: raises 50 to 75\nA: folds\nB: folds\nC: folds\nUncalled bet (50) returned to Hero\nHero collected 65 from pot\n*** SUMMARY ***\nTotal pot 65 | Rake 0\nSeat 1: Hero (button) collected (65)";
-    // The same hand as CoinPoker writes it, in tether.
-    const string Coin = "CoinPoker Hand #1001: Hold'em No Limit (₮5/₮10) - 2026/10/25 11:50:09 UTC\nTable 'Lima' 4-max Seat #1 is the button\nSeat 1: Hero (₮1,000 in chips)\nSeat 2: A (₮1,000 in chips)\nSeat 3: B (₮1,000 in chips)\nSeat 4: C (₮1,000 in chips)\nA: posts small blind ₮5\nB: posts big blind ₮10\n*** HOLE CARDS ***\nDealt to Hero [As Ad]\nC: raises ₮15 to ₮25\nHero: raises ₮50 to ₮75\nA: folds\nB: folds\nC: folds\nUncalled bet (₮50) returned to Hero\nHero collected ₮65 from pot\n*** SUMMARY ***\nTotal pot ₮65 | Rake ₮0\nSeat 1: Hero (button) collected (₮65)";
+    // CoinPoker's own export, in tether: Hero on the button goes all-in over an all-in and gets the
+    // uncalled part back.
+    const string Coin = "CoinPoker Hand #70000001: NLH (₮0.05/₮0.10) 2026/11/02 21:14:05 CET\nTable '305114' 6-max Seat #4 is the button\nSeat 1: k9x2 (₮10 in chips)\nSeat 2: pqr7 (₮4 in chips)\nSeat 3: zed5 (₮12.40 in chips)\nSeat 4: Hero (₮9.50 in chips)\nSeat 5: mono3 (₮8 in chips)\nSeat 6: lua8 (₮15 in chips)\nmono3: posts small blind ₮0.05\nlua8: posts big blind ₮0.10\n*** HOLE CARDS ***\nDealt to k9x2\nDealt to pqr7\nDealt to zed5\nDealt to Hero [Ac Kc]\nDealt to mono3\nDealt to lua8\nk9x2: folds\npqr7: ALLIN ₮4\nzed5: folds\nHero: ALLIN ₮9.50\nmono3: folds\nlua8: folds\nHero: RETURN ₮5.50\n*** FLOP *** [7h 2d Qs]\n*** TURN *** [7h 2d Qs] [5c]\n*** RIVER *** [7h 2d Qs 5c] [Kd]\n*** SHOWDOWN ***\npqr7: shows [Jh Jd] (One Pair)\nHero: shows [Ac Kc] (One Pair)\nHero collected ₮7.69 from pot\n*** SUMMARY ***\nTotal pot ₮8.15 | Rake ₮0.41 | Splash Fee ₮0.05\nHand was run once\nBoard [ 7h 2d Qs 5c Kd ]\nGame ended: 2026/11/02 21:14:40 CET\nSeat 1: k9x2 folded before Flop (didn't bet)\nSeat 2: pqr7 showed [Jh Jd] and lost with One Pair\nSeat 4: Hero showed [Ac Kc] and won (₮7.69) with One Pair";
     const string Omaha = "Poker Hand #1002: Tournament #1, Test Omaha Pot Limit - Level1(5/10) - 2026/10/25 11:51:00\nTable '1' 4-max Seat #1 is the button\n";
     const string NoSummary = "Poker Hand #1003: Tournament #1, Test Hold'em No Limit - Level1(5/10) - 2026/10/25 11:52:00\nTable '1' 4-max Seat #1 is the button\n";
 
@@ -54,19 +56,36 @@ public class HandTests
     }
 
     [Fact]
-    public void CoinPokerHandMatchesItsTwin()
+    public void CoinPokerHandsImportAndReconcile()
     {
+        // Antes, a straddle that Hero's raise is measured from, and two flop all-ins: a bet and a
+        // call. Other games are discarded.
+        const string straddle = "CoinPoker Hand #70000003: NLH (₮0.05/₮0.10/₮0.01) 2026/11/02 21:16:00 +08\nTable '305114' 6-max Seat #1 is the button\nSeat 1: Hero (₮2 in chips)\nSeat 2: A (₮10 in chips)\nSeat 3: B (₮10 in chips)\nHero: posts ante ₮0.01\nA: posts ante ₮0.01\nB: posts ante ₮0.01\nA: posts small blind ₮0.05\nB: posts big blind ₮0.10\nHero: STRADDLE ₮0.20\n*** HOLE CARDS ***\nDealt to Hero [Ah Ad]\nA: folds\nB: calls ₮0.10\nHero: raises ₮0.40 to ₮0.60\nB: calls ₮0.40\n*** FLOP *** [7h 2d Qs]\nB: ALLIN ₮9.39\nHero: ALLIN ₮1.39\nB: RETURN ₮8\n*** TURN *** [7h 2d Qs] [5c]\n*** RIVER *** [7h 2d Qs 5c] [Kd]\n*** SHOWDOWN ***\nB: shows [Jh Jd] (One Pair)\nHero: shows [Ah Ad] (One Pair)\nHero collected ₮3.86 from pot\n*** SUMMARY ***\nTotal pot ₮4.06 | Rake ₮0.15 | Splash Fee ₮0.05\nSeat 1: Hero showed [Ah Ad] and won (₮3.86) with One Pair\nSeat 3: B showed [Jh Jd] and lost with One Pair";
         var txt = Temp("coin.txt");
-        File.WriteAllText(txt, Coin + "\n\n" + Gg);
+        File.WriteAllText(txt, Coin + "\n\n" + straddle + "\n\nCoinPoker Hand #70000002: PLO 4 (₮0.05/₮0.10) 2026/11/02 21:15:00 CET\nTable '305114' 6-max Seat #4 is the button\n");
         var import = HandAnalysisStore.Import(txt, new HandAnalysisBook());
-        Assert.Empty(import.Issues);
-        var coin = import.Added[0]; var gg = import.Added[1];
-        Assert.Equal(("COIN:1001", "CoinPoker", Coin), (coin.Id, coin.Room, coin.Raw));
-        Assert.Equal((gg.Position, gg.StackBB, gg.Started), (coin.Position, coin.StackBB, coin.Started));
-        Assert.Equal(gg.Rates, coin.Rates);
-        HandProfitEngine.Compute(coin);
-        Assert.Equal(4m, coin.NetBB);
+        Assert.Equal((0, 1), (import.Issues.Count, import.Discarded));
+        var coin = import.Added[0];
+        Assert.Equal(("COIN:70000001", "CoinPoker", Coin, "BTN"), (coin.Id, coin.Room, coin.Raw, coin.Position));
+        Assert.True(coin.Rates["VPIP"] && coin.Rates["PFR"]);
+        foreach (var hand in import.Added) HandProfitEngine.Compute(hand);
+        Assert.Equal((36.9m, 18.6m), (coin.NetBB, import.Added[1].NetBB));
         Assert.Throws<InvalidDataException>(() => HandAnalysisEngine.Parse("CoinPoker Hand #7: sin encabezado"));
+    }
+
+    [Fact]
+    public void StatsImageReportsImportedHands()
+    {
+        var txt = Temp("stats.txt");
+        File.WriteAllText(txt, Gg + "\n\n" + Coin);
+        var hands = HandAnalysisStore.Import(txt, new HandAnalysisBook()).Added;
+        string Cell(HandStatsImage.Report report, string section, string label) => report.Columns.SelectMany(c => c).Single(s => s.Title == section).Rows.First(r => r[0] == label)[1];
+        // Money waits until every hand of the sample has its result.
+        Assert.Equal("Pendiente", Cell(HandStatsImage.Build(hands, ""), "Resultados en BB", "Ganado · BB"));
+        foreach (var hand in hands) HandProfitEngine.Compute(hand);
+        var stats = HandStatsImage.Build(hands, "Todas las salas");
+        Assert.Equal(("40,90", "100,0 %\n2 / 2", "2"), (Cell(stats, "Resultados en BB", "Ganado · BB"), Cell(stats, "Preflop", "VPIP"), Cell(stats, "Muestra por posición", "BTN")));
+        Assert.DoesNotContain(hands.SelectMany(h => h.Rates.Keys), k => !stats.Keys.Contains(k));
     }
 
     [Fact]
