@@ -1,7 +1,8 @@
 # Reads the words of a schedule or final-table screenshot with the Windows OCR engine (Windows
 # PowerShell 5.1) and writes them as one UTF-8 JSON object: { "words": [{Text,X,Y,Width,Height}],
-# "width": <image width in pixels> }. Órbita picks the columns of the room itself (ReadRoom), so
-# -Room only names the choice made there. Any failure ends with an error and a non-zero exit code.
+# "width": <image width in pixels>, "detectedRoom": <room> }. Órbita picks the columns of the room
+# itself (ReadRoom), so -Room only names the choice made there. Any failure ends with an error and
+# a non-zero exit code.
 param(
     [Parameter(Mandatory = $true)][string]$ImagePath,
     [ValidateSet('Auto', 'ACR', 'CoinPoker', 'PokerStars', 'Champions', 'FinalTable')][string]$Room = 'Auto'
@@ -41,4 +42,12 @@ $words = @(foreach ($line in $result.Lines) {
         [pscustomobject]@{ Text = $word.Text; X = $box.X; Y = $box.Y; Width = $box.Width; Height = $box.Height }
     }
 })
-ConvertTo-Json -InputObject @{ words = $words; width = $bitmap.PixelWidth } -Depth 4 -Compress
+# detectedRoom is the room that the words name first (a window title or logo), one of
+# ScheduleImport.RoomFormats; it is left out when they name none.
+function New-OcrAnswer($words, $width) {
+    $answer = @{ words = $words; width = $width }
+    $named = [regex]::Match((@($words | ForEach-Object { $_.Text }) -join ' '), '(?<ACR>\bACR\b|Americas ?Cardroom)|(?<CoinPoker>Coin ?Poker)|(?<PokerStars>Poker ?Stars)|(?<Champions>\bChampions?\b)', 'IgnoreCase')
+    if ($named.Success) { $answer.detectedRoom = @('ACR', 'CoinPoker', 'PokerStars', 'Champions' | Where-Object { $named.Groups[$_].Success })[0] }
+    $answer
+}
+ConvertTo-Json -InputObject (New-OcrAnswer $words $bitmap.PixelWidth) -Depth 4 -Compress

@@ -59,8 +59,14 @@ public class EngineTests : IDisposable
             Invoke-Channel; Write-State
             {after}
             """);
+        return PowerShell(Path.Combine(dir, "test.ps1"), "-channel", Channel, "-settings", Path.Combine(dir, "settings.json"));
+    }
+
+    // Runs a script under PowerShell 7 and returns what it prints; any error fails the test.
+    internal static string PowerShell(params string[] script)
+    {
         var start = new ProcessStartInfo("pwsh") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-File", Path.Combine(dir, "test.ps1"), "-channel", Channel, "-settings", Path.Combine(dir, "settings.json") }) start.ArgumentList.Add(argument);
+        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-File" }.Concat(script)) start.ArgumentList.Add(argument);
         using var process = Process.Start(start)!;
         string output = process.StandardOutput.ReadToEnd(), error = process.StandardError.ReadToEnd();
         process.WaitForExit();

@@ -19,11 +19,21 @@ public class ScheduleTests
     public void RoomLayoutReadsNameBuyInAndOnlyAbsoluteTimes()
     {
         static string W(string text, double x, double y, double width) => $"{{\"Text\":\"{text}\",\"X\":{x},\"Y\":{y},\"Width\":{width},\"Height\":14}}";
-        var ocr = "{\"width\":1000,\"detectedRoom\":\"ACR\",\"words\":[" + string.Join(",",
+        var words = "[" + string.Join(",", W("ACR", 20, 20, 40),
             W("Sun", 20, 100, 30), W("18:30", 55, 100, 40), W("Bounty", 230, 100, 60), W("Hunter", 295, 100, 60), W("$22", 600, 100, 30), W("Registering", 700, 100, 90),
             W("In", 20, 140, 15), W("25m", 40, 140, 30), W("Daily", 230, 140, 50), W("Turbo", 285, 140, 50), W("$5.50", 598, 140, 36),
-            W("Deep", 230, 180, 45), W("Stack", 280, 180, 50), W("??", 600, 180, 20)) + "]}";
-        using var doc = JsonDocument.Parse(ocr);
+            W("Deep", 230, 180, 45), W("Stack", 280, 180, 50), W("??", 600, 180, 20)) + "]";
+        // The room comes from grid-ocr.ps1's own answer for these words, as the screenshot import reads it.
+        var script = Path.Combine(Directory.CreateTempSubdirectory("orbita-ocr-").FullName, "answer.ps1");
+        using (var resource = new StreamReader(typeof(ScheduleImport).Assembly.GetManifestResourceStream("Orbita.grid-ocr.ps1")!))
+            File.WriteAllText(script, $"""
+                $ast = [Management.Automation.Language.Parser]::ParseInput(@'
+                {resource.ReadToEnd()}
+                '@, [ref]$null, [ref]$null)
+                Invoke-Expression $ast.Find({"{"} $args[0].Name -eq 'New-OcrAnswer' {"}"}, $true).Extent.Text
+                ConvertTo-Json -InputObject (New-OcrAnswer ('{words}' | ConvertFrom-Json) 1000) -Depth 4 -Compress
+                """);
+        using var doc = JsonDocument.Parse(EngineTests.PowerShell(script));
         var rows = ScheduleImport.Parse(ScheduleImport.ReadRoom(doc.RootElement, new Settings().ImportRoom));
         Assert.Equal(new[] { "18:30|Bounty Hunter|22|USD|ACR", "|Daily Turbo|5.5|USD|ACR", "|Deep Stack|0|USD|ACR" },
             rows.Select(t => $"{t.Time}|{t.Name}|{t.BuyIn}|{t.Currency}|{t.Room}"));
