@@ -75,7 +75,7 @@ public sealed class MosaicDriver
                 // An input left in an older mosaic scene is attached hidden to this one.
                 if (!items.ContainsKey(name)) await Send("CreateSceneItem", new { sceneName = scene, sourceName = name, sceneItemEnabled = false });
             }
-            else await Send("CreateInput", new { sceneName = scene, inputName = name, inputKind = "window_capture", inputSettings = new { window = windows[i], priority = 1, method = 2, cursor = false }, sceneItemEnabled = false });
+            else await Send("CreateInput", new { sceneName = scene, inputName = name, inputKind = "window_capture", inputSettings = new { window = windows[i], priority = 1, method = 2, cursor = false, client_area = false }, sceneItemEnabled = false });
             if (items.ContainsKey(name)) continue;
             // A new item goes just above the individual capture, so camera and banners stay on top.
             if (streamlabs != null) await streamlabs.PlaceMosaicAbove(scene, name, individualSource);

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,8 +12,9 @@ using System.Threading.Tasks;
 /// <summary>
 /// Stand-in for OBS Studio's obs-websocket 5 server, used by the self-checks: it answers each
 /// SendAsync at once from its own state and queues the reply for ReceiveAsync. Hello asks for the
-/// real authentication, computed from Password; the requests that Órbita sends act on one window
-/// capture "Mesa" in scene "Principal" (or browser sources in BrowserMode).
+/// real authentication, which it checks from Password on its own; the requests that Órbita sends
+/// act on one window capture "Mesa" in scene "Principal" (or browser sources in BrowserMode).
+/// Requests lists each request type and, after it, the data sent with it as an escaped JSON string.
 /// </summary>
 internal sealed class ObsMockSocket : WebSocket
 {
@@ -42,6 +45,7 @@ internal sealed class ObsMockSocket : WebSocket
     internal string BrowserFile = "";
     internal int BrowserRefreshes;
     internal readonly List<string> Requests = new();
+    private static readonly JsonSerializerOptions Escaped = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     internal ObsMockSocket() => Reply(new { op = 0, d = new { obsWebSocketVersion = "5.5.0", rpcVersion = 1, authentication = new { challenge, salt } } });
 
@@ -55,8 +59,10 @@ internal sealed class ObsMockSocket : WebSocket
         switch (message.GetProperty("op").GetInt32())
         {
             case 1:
-                // A wrong answer ends the session like OBS does, with close code 4009.
-                if (!d.TryGetProperty("authentication", out var answer) || answer.GetString() != ObsConnection.Authentication(Password, salt, challenge))
+                // obs-websocket 5: base64(sha256(base64(sha256(password + salt)) + challenge)). A
+                // wrong answer ends the session like OBS does, with close code 4009.
+                var secret = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(Password + salt)));
+                if (!d.TryGetProperty("authentication", out var answer) || answer.GetString() != Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(secret + challenge))))
                     frames.Enqueue((Array.Empty<byte>(), WebSocketMessageType.Close));
                 else Reply(new { op = 2, d = new { negotiatedRpcVersion = 1 } });
                 break;
@@ -64,6 +70,7 @@ internal sealed class ObsMockSocket : WebSocket
                 var type = d.GetProperty("requestType").GetString()!;
                 Requests.Add(type);
                 var data = d.TryGetProperty("requestData", out var value) ? value : default;
+                if (data.ValueKind == JsonValueKind.Object && data.EnumerateObject().Any()) Requests.Add(JsonSerializer.Serialize(data.GetRawText(), Escaped));
                 var response = Answer(type, data);
                 Reply(new { op = 7, d = new { requestType = type, requestId = d.GetProperty("requestId").GetString(), requestStatus = new { result = response != null, code = response != null ? 100 : 204, comment = response != null ? null : "Solicitud no simulada: " + type }, responseData = response } });
                 break;

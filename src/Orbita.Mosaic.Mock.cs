@@ -44,6 +44,8 @@ internal sealed class MosaicFixture
     internal readonly List<string> Mutations = [];
     internal string Current = "main";
     internal int Width = 3840, Height = 2160;
+    // The desktop's open windows, which a window capture lists beside the ones already captured.
+    internal string[] OpenWindows = [];
 
     internal MosaicFixture()
     {
@@ -166,6 +168,9 @@ internal sealed class MosaicFixture
             Name = name,
             Kind = kind,
             Window = S(settings, "window"),
+            // Settings the request leaves out keep OBS's defaults for a new window capture.
+            Method = settings.TryGetProperty("method", out var method) ? method.GetInt32() : 0,
+            ClientArea = !settings.TryGetProperty("client_area", out var area) || area.GetBoolean(),
             Width = Inputs.Count % 2 == 0 ? 1280 : 1000,
             Height = Inputs.Count % 2 == 0 ? 720 : 700
         };
@@ -243,7 +248,7 @@ internal sealed class MosaicFixture
             "SetCurrentProgramScene" => ((Func<object>)(() => { Current = SceneId(S(o, "sceneName")); Mutations.Add("switch:" + Scenes[Current]); return J(new { }); }))(),
             "GetInputPropertiesListPropertyItems" => J(new
             {
-                propertyItems = Inputs.Values.Where(x => x.Kind == "window_capture").Select(x => x.Window).Distinct()
+                propertyItems = Inputs.Values.Where(x => x.Kind == "window_capture").Select(x => x.Window).Concat(OpenWindows).Distinct()
                     .Select(x => new { itemValue = x, itemEnabled = true })
             }),
             "SetSceneItemIndex" => ((Func<object>)(() => { Move(Nodes.Single(n => n.Number == int.Parse(S(o, "sceneItemId"))), o.GetProperty("sceneItemIndex").GetInt32()); return J(new { }); }))(),

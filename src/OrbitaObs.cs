@@ -137,6 +137,39 @@ public class ObsConnection : IDisposable
 
     public virtual void Dispose(){socket.Abort();socket.Dispose();}
 }
+
+/// <summary>
+/// After a failed connection, reads a fresh Hello from the server: obs-websocket 5 tells a client
+/// that a password is required by an "authentication" field there. Required holds when the server
+/// asks for one and the failure was its refusal of the handshake.
+/// </summary>
+public static class ObsAuthenticationFailure
+{
+    public sealed record Result(bool Required);
+
+    public static Result Probe(int port, Exception failure)
+    {
+        using var socket = new ClientWebSocket();
+        return Probe(socket, port, failure);
+    }
+
+    /// <summary>A transport other than ClientWebSocket must already be open, as in ObsConnection.</summary>
+    public static Result Probe(WebSocket socket, int port, Exception failure)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        if (socket is ClientWebSocket client) client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}"), timeout.Token).GetAwaiter().GetResult();
+        using var hello = new MemoryStream();
+        var buffer = new byte[8192];
+        WebSocketReceiveResult part;
+        do { part = socket.ReceiveAsync(buffer, timeout.Token).GetAwaiter().GetResult(); hello.Write(buffer, 0, part.Count); } while (!part.EndOfMessage);
+        using var document = JsonDocument.Parse(hello.ToArray());
+        return new(failure is IOException && document.RootElement.GetProperty("d").TryGetProperty("authentication", out _));
+    }
+
+    public static string Message(bool required, string provider) => required
+        ? "La contraseña falta o no coincide. Ingresá la contraseña del servidor WebSocket de " + provider + " y volvé a conectar."
+        : provider + " no pide contraseña. Revisá el puerto y que el servidor WebSocket esté activado.";
+}
 public static class ObsWindowKey
 {
     /// <summary>
@@ -368,6 +401,11 @@ public static class ObsCredentialVault
         File.WriteAllText(temporary,JsonSerializer.Serialize(stored));File.Move(temporary,path,true);
         options.RememberPassword=remember;options.ProtectedPassword=protectedPassword;
     }
+    /// <summary>
+    /// The server asked for a password that the stored one did not give: it is erased from the
+    /// file and remembering is turned off, as "Olvidar credencial" does.
+    /// </summary>
+    public static void ForgetRequiredPassword(ObsOptions options,string path)=>Persist(options,"",false,path);
     public static void Verify()
     {
         var directory=Path.Combine(AppContext.BaseDirectory,"qa-obs-password-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(directory);

@@ -33,8 +33,8 @@ public sealed partial class OrbitaWindow:Window
  ShowTableInObs(table);
  if(socket.Method!=2)throw new Exception("OBS must use isolated Windows Graphics Capture");
  // The source must point at a different window than the one stored in the property, and the
- // window must have been set through SetInputSettings.
- if(obsShown!=table.Handle||socket.Window==socket.PropertyWindow||!socket.Requests.Contains("SetInputSettings"))throw new Exception("OBS source selection failed");
+ // request must carry an escaped "window" field.
+ if(obsShown!=table.Handle||socket.Window==socket.PropertyWindow||!socket.Requests.Any(x=>x.Contains("\\\"window\\\":")))throw new Exception("OBS source selection failed");
  if(!socket.FixedArea||socket.BoundsWidth!=800||socket.BoundsHeight!=560)throw new Exception("OBS source must be 800x560 and non-resizable");
  if(GetForegroundWindow()!=fore)throw new Exception("OBS button took focus");
  if(obsLiveFrame is null||obsLiveLabel?.Text!= "● Mesa en vivo")throw new Exception("Live frame/label missing");

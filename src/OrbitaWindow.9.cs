@@ -34,6 +34,7 @@ public sealed partial class OrbitaWindow : Window
         try {
             foreach(var w in mockWindows) w.Show();
             state.Tables=mockWindows.Select(w=>new Table { Handle=new WindowInteropHelper(w).Handle.ToInt64(), Title=w.Title, Room="Fixture" }).ToArray();
+            mockObs.Fixture.OpenWindows=state.Tables.Select(t=>WindowObsIdentity(new nint(t.Handle))).ToArray();
             VerifyTableActionAppearance();
             OpenQuickMosaic(state.Tables[0]); var picker=Application.Current.Windows.OfType<Window>().Single(w=>w.Title=="Órbita · Mosaico"); picker.UpdateLayout(); var qb=new RenderTargetBitmap((int)picker.ActualWidth,(int)picker.ActualHeight,96,96,PixelFormats.Pbgra32); qb.Render(picker); var qe=new PngBitmapEncoder(); qe.Frames.Add(BitmapFrame.Create(qb)); using(var qs=File.Create(Path.Combine(AppContext.BaseDirectory,"mosaic-quick-preview.png"))) qe.Save(qs); picker.Close(); MosaicVerification.Check(true,"quick picker and expanded/compact toolbar render with usable button sizes");
             var before=state.Tables.Select(t=>MesaNative.VisibleRect(new nint(t.Handle))).ToArray();
@@ -174,7 +175,15 @@ public sealed partial class OrbitaWindow : Window
             // A busy Streamlabs keeps the connection with the listing pending; the poll retries it.
             if (obs?.Connected == true) obsTimer.Start();
         }
-        catch (Exception ex) { ObsFailure(ex); }
+        catch (Exception ex)
+        {
+            ObsFailure(ex);
+            // After a failure, a second probe checks whether the server demanded a password. If it
+            // did, any stored password is forgotten. Errors from the probe itself are ignored so
+            // the original failure message stays.
+            try { var probe = await Task.Run(() => ObsAuthenticationFailure.Probe(obsOptions.Port, ex)); if (probe.Required) { ObsCredentialVault.ForgetRequiredPassword(obsOptions, ObsOptionsPath); obsPassword.Password=""; obsRemember.IsChecked=false; SetBroadcastStatus("Contraseña requerida por "+BroadcastName, "Ingresá la contraseña configurada en "+BroadcastName+" y volvé a conectar.", "#EF5B8A"); CaptureFeedback(BroadcastName+": "+ObsAuthenticationFailure.Message(true, provider: BroadcastName));} }
+            catch {}
+        }
         finally { SetBroadcastBusy(false); }
     }
     /// <summary>

@@ -12,10 +12,37 @@ public class StreamingVerificationTests
     public void MosaicSelfCheckPasses() => MosaicVerification.Run();
 
     [Fact]
-    public async Task WrongPasswordIsRefusedAndExactRoutingAssignsTheOneWindow()
+    public async Task WrongPasswordIsProbedAndTheStoredOneForgotten()
     {
+        Exception failure;
         using (var refused = new ObsConnection(new ObsMockSocket()))
-            await Assert.ThrowsAsync<IOException>(() => refused.Connect(4455, "otra"));
+            failure = await Assert.ThrowsAsync<IOException>(() => refused.Connect(4455, "otra"));
+        using (var hello = new ObsMockSocket())
+            Assert.True(ObsAuthenticationFailure.Probe(hello, 4455, failure).Required);
+        var path = Path.Combine(Directory.CreateTempSubdirectory("orbita-obs-").FullName, "orbita-obs.json");
+        var options = new ObsOptions { Source = "Mesa", ProtectedPassword = "guardada" };
+        ObsCredentialVault.ForgetRequiredPassword(options, path);
+        var stored = System.Text.Json.JsonSerializer.Deserialize<ObsOptions>(File.ReadAllText(path))!;
+        Assert.Equal(("", false, "Mesa"), (stored.ProtectedPassword, stored.RememberPassword, stored.Source));
+        Assert.Equal(("", false), (options.ProtectedPassword, options.RememberPassword));
+    }
+
+    [Fact]
+    public async Task MosaicTilesKeepTheirCaptureSettingsAfterRebind()
+    {
+        using var obs = new MosaicMockConnection();
+        var profile = new Orbita.Services.StreamMosaicProfile { Count = 2, Columns = 2 };
+        var driver = new MosaicDriver(obs);
+        await driver.Prepare(profile, ["A:Class:app.exe", "B:Class:app.exe"], "Mesa", () => { });
+        var tile = obs.Fixture.Find(profile.Source(0));
+        var created = (tile.ClientArea, tile.Method);
+        await driver.Rebind(profile, ["B:Class:app.exe", "A:Class:app.exe"], () => { });
+        Assert.Equal((created, "B:Class:app.exe"), ((tile.ClientArea, tile.Method), tile.Window));
+    }
+
+    [Fact]
+    public async Task ExactRoutingAssignsTheOneWindow()
+    {
         var one = ObsWindowKey.Create("Mesa 1001 · 50/100", "QtWindow", "CoinPoker.exe");
         var two = ObsWindowKey.Create("Mesa 1002 · 50/100", "QtWindow", "CoinPoker.exe");
         using var socket = new ObsMockSocket { PropertyWindows = [one, two] };
