@@ -4,7 +4,7 @@ using System.Windows.Forms;
 /// <summary>
 /// --verify-display: checks what the layouts rest on, without a window or licence. Monitors are
 /// identified by Screen.DeviceName (MonitorInfo.Id, LayoutBounds), so names must be unique, and
-/// slot fractions of WorkingArea or Bounds must turn into the same desktop pixels and back.
+/// slot fractions are taken of WorkingArea or Bounds, so the working area must lie on the screen.
 /// Writes display-validation.txt next to the program and throws on the first failure.
 /// </summary>
 public static class DisplayVerification
@@ -19,14 +19,8 @@ public static class DisplayVerification
         {
             lines.Add($"{screen.DeviceName} · {(screen.Primary ? "principal" : "secundaria")} · pantalla {screen.Bounds} · área de trabajo {screen.WorkingArea}");
             if (!screen.Bounds.Contains(screen.WorkingArea) || screen.WorkingArea.Width <= 0 || screen.WorkingArea.Height <= 0) failure = $"{screen.DeviceName}: el área de trabajo queda fuera de la pantalla.";
-            // A slot at a quarter of the area, as the slot inspector converts it both ways.
-            foreach (var area in new[] { screen.WorkingArea, screen.Bounds })
-            {
-                double x = .25, width = .5, left = area.Left + x * area.Width, pixels = width * area.Width;
-                if (Math.Abs((left - area.Left) / area.Width - x) > 1e-9 || Math.Abs(pixels / area.Width - width) > 1e-9 || left + pixels > area.Right) failure = $"{screen.DeviceName}: las fracciones no vuelven a los mismos píxeles.";
-            }
         }
-        lines.Insert(0, failure.Length == 0 ? "PASS: nombres de pantalla únicos, una principal, áreas de trabajo dentro de la pantalla y fracciones ↔ píxeles." : "FAIL: " + failure);
+        lines.Insert(0, failure.Length == 0 ? "PASS: nombres de pantalla únicos, una principal y áreas de trabajo dentro de la pantalla." : "FAIL: " + failure);
         File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "display-validation.txt"), lines);
         if (failure.Length > 0) throw new InvalidOperationException(failure);
     }

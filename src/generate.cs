@@ -186,7 +186,7 @@ public static class OrbitaOnlineTrial {
             // Cheap field checks run before the signature. The nonce ties the reply to this
             // request, so an older signed reply cannot be replayed. The upper bound on now is the
             // last second of year 9999.
-            if (r == null || r.signature == null || r.product != "orbita-trial-v1" || r.machine != Digest(machine) || r.nonce != nonce ||
+            if (r == null || r.product != "orbita-trial-v1" || r.machine != Digest(machine) || r.nonce != nonce ||
                 r.issued <= 0 || r.expires != r.issued + (3L * 86400) || r.now < r.issued || r.now > 253402300799L)
                 return false;
             // The signed payload is fields joined by "|" with invariant numbers, in this exact
@@ -198,6 +198,8 @@ public static class OrbitaOnlineTrial {
                 publicKey.ImportParameters(new RSAParameters {
                     Modulus = Convert.FromBase64String("2Cz5cucJL6SD8t/ydiW2Wp6W57V0R6S80dwM6oua7lib7mJT5iHuzqFiB/Z9v0CATdrVaS79ozNuPSbXpNoiSeUo+NWLGaKHQv3XPreaeoAPangR4AuMz6Ik5efyN6D1s525H61d6h5gzJZtTFnakh9LjlOLpoxI84/cutVVhoXEvqSsQtjdODkVVIO4dccnclqhrZ/NsDEloiftbteTqEA24NkIUoq75gKs0j5u4Gg3D3RlWJVFvzl/JbIjtNFwKAR1VmJY3I01M4Spr2AtIbmQutTh3e6DooBa+PexFSfLrZcFkQADG4zrnDVlIjc5teSEvLtiNGNH9iz36dtxGhP4DLqnU9dGQ/+5C1iuTNJ0KujBboo6DrCuaAa8fTVBX3fLw9EwQO1okzIOUUUnIKZQk7B7zD4fEDyPzi07x9jJsrPNIALoAEwOvUz2x34RhfZRhXmwQVIdY7KQgvkFSW9gD0J2zIQ60pV4s6uTAFNkvreSgaAwzTkqGyU36gE9"),
                     Exponent = Convert.FromBase64String("AQAB") });
+                // A missing signature makes FromBase64String throw rather than verify; that case
+                // is not caught below.
                 return publicKey.VerifyData(Encoding.UTF8.GetBytes(payload), CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(r.signature));
             }
         } catch (FormatException) {

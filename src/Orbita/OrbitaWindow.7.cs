@@ -74,6 +74,8 @@ public sealed partial class OrbitaWindow : Window
     screensPanel.Children.Add(monitorChecks);
     full.Margin = new Thickness(0, 18, 0, 10);
     screensPanel.Children.Add(full);
+    AddField(screensPanel, "Columnas", "Columnas de la distribución automática, de 0 a 20. Con 0, Órbita las calcula según la cantidad de mesas.", columns);
+    AddField(screensPanel, "Ancho destacado", "Porcentaje del ancho de la pantalla para la mesa destacada, de 25 a 65 %.", percent);
     screensPanel.Children.Add(clickProtection);
     screensPanel.Children.Add(BuildAutomaticLayoutSettings());
     screensPanel.Children.Add(BuildCaptureFolderSettings());

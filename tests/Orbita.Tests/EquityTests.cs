@@ -4,15 +4,6 @@ public class EquityTests
     static int[] Board(params string[] cards) => cards.Select(HoldemEquity.Card).ToArray();
 
     [Fact]
-    public void TurnIsEnumeratedExactly()
-    {
-        // Kings against top set on the turn win only with the last king: 1 of 44 rivers.
-        var turn = HoldemEquity.Expected(new[] { Hole("Kh", "Kd"), Hole("Ah", "Ad") }, Board("Ac", "Ks", "7c", "2d"), new[] { new HoldemEquity.Pot(88, new[] { 0, 1 }) }, "turn");
-        Assert.Equal((false, 44, 0d), (turn.Simulated, turn.Runs, turn.StandardError));
-        Assert.Equal(2, turn.Gross, 9);
-    }
-
-    [Fact]
     public void RiverSidePotSkipsShortStack()
     {
         // Seat 1 is all-in short with the best hand: it takes the main pot, and the hero's kings

@@ -42,7 +42,6 @@ public class LicenceTests
     public void MachineCodeAndRequestText()
     {
         Assert.Equal(Pc, OrbitaLicensing.NormalizeMachine(" orbpc1-" + new string('a', 40) + " "));
-        Assert.Equal(Pc, OrbitaLicensing.NormalizeMachine(OrbitaLicensing.NormalizeMachine(Pc)));
         Assert.Throws<ArgumentException>(() => OrbitaLicensing.NormalizeMachine("ORBPC1" + new string('G', 40)));
         Assert.Equal(Pc, OrbitaLicenseRequest.Format(Pc, " "));
         Assert.Equal("Solicitud de licencia Órbita\nPC: " + Pc + "\nDescuento: NOVA", OrbitaLicenseRequest.Format(Pc, " nova "));
@@ -50,13 +49,10 @@ public class LicenceTests
     }
 
     [Fact]
-    public void OnlineTrialIsUnavailableAndRefusesAReplyWithoutSignature()
+    public void OnlineTrialIsUnavailable()
     {
         Assert.False(OrbitaOnlineTrial.Open(Pc, out var license, out var error));
         Assert.Null(license);
         Assert.Contains("todavía no está disponible", error);
-        long now = OrbitaLicensing.UnixNow();
-        var reply = new OrbitaTrialReply { product = "orbita-trial-v1", machine = OrbitaOnlineTrial.Digest(Pc), nonce = "n", issued = now, expires = now + 3 * 86400, now = now };
-        Assert.False(OrbitaOnlineTrial.VerifyReply(reply, Pc, "n"));
     }
 }

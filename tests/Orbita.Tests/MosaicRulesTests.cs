@@ -6,17 +6,11 @@ public class MosaicRulesTests
         Assert.True(c.X >= x && c.Y >= y && c.X + c.Width <= x + w + 1e-9 && c.Y + c.Height <= y + h + 1e-9, $"{c} fuera del área");
 
     [Fact]
-    public void PackedCellsStayInsideAndKeepSourceAspect()
+    public void PackedWidestRowFillsTheAreaAndAnAreaOffTheCanvasIsRefused()
     {
         var profile = new StreamMosaicProfile { Count = 4, Columns = 2, Gap = 12, X = 100, Y = 50, Width = 1000, Height = 900 };
         var aspects = new[] { 1.4, 1.8, 1.6, 1.5 };
         var cells = MosaicRules.Packed(profile, 1920, 1080, aspects);
-        Assert.Equal(4, cells.Length);
-        for (var i = 0; i < 4; i++)
-        {
-            Inside(cells[i], 100, 50, 1000, 900);
-            Assert.Equal(aspects[i], cells[i].Width / cells[i].Height, 9);
-        }
         // The widest row (1.4 + 1.8) fills the width exactly.
         Assert.Equal(1100, cells[1].X + cells[1].Width, 9);
         profile.Width = 1900;

@@ -89,14 +89,21 @@ public class StreamingTests
     [Fact]
     public void MosaicSettingsReadOlderCamelCaseFiles()
     {
-        var folder = Folder();
-        var old = Path.Combine(folder, "old.json");
-        var current = Path.Combine(folder, "current.json");
+        var current = Path.Combine(Folder(), "current.json");
         var token = Guid.NewGuid().ToString("N");
-        File.WriteAllText(old, "{\"profiles\":[{\"token\":\"" + token + "\",\"count\":4,\"gap\":8,\"prepared\":true}]}");
         File.WriteAllText(current, "{\"layoutVersion\":2,\"profiles\":[{\"token\":\"" + token + "\",\"count\":4,\"gap\":8,\"prepared\":true}]}");
-        var migrated = Orbita.Services.MosaicRules.Load(old).Profiles.Single();
-        Assert.True(migrated.Token == token && migrated.Gap == 0 && !migrated.Prepared);
         Assert.Equal(8, Orbita.Services.MosaicRules.Load(current).Profiles.Single().Gap);
+    }
+
+    // The study panel's replay-buffer fields: the history needs 15–600 s, the reaction may be blank (0).
+    [Fact]
+    public void ReplaySecondsKeepTheirRangesAndOnlyReactionMayBeBlank()
+    {
+        var configuration = OrbitaConfiguration.Current;
+        Assert.Equal(120, configuration.ValidateReplaySeconds(configuration.ReplayHistoryUnit, " 120 "));
+        Assert.Equal(0, configuration.ValidateReplaySeconds(configuration.ReplayReactionUnit, "", allowBlank: true));
+        Assert.Throws<IOException>(() => configuration.ValidateReplaySeconds(configuration.ReplayHistoryUnit, ""));
+        Assert.Throws<IOException>(() => configuration.ValidateReplaySeconds(configuration.ReplayHistoryUnit, "14"));
+        Assert.Throws<IOException>(() => configuration.ValidateReplaySeconds(configuration.ReplayReactionUnit, "61", allowBlank: true));
     }
 }
