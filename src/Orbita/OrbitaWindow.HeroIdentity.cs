@@ -206,9 +206,9 @@ public sealed partial class OrbitaWindow {
             return y < .93 && x >= .02 && x <= .45 && !IsUiLabel(word.Text);
         })) {
             // Gathers neighbours of the anchor to rebuild a nick that OCR split into pieces. For a
-            // 100 px wide, 15 px high anchor at X=200, it keeps words from X 100 to 450 and within
+            // 100 px wide, 15 px high anchor at X=200, it keeps words from X 200 to 450 and within
             // 63 px vertically, out to 50% of the width.
-            var row = words.Where(w => { double x = w.X / width, y = w.Y / height; return y < .93 && w.X >= word.X - word.Width && w.X <= word.X + word.Width * 2.5 && w.Y >= word.Y - word.Height * 4.2 && w.Y <= word.Y + word.Height * 4.2 && x >= .02 && x <= .50 && !IsUiLabel(w.Text); })
+            var row = words.Where(w => { double x = w.X / width, y = w.Y / height; return y < .93 && w.X >= word.X && w.X <= word.X + word.Width * 2.5 && w.Y >= word.Y - word.Height * 4.2 && w.Y <= word.Y + word.Height * 4.2 && x >= .02 && x <= .50 && !IsUiLabel(w.Text); })
                 .OrderBy(w => w.X).ToArray();
             // Tries the anchor row one word at a time, up to five words. It stops at the first
             // horizontal gap wider than two word heights, so distant text cannot be joined into
@@ -222,11 +222,12 @@ public sealed partial class OrbitaWindow {
                 var text = nick.Contains(' ') ? string.Join(" ", segment.Select(w => w.Text.Trim())) : string.Concat(segment.Select(w => Normalize(w.Text)));
                 if (!string.Equals(text, nick, StringComparison.OrdinalIgnoreCase)) continue;
                 double center = (segment[0].X + segment.Last().X + segment.Last().Width) / 2;
-                // Requires a parseable, finite, positive number lower on screen than the anchor
+                // Requires a parseable, finite, positive number lower on screen than the anchor,
+                // no more than 4.2 anchor heights below it,
                 // and roughly centred under the nick. The accepted distance is 1.3 times the
                 // largest of the number's width, 72 and the anchor width. This is what separates a
                 // seated player from a title that shows the same nick.
-                if (words.Any(number => double.TryParse(number.Text.Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var amount) && amount > 0 && double.IsFinite(amount) && number.Y / height > word.Y / height && Math.Abs(number.X - center) <= Math.Max(number.Width, Math.Max(72, word.Width)) * 1.3)) return true;
+                if (words.Any(number => double.TryParse(number.Text.Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var amount) && amount > 0 && double.IsFinite(amount) && number.Y / height > word.Y / height && number.Y <= word.Y + word.Height * 4.2 && Math.Abs(number.X - center) <= Math.Max(number.Width, Math.Max(72, word.Width)) * 1.3)) return true;
             }
         }
         return false;
