@@ -169,7 +169,7 @@ public partial class TournamentGridView : UserControl
             .Single(c => c.Tag as string == "auto-start-by-time");
         // Setting IsChecked raises Checked, which goes through SetAutomaticTournamentStart, the
         // same path as a click.
-        automaticStart.IsChecked = true;
+        automaticStart.IsChecked = false; automaticStart.IsChecked = true;
         Check(Store.Load().AutoStartByTime && automaticStartTimer.IsEnabled,
             "real checkbox enables timer and saves preference");
         // The list is copied so that it can be restored after the real list is cleared for the
@@ -177,15 +177,21 @@ public partial class TournamentGridView : UserControl
         var previous = settings.Tournaments.ToList();
         var current = new Tournament { SessionId = settings.CurrentSessionId, Date = System.DateTime.Today,
             Time = "00:00", Name = "Prueba de inicio por horario" };
-        settings.Tournaments.Clear(); settings.Tournaments.Add(current);
-        RefreshGrid(); CheckAutomaticStart();
-        Check(current.Status == "Jugando" && Store.Load().Tournaments.Single().Status == "Jugando"
-            && File.ReadAllText(System.IO.Path.Combine(Store.Root, "overlay-data.js")).Contains("Jugando"),
-            "runtime tick updates rows, persisted state and OBS export");
-        automaticStart.IsChecked = false;
-        Check(!Store.Load().AutoStartByTime && !automaticStartTimer.IsEnabled,
-            "real checkbox stops timer");
-        settings.Tournaments.Clear(); settings.Tournaments.AddRange(previous); RefreshGrid(); Save();
+        try
+        {
+            settings.Tournaments.Clear(); settings.Tournaments.Add(current);
+            RefreshGrid(); CheckAutomaticStart();
+            Check(current.Status == "Jugando" && Store.Load().Tournaments.Single().Status == "Jugando"
+                && File.ReadAllText(System.IO.Path.Combine(Store.Root, "overlay-data.js")).Contains("Jugando"),
+                "runtime tick updates rows, persisted state and OBS export");
+            automaticStart.IsChecked = false;
+            Check(!Store.Load().AutoStartByTime && !automaticStartTimer.IsEnabled,
+                "real checkbox stops timer");
+        }
+        finally
+        {
+            settings.Tournaments.Clear(); settings.Tournaments.AddRange(previous); RefreshGrid(); Save();
+        }
     }
 
     private void AddFinalTableTools()
