@@ -126,7 +126,7 @@ public sealed partial class OrbitaWindow
             // including any run Add created or split; splitNextMoment is cleared only after the
             // save succeeds, so a failed mark keeps the pending split.
             try{selectedMomentRun=StreamMomentRules.Add(momentBook,provider,mark,splitNextMoment);SaveMomentBook();splitNextMoment=false;}
-            catch{momentBook=JsonSerializer.Deserialize<StreamMomentBook>(snapshot)!;selectedMomentRun=momentBook.Runs.LastOrDefault();throw;}
+            catch{momentBook=JsonSerializer.Deserialize<StreamMomentBook>(snapshot)!;selectedMomentRun=momentBook.Runs.LastOrDefault();RefreshMomentChoices();throw;}
             // Streamlabs time is derived from its live-status timestamp, so the message warns that
             // reconnections can skew it.
             RefreshMomentChoices();momentMessage.Text="Momento guardado · "+StreamMomentRules.Time(mark.Milliseconds)+" · "+provider+(connection is StreamlabsConnection?" · Tiempo desde el estado en vivo; revisá el desfase tras reconexiones.":"");
