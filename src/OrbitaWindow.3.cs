@@ -101,11 +101,11 @@ public sealed partial class OrbitaWindow : Window
         if (await driver.Current() != p.TargetScene) return false;
         // Slot by window identity; -1 when the focused table is not one of the profile's windows.
         var slot = Array.FindIndex(p.Windows, w => WindowObsIdentity(new IntPtr(table.Handle)) == w);
-        // A watch with the same process but a different handle means the table's window was
-        // recreated; its recorded slot wins over the identity lookup.
+        // A watch with the same process whose handle is no longer a table means the table's window
+        // was recreated; its recorded slot is used when the identity lookup finds none.
         var watch = mosaicWatches.FirstOrDefault(w => w.Provider == BroadcastName && w.Profile.Token == p.Token
-            && w.Pid == table.ProcessId && w.Handle != table.Handle);
-        if (watch != null) slot = watch.Slot;
+            && w.Pid == table.ProcessId && w.Handle != table.Handle && !state.Tables.Any(t => t.Handle == w.Handle));
+        if (slot < 0 && watch != null) slot = watch.Slot;
         // A focused table outside the mosaic returns the profile and reports no promotion.
         if (slot < 0) { await driver.Return(p); SaveMosaicSettings(); return false; }
         // Watches are rebuilt from the profile's current windows before reading the layout, so
