@@ -82,10 +82,12 @@ public sealed partial class OrbitaWindow
         }
         LayoutSlot slot = draftSlots[selectedSlot];
         // When the slot's monitor is not among the connected screens, it keeps the heading warning
-        // and leaves the fields as they were, because there are no bounds to convert against.
+        // and clears and disables the fields, because there are no bounds to convert against.
         if (!System.Windows.Forms.Screen.AllScreens.Any(x => x.DeviceName == slot.Monitor))
         {
             slotHeading.Text = "El lugar usa una pantalla desconectada.";
+            foreach (TextBox box in new[] { slotNumber, slotX, slotY, slotW, slotH }) { box.Clear(); box.IsEnabled = false; }
+            slotLock.IsEnabled = false;
             return;
         }
         System.Drawing.Rectangle bounds = LayoutBounds(slot.Monitor);
