@@ -144,7 +144,7 @@ public sealed partial class OrbitaWindow : W.Window
         // the remaining slots in list order up to the new count. Because the clicked table is
         // sorted to index 0, it is always kept. Example: switching to 3 keeps the clicked table
         // plus the next two.
-        amount.SelectionChanged+=(_,_)=>{int desired=(int)amount.SelectedItem;int kept=0;foreach(var check in checks){check.IsChecked=false;if(check.Tag is int i&&tables[i].Handle==clicked.Handle&&kept<desired){check.IsChecked=true;kept=1;continue;}if(check.Tag is int j&&tables[j].Handle!=clicked.Handle&&kept<desired){check.IsChecked=true;kept++;}}updateChecks();};
+        amount.SelectionChanged+=(_,_)=>{int desired=(int)amount.SelectedItem;int kept=0;foreach(var check in checks)check.IsChecked=false;foreach(var check in checks){if(check.Tag is int i&&tables[i].Handle==clicked.Handle&&kept<desired){check.IsChecked=true;kept=1;continue;}if(check.Tag is int j&&tables[j].Handle!=clicked.Handle&&kept<desired){check.IsChecked=true;kept++;}}updateChecks();};
         updateChecks();
         show.Click+=async(_,_)=>{try{var chosen=checks.Where(c=>c.IsChecked==true).Select(c=>tables[(int)c.Tag]).ToArray();await ApplyQuickMosaic((int)amount.SelectedItem,chosen);popup.Close();}catch(Exception error){feedback.Text=error.Message;}};
         // Returns every showing mosaic to the individual capture, as the mosaic page's button does.
