@@ -39,7 +39,7 @@ public sealed partial class OrbitaWindow:Window
  if(GetForegroundWindow()!=fore)throw new Exception("OBS button took focus");
  if(obsLiveFrame is null||obsLiveLabel?.Text!= "● Mesa en vivo")throw new Exception("Live frame/label missing");
  var owner=new WindowInteropHelper(obsLiveFrame).Handle;
- var liveStyle=GetWindowLongPtr(owner,-20);
+ var liveStyle=GetWindowLongPtr(owner,GWL_EXSTYLE);
  // The check requires both flags named in the message (click-through and no-activate) and that the
  // frame's owner is the table window.
  if((liveStyle.ToInt64()&0x08000020)!=0x08000020||GetWindowLongPtr(owner,-8)!=new IntPtr(table.Handle))throw new Exception("Live frame must be click-through, no-activate and owned by table");

@@ -364,7 +364,7 @@ public sealed partial class OrbitaWindow : Window {
       // the pot odds overlay.
       window.SourceInitialized += (_, _) => {
         var hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
-        SetWindowLongPtr(hwnd, -8, owner); SetWindowLongPtr(hwnd, -20, new IntPtr(GetWindowLongPtr(hwnd, -20).ToInt64() | 0x08000000L)); SetWindowDisplayAffinity(hwnd, 0x11u);
+        SetWindowLongPtr(hwnd, -8, owner); SetWindowLongPtr(hwnd, GWL_EXSTYLE, new IntPtr(GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64() | WS_EX_NOACTIVATE)); SetWindowDisplayAffinity(hwnd, 0x11u);
       };
       return (window, seat.X, seat.Y, seat.Nick);
     }).ToList();

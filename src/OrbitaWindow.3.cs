@@ -409,7 +409,7 @@ public sealed partial class OrbitaWindow : Window
     {
         // Tab 3 is emptied and hidden; its variants list is shown instead as the second page
         // inside tab 2.
-        if (((ItemsControl)tabs).Items[3] is TabItem missingVariants && missingVariants.Content is ScrollViewer variantScroll) variantScroll.Content = null;
+        if (tabs.Items[3] is TabItem missingVariants && missingVariants.Content is ScrollViewer variantScroll) variantScroll.Content = null;
         ((TabItem)tabs.Items[3]).Content = null; ((TabItem)tabs.Items[3]).Visibility = Visibility.Collapsed;
         if (((TabItem)tabs.Items[2]).Content is ScrollViewer settingsDefinitions) settingsDefinitions.Content = null;
         // Saved layouts and their variants become two pages of a nested tab control placed in tab

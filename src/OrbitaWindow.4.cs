@@ -128,7 +128,7 @@ public sealed partial class OrbitaWindow : Window
     List<HandAnalysisRecord> HandSelection()
     {
         // Only the date part is compared, so a "to" date includes every hand on that day.
-        DateTime? start=handsFrom.SelectedDate==null?(DateTime?)null:handsFrom.SelectedDate.Value.Date,end=handsTo.SelectedDate==null?(DateTime?)null:handsTo.SelectedDate.Value.Date;
+        DateTime? start=handsFrom.SelectedDate==null?null:handsFrom.SelectedDate.Value.Date,end=handsTo.SelectedDate==null?null:handsTo.SelectedDate.Value.Date;
         // IOException is thrown for a reversed range; callers of HandSelection must catch it to
         // show the message.
         if(start!=null&&end!=null&&start.Value>end.Value)throw new System.IO.IOException("La fecha desde debe ser anterior a la fecha hasta.");

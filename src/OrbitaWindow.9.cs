@@ -95,7 +95,7 @@ public sealed partial class OrbitaWindow : Window
             // overlay follows the table's z-order and minimising. The extended styles
             // (no-activate, click-through and tool window) stop it from taking focus, swallowing
             // clicks or appearing in Alt+Tab.
-            overlay.SourceInitialized+=(_,_)=>{nint overlayHwnd=new WindowInteropHelper(overlay).Handle;SetWindowDisplayAffinity(overlayHwnd,0x11);SetWindowLongPtr(overlayHwnd,-8,h);var exStyle=GetWindowLongPtr(overlayHwnd,-20);SetWindowLongPtr(overlayHwnd,-20,new nint(exStyle.ToInt64()|0x08000000L|0x20L|0x80L));HwndSource.FromHwnd(overlayHwnd)?.AddHook((nint hwnd,int msg,nint wParam,nint lParam,ref bool handled)=>
+            overlay.SourceInitialized+=(_,_)=>{nint overlayHwnd=new WindowInteropHelper(overlay).Handle;SetWindowDisplayAffinity(overlayHwnd,0x11);SetWindowLongPtr(overlayHwnd,-8,h);var exStyle=GetWindowLongPtr(overlayHwnd,GWL_EXSTYLE);SetWindowLongPtr(overlayHwnd,GWL_EXSTYLE,new nint(exStyle.ToInt64()|WS_EX_NOACTIVATE|0x20L|0x80L));HwndSource.FromHwnd(overlayHwnd)?.AddHook((nint hwnd,int msg,nint wParam,nint lParam,ref bool handled)=>
             {
                 const int WM_WINDOWPOSCHANGING=0x0046;
                 // Every move of the overlay is forced to skip activation, z-order changes and

@@ -371,7 +371,7 @@ public sealed partial class OrbitaWindow : Window
             var work = SystemParameters.WorkArea;
             floatingProfiles = new Window { Title = "Órbita · Distribuciones", WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, AllowsTransparency = true, ShowInTaskbar = false, ShowActivated = false, Topmost = true, SizeToContent = SizeToContent.WidthAndHeight, Background = B("#181C27"), BorderBrush = B("#4F3D66"), BorderThickness = new Thickness(1), WindowStartupLocation = WindowStartupLocation.Manual, Left = state.Preferences.FloatingProfilesX ?? work.Right - 240, Top = state.Preferences.FloatingProfilesY ?? work.Top + 80, Content = new Border { Child = content, Padding = new Thickness(10) } };
             // WS_EX_NOACTIVATE keeps a click on the bar from taking focus away from the table.
-            floatingProfiles.SourceInitialized += (_, _) => { var h = new WindowInteropHelper(floatingProfiles).Handle; SetWindowLongPtr(h, -20, new nint(GetWindowLongPtr(h, -20).ToInt64() | 0x08000000L)); };
+            floatingProfiles.SourceInitialized += (_, _) => { var h = new WindowInteropHelper(floatingProfiles).Handle; SetWindowLongPtr(h, GWL_EXSTYLE, new nint(GetWindowLongPtr(h, GWL_EXSTYLE).ToInt64() | WS_EX_NOACTIVATE)); };
             title.MouseLeftButtonDown += (_, _) => { floatingProfiles?.DragMove(); SaveFloatingPosition(); };
             floatingProfiles.Show();
         }
@@ -412,7 +412,7 @@ public sealed partial class OrbitaWindow : Window
         state.Preferences.Subprofiles = new[] { new VolumeProfile { Name = "Pocas mesas", Min = 1, Max = 4 } };
         floatingWanted = true; floatingEnabledUntil = DateTime.UtcNow.AddSeconds(10); floatingProfileKey = "";
         SyncFloatingProfiles(); floatingProfiles?.UpdateLayout();
-        if (floatingProfiles == null || !floatingProfiles.Topmost || floatingProfiles.ShowInTaskbar || (GetWindowLongPtr(new WindowInteropHelper(floatingProfiles).Handle, -20).ToInt64() & 0x08000000) == 0) throw new Exception("Floating bar is not a topmost no-activate window");
+        if (floatingProfiles == null || !floatingProfiles.Topmost || floatingProfiles.ShowInTaskbar || (GetWindowLongPtr(new WindowInteropHelper(floatingProfiles).Handle, GWL_EXSTYLE).ToInt64() & WS_EX_NOACTIVATE) == 0) throw new Exception("Floating bar is not a topmost no-activate window");
         if (floatingProfileRows.Children.Count != 2 || floatingSubRows.Children.Count != 3) throw new Exception("Floating bar does not list profiles and subprofiles");
         floatingWanted = false; SyncFloatingProfiles();
         if (floatingProfiles != null) throw new Exception("Floating bar stayed open when disabled");

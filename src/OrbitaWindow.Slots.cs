@@ -25,7 +25,7 @@ public sealed partial class OrbitaWindow
         var fields = new WrapPanel { Margin = new Thickness(0, 10, 0, 10) };
         foreach (var item in new[]
         {
-            ("Lugar", (TextBox)slotNumber),
+            ("Lugar", slotNumber),
             ("Posición X", slotX),
             ("Posición Y", slotY),
             ("Ancho", slotW),

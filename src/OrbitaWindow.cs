@@ -102,7 +102,7 @@ public sealed partial class OrbitaWindow : Window
 
     private void UpdateCardSlotChoice(Preview preview)
     {
-        var body = (StackPanel)((System.Windows.Controls.Decorator)preview.Card).Child;
+        var body = (StackPanel)preview.Card.Child;
         Grid g;
         // The card layout is expected to have the slot grid as its fifth child. If it doesn't,
         // nothing is updated.

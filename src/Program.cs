@@ -64,7 +64,7 @@ public sealed partial class OrbitaWindow : W.Window
             // Checks the native owner slot (-8) against the table handle and the extended style
             // (-20) for WS_EX_NOACTIVATE. Together these keep each badge riding with its table
             // without ever taking focus from it.
-            foreach (var badge in captureButtons.Values) { var h=new W.Interop.WindowInteropHelper(badge.Window).Handle; if (GetWindowLongPtr(h,-8)!=new IntPtr(badge.Table.Handle)) throw new Exception("Capture button is not owned by its table."); if((GetWindowLongPtr(h,-20).ToInt64()&0x08000000)==0) throw new Exception("Capture button could steal focus."); }
+            foreach (var badge in captureButtons.Values) { var h=new W.Interop.WindowInteropHelper(badge.Window).Handle; if (GetWindowLongPtr(h,-8)!=new IntPtr(badge.Table.Handle)) throw new Exception("Capture button is not owned by its table."); if((GetWindowLongPtr(h,GWL_EXSTYLE).ToInt64()&WS_EX_NOACTIVATE)==0) throw new Exception("Capture button could steal focus."); }
             Width=MinWidth; Height=MinHeight; UpdateLayout();
             LayoutCards(); UpdateLayout();
             // At minimum size, every card must be at least 200 px wide and fit horizontally inside
@@ -116,8 +116,8 @@ public sealed partial class OrbitaWindow : W.Window
         popup.SourceInitialized += (_, _) =>
         {
             // Adds WS_EX_LAYERED to the popup's extended style once its native handle exists.
-            int exStyle=(int)GetWindowLongPtr(new W.Interop.WindowInteropHelper(popup).Handle,-20);
-            SetWindowLongPtr(new W.Interop.WindowInteropHelper(popup).Handle,-20,new nint(exStyle|0x00080000));
+            int exStyle=(int)GetWindowLongPtr(new W.Interop.WindowInteropHelper(popup).Handle,GWL_EXSTYLE);
+            SetWindowLongPtr(new W.Interop.WindowInteropHelper(popup).Handle,GWL_EXSTYLE,new nint(exStyle|0x00080000));
         };
         root.Children.Add(Text("Elegí las mesas del mosaico",23,"#EEE8FA",true));
         root.Children.Add(new C.TextBlock{Text="Se muestran juntas en el espacio de la mesa individual. La cámara, los banners y la escena se conservan.",TextWrapping=W.TextWrapping.Wrap,Foreground=B("#ABA5BF"),Margin=new W.Thickness(0,8,0,18)});
@@ -166,7 +166,7 @@ public sealed partial class OrbitaWindow : W.Window
         var driver=new MosaicDriver(obs);
         // Both callbacks re-validate the chosen tables, so a window that closed mid-preparation
         // fails the whole step. Slot sizes come from each table's visible rectangle.
-        await driver.Prepare(p,selected.Select(t=>t.Identity).ToArray(),obsOptions.Source,()=>ValidateMosaicTables(selected),i=>{ValidateMosaicTables(selected);var r=MesaNative.VisibleRect(new IntPtr(selected[i].Handle));return((double)(r.Right-r.Left),(double)(r.Bottom-r.Top));});
+        await driver.Prepare(p,selected.Select(t=>t.Identity).ToArray(),obsOptions.Source,()=>ValidateMosaicTables(selected),i=>{ValidateMosaicTables(selected);var r=MesaNative.VisibleRect(new IntPtr(selected[i].Handle));return(r.Right-r.Left,r.Bottom-r.Top);});
         // Replaces earlier watches for this same profile instead of stacking duplicates.
         mosaicWatches.RemoveAll(w=>w.Provider==BroadcastName&&w.Profile.Token==p.Token);
         for(int i=0;i<selected.Length;i++){GetWindowThreadProcessId(new IntPtr(selected[i].Handle),out var pid);mosaicWatches.Add(new MosaicWatch{Profile=p,Slot=i,Handle=selected[i].Handle,Pid=pid,Provider=BroadcastName});}

@@ -67,9 +67,9 @@ internal sealed class StreamlabsMockSocket:WebSocket
   if(method=="getSources"&&BusyReads>0){BusyReads--;Reply(new{jsonrpc="2.0",id=(long?)null,error=new{code=-32603,message="INTERNAL_JSON_RPC_ERROR API server is busy. Try again later"}});return Task.CompletedTask;}
   // Busy write replies keep the request id; the counter lets a test see whether a mutation was
   // sent again.
-  if(method=="updateSettings"&&BusyWrites>0){BusyWrites--;Reply(new{jsonrpc="2.0",id=(long)id,error=new{code=-32603,message="API server is busy. Try again later"}});return Task.CompletedTask;}
+  if(method=="updateSettings"&&BusyWrites>0){BusyWrites--;Reply(new{jsonrpc="2.0",id,error=new{code=-32603,message="API server is busy. Try again later"}});return Task.CompletedTask;}
   if(resource=="StreamingService"&&method=="getModel")result=new{streamingStatus=StreamingStatus,streamingStatusTime=StreamingStatusTime};
-  else if(method=="auth"){if(resource!="TcpServerService"||BadAuth||args[0].GetString()!="fixture-token"){Reply(new{jsonrpc="2.0",id=(long)id,error=new{code=-32603,message="Invalid token"}});return Task.CompletedTask;}result=true;}
+  else if(method=="auth"){if(resource!="TcpServerService"||BadAuth||args[0].GetString()!="fixture-token"){Reply(new{jsonrpc="2.0",id,error=new{code=-32603,message="Invalid token"}});return Task.CompletedTask;}result=true;}
   else if(resource=="SourcesService"&&method=="getSources")result=NoSources?Array.Empty<object>():Duplicate?new object[]{Source("table","Mesa","window_capture"),Source("other","Mesa","window_capture"),Source("grid","Grilla","browser_source")}:new object[]{Source("table","Mesa","window_capture"),Source("cam","Camara","dshow_input"),Source("grid","Grilla","browser_source")};
   else if(resource=="TransitionsService"&&method=="getModel")result=new{studioMode=Studio};
   else if(resource=="ScenesService"&&method=="activeScene")result=Scene();
@@ -86,7 +86,7 @@ internal sealed class StreamlabsMockSocket:WebSocket
   // A SockJS heartbeat "h" is queued before every framed reply, so the client must skip heartbeat
   // frames.
   if(framed)Raw("h");
-  if(promise){var promiseReply=new{jsonrpc="2.0",rpcEvent=new{type="EVENT",resourceId="PROMISE",resourceName="promise-"+id,isError=RejectPromise,data=(object)result}};var resultReply=new{jsonrpc="2.0",id,result=(object)new{type="SUBSCRIPTION",resourceId="PROMISE",resourceName="promise-"+id}};
+  if(promise){var promiseReply=new{jsonrpc="2.0",rpcEvent=new{type="EVENT",resourceId="PROMISE",resourceName="promise-"+id,isError=RejectPromise,data=result}};var resultReply=new{jsonrpc="2.0",id,result=(object)new{type="SUBSCRIPTION",resourceId="PROMISE",resourceName="promise-"+id}};
    // Order of promise event and subscription result is switchable so both arrival orders are
    // exercised.
    if(EarlyPromise){Reply(promiseReply);Reply(resultReply);}else{Reply(resultReply);Reply(promiseReply);}

@@ -68,7 +68,7 @@ public static class SessionStoryRules
     {
         // An explicit story count wins. Otherwise the registered count is used, and zero becomes
         // null so the image shows "Sin dato" instead of 0.
-        return session.StoryTournamentCount ?? (RegisteredTournaments(session) > 0 ? (int?)RegisteredTournaments(session) : null);
+        return session.StoryTournamentCount ?? (RegisteredTournaments(session) > 0 ? RegisteredTournaments(session) : null);
     }
     public static string Duration(double seconds)
     {

@@ -181,7 +181,7 @@ public sealed partial class OrbitaWindow : Window
                 SetWindowLongPtr(hwnd, -8, owner);
                 // The exact flag values follow the Win32 extended-style and display-affinity APIs;
                 // this runs on every new overlay because the window is recreated per table.
-                SetWindowLongPtr(hwnd, -20, new IntPtr(GetWindowLongPtr(hwnd, -20).ToInt64() | 0x08000020L));
+                SetWindowLongPtr(hwnd, GWL_EXSTYLE, new IntPtr(GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64() | 0x08000020L));
                 SetWindowDisplayAffinity(hwnd, 0x11u);
             };
         }

@@ -115,7 +115,7 @@ public sealed partial class OrbitaWindow
                 // and its element; only buttons whose content is a two-column grid are touched.
                 grid.ColumnDefinitions[0].Width = compact ? new GridLength(1, GridUnitType.Star) : new GridLength(30);
                 grid.ColumnDefinitions[1].Width = compact ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
-                ((Panel)grid).Children[1].Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+                grid.Children[1].Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
                 button.Padding = compact ? new Thickness(0) : new Thickness(14, 0, 14, 0);
             }
     }

@@ -172,8 +172,8 @@ public sealed class SessionSummary
     public decimal BestCash { get; set; }
     public decimal FinishedInvested { get; set; }
     public decimal Net => Cash - FinishedInvested;
-    public decimal? Roi => FinishedInvested > 0 ? Net / FinishedInvested * 100 : (decimal?)null;
-    public decimal? Itm => Finished > 0 && UnconfirmedItm == 0 ? (decimal)Paid / Finished * 100 : (decimal?)null;
+    public decimal? Roi => FinishedInvested > 0 ? Net / FinishedInvested * 100 : null;
+    public decimal? Itm => Finished > 0 && UnconfirmedItm == 0 ? (decimal)Paid / Finished * 100 : null;
     public bool Partial { get; set; }
     public List<decimal> Curve { get; set; } = [0];
 
