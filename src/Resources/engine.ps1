@@ -7,7 +7,7 @@ $script:Tables = @(); $script:Lobbies = @(); $script:Monitors = @(); $script:Iss
 $script:Manual = @{}; $script:SlotOf = @{}; $script:Ratio = @{}; $script:Placed = @{}
 $script:Undo = @(); $script:Status = ''
 
-# Process name patterns of the rooms the program lists (Orbita/OrbitaWindow.7.cs OpenRooms).
+# Process name patterns of the rooms the program lists (Orbita/OrbitaWindow.BuildAndSettings.cs OpenRooms).
 $script:RoomPatterns = [ordered]@{
     'GG' = 'ggnet|ggpoker'; 'PokerStars' = 'pokerstars'; 'CoinPoker' = 'coinpoker'; 'ACR' = 'americascardroom|acrpoker'
     '888Poker' = '888poker'; 'Chico' = 'betonline|sportsbetting|tigergaming'; 'iPoker' = 'ipoker'; 'PartyPoker' = 'partypoker|partygaming'
