@@ -294,11 +294,10 @@ internal sealed class MosaicFixture
             {
                 Node first = Nodes.Single(n => n.Id == args[0].GetString());
                 Node second = Nodes.Single(n => n.Id == args[1].GetString());
-                var scene = Nodes.Where(n => n.Scene == id).ToList();
-                // The second node's position is taken before first is removed inside Move, so
-                // adding one lands first just above second once the list has shrunk. Example:
-                // scene [a,b,c], placeBefore(a,c) gives index 3, the end, so the result is
-                // [b,c,a].
+                var scene = Nodes.Where(n => n.Scene == id && n != first).ToList();
+                // The second node's position is counted without first, as Move counts once it has
+                // removed first, so adding one lands first just above second. Example: scene
+                // [a,b,c,d], placeBefore(a,c) gives index 2, so the result is [b,c,a,d].
                 Move(first, scene.IndexOf(second) + 1);
                 return null;
             }

@@ -1,3 +1,4 @@
+using JalroRex;
 using Orbita;
 
 /// <summary>
@@ -10,6 +11,17 @@ public class StreamingVerificationTests
 
     [Fact]
     public void MosaicSelfCheckPasses() => MosaicVerification.Run();
+
+    [Fact]
+    public async Task StreamlabsPlacesANodeJustAboveItsAnchorFromBelow()
+    {
+        using var socket = new MosaicRpcSocket();
+        using var sl = new StreamlabsConnection(new StreamlabsRpc(socket, true));
+        await sl.Connect(59650, "fixture-token");
+        // The background lies below the camera with the individual capture between them.
+        await sl.PlaceMosaicAbove("Principal", "Fondo", "Cámara");
+        Assert.Equal(["single", "camera", "background", "banner"], socket.Fixture.Nodes.Select(n => n.Id));
+    }
 
     [Fact]
     public async Task WrongPasswordIsProbedAndTheStoredOneForgotten()
